@@ -158,6 +158,214 @@ namespace QBWebConnector
             gridControl1.CurrentCell.MoveTo(0, 0);
         }
 
+        /// <summary>
+        /// One exchange with an application's web service: version check, authentication, a host
+        /// session on the company file, then sendRequestXML / ProcessRequest / receiveResponseXML
+        /// until the application is done. Returns true when the exchange ended without an error.
+        /// </summary>
+        private bool updateWS(string appName, string appID, string appURL, string userName, string password, string qbType, localhost.WSStyle style, string ownerID)
+        {
+            logParams(appName, appID, appURL, userName, password, qbType, style, ownerID);
+            if (getUpdateLock())
+            {
+                slog("updateWS()", "Another update session is running. Application '" + appName + "' was not updated at this time.");
+                setLastResult(appName, "Another update is in progress.", "Another update session is running. Try again later.", "MSG");
+                return false;
+            }
+            setUpdateLock(true);
+            setProgBarStatus(0, -1);
+            setCurrentWebServiceName(appName);
+            localhost.WCWebService ws = new localhost.WCWebService();
+            ws.Url = appURL;
+            ws.Style = style;
+            string wcTicket = "";
+            bool sessionBegun = false;
+            try
+            {
+                if (!do_clientVersion(ws, productVersion, appName))
+                {
+                    setProgBarStatus(100, -1);
+                    setUpdateLock(false);
+                    return false;
+                }
+                string[] authRet = do_authenticate(ws, userName, password, appName);
+                // do_authenticate has released the lock on each of its null returns.
+                if (authRet == null)
+                {
+                    return false;
+                }
+                wcTicket = authRet[0];
+                setCurrentWebServiceSessionTicket(wcTicket);
+                if (!checkCFNResponse(authRet[1], appName) || authRet[1].ToUpper().Trim().Equals("NONE"))
+                {
+                    setProgBarStatus(100, -1);
+                    setUpdateLock(false);
+                    return authRet[1].ToUpper().Trim().Equals("NONE");
+                }
+
+                // The company file the application named, else the one stored for it.
+                string companyFile = (authRet[1].Trim().Length > 0) ? authRet[1] : (cfn == null ? "" : cfn);
+                int maxRetries = getMaxConnRetries();
+                while (!sessionBegun)
+                {
+                    Exception lastError = null;
+                    for (int attempt = 1; attempt <= maxRetries && !sessionBegun; attempt++)
+                    {
+                        try
+                        {
+                            slog("updateWS()", "Opening a session with QuickBooks (attempt " + attempt + " of " + maxRetries + "), company file = '" + companyFile + "'");
+                            if (qbType.ToUpper().Trim().Equals("QBFS"))
+                            {
+                                qbXMLRP = new Interop.QBXMLRP2.RequestProcessor2Class();
+                                qbXMLRP.OpenConnection2(appID, appName, Interop.QBXMLRP2.QBXMLRPConnectionType.localQBD);
+                                setAuthFlags(appName, qbXMLRP);
+                                strTicket = qbXMLRP.BeginSession(companyFile, Interop.QBXMLRP2.QBFileMode.qbFileOpenDoNotCare);
+                            }
+                            if (qbType.ToUpper().Trim().Equals("QBPOS"))
+                            {
+                                qbPOSXMLRP = new Interop.QBPOSXMLRPLIB.RequestProcessor();
+                                qbPOSXMLRP.OpenConnection(appID, appName);
+                                strTicket = qbPOSXMLRP.BeginSession(companyFile);
+                            }
+                            sessionBegun = true;
+                        }
+                        catch (Exception ex)
+                        {
+                            lastError = ex;
+                            Logger.getLogger().log("updateWS()", "Unable to begin a session with QuickBooks: " + ex.Message);
+                        }
+                    }
+                    if (!sessionBegun)
+                    {
+                        string tryAgain = do_connectionError(ws, wcTicket, getHRESULT(lastError.Message), lastError.Message, appName);
+                        // do_connectionError has released the lock when the call failed.
+                        if (tryAgain == null)
+                        {
+                            return false;
+                        }
+                        if (tryAgain.Trim().Length == 0 || tryAgain.ToUpper().Trim().Equals("DONE"))
+                        {
+                            slog("updateWS()", "QBWC1005: Unable to connect to QuickBooks: " + lastError.Message);
+                            setLastResult(appName, "Unable to connect to QuickBooks.", "QBWC1005: Unable to connect to QuickBooks. " + lastError.Message, "ERR");
+                            setProgBarStatus(100, -1);
+                            setUpdateLock(false);
+                            return false;
+                        }
+                        companyFile = tryAgain;
+                    }
+                }
+                setProgBarStatus(10, -1);
+
+                string companyFileName = getCurrentCompanyFileName(qbXMLRP, qbPOSXMLRP, appName, qbType, strTicket);
+                qbNationality = getQBNationality(qbXMLRP, qbPOSXMLRP, qbType, strTicket);
+                setAppParameterInRegistry(appName, false, "Country", qbNationality);
+                string QBVer = getQBVer(qbXMLRP, qbPOSXMLRP, appName, qbType, strTicket);
+                string HCPResponse = processRequest(qbType, buildHCPRequestXML(qbXMLRP, qbPOSXMLRP, qbType, QBVer, ownerID));
+                int[] version = processHCPResponseXML(qbXMLRP, qbPOSXMLRP, HCPResponse, qbType, qbNationality);
+                qbXMLMajorVers = version[0];
+                qbXMLMinorVers = version[1];
+                setProgBarStatus(20, -1);
+
+                // The host's HCP response goes with the first request only.
+                bool success = true;
+                string hcp = HCPResponse;
+                while (true)
+                {
+                    Logger.getLogger().log("updateWS()", "Calling sendRequestXML() with ticket=\"" + wcTicket + "\", company file=\"" + companyFileName + "\", country=\"" + qbNationality + "\", version " + qbXMLMajorVers + "." + qbXMLMinorVers);
+                    string request = ws.sendRequestXML(wcTicket, hcp, companyFileName, qbNationality, qbXMLMajorVers, qbXMLMinorVers);
+                    hcp = "";
+                    if (request == null || request.Trim().Length == 0)
+                    {
+                        slog("updateWS()", "Application has no more requests.");
+                        break;
+                    }
+                    string response = "";
+                    string hresult = "";
+                    string message = "";
+                    try
+                    {
+                        response = processRequest(qbType, request);
+                    }
+                    catch (Exception ex)
+                    {
+                        hresult = getHRESULT(ex.Message);
+                        message = ex.Message;
+                        slog("updateWS()", "QuickBooks could not process the request: " + message);
+                    }
+                    int percentDone = ws.receiveResponseXML(wcTicket, response, hresult, message);
+                    setDataExchanged(true);
+                    Logger.getLogger().log("updateWS()", "Received from receiveResponseXML() following parameter:<percentDone=\"" + percentDone + "\">");
+                    if (percentDone < 0)
+                    {
+                        string lastError = ws.getLastError(wcTicket);
+                        slog("updateWS()", "Application reported an error: " + lastError);
+                        setLastResult(appName, lastError, "Application reported an error after receiving the response: " + lastError, "ERR");
+                        success = false;
+                        break;
+                    }
+                    setProgBarStatus(Math.Min(percentDone, 100), -1);
+                    if (percentDone >= 100)
+                    {
+                        break;
+                    }
+                }
+
+                endHostSession(qbType);
+                sessionBegun = false;
+                string closeRet = ws.closeConnection(wcTicket);
+                slog("updateWS()", "closeConnection() answered: " + closeRet);
+                if (success)
+                {
+                    setLastResult(appName, closeRet == null || closeRet.Trim().Length == 0 ? "Ok" : closeRet, "Update completed. Application says: " + closeRet, "MSG");
+                }
+                setProgBarStatus(100, -1);
+                setUpdateLock(false);
+                return success;
+            }
+            catch (Exception ex)
+            {
+                slog("updateWS()", "QBWC1013: Error connecting to application: " + ex.Message + "\r\nMore info:\r\nStackTrace = " + ex.StackTrace);
+                setLastResult(appName, "Error connecting to application.", "QBWC1013: Error connecting to application: " + ex.Message, "ERR");
+                if (sessionBegun)
+                {
+                    try { endHostSession(qbType); } catch (Exception) { }
+                }
+                setProgBarStatus(100, -1);
+                setUpdateLock(false);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Hands a request to the host's processor of this type and returns its answer.
+        /// </summary>
+        private string processRequest(string qbType, string request)
+        {
+            if (qbType.ToUpper().Trim().Equals("QBPOS"))
+            {
+                return qbPOSXMLRP.ProcessRequest(strTicket, request);
+            }
+            return qbXMLRP.ProcessRequest(strTicket, request);
+        }
+
+        /// <summary>
+        /// Ends the host session and closes the connection that updateWS opened.
+        /// </summary>
+        private void endHostSession(string qbType)
+        {
+            if (qbType.ToUpper().Trim().Equals("QBPOS"))
+            {
+                qbPOSXMLRP.EndSession(strTicket);
+                qbPOSXMLRP.CloseConnection();
+            }
+            else
+            {
+                qbXMLRP.EndSession(strTicket);
+                qbXMLRP.CloseConnection();
+            }
+            Logger.getLogger().log("updateWS()", "Session ended and connection to QuickBooks closed.");
+        }
+
         private bool do_clientVersion(localhost.WCWebService ws, string productVersion, string appName)
         {
             bool allowUpdate = false;

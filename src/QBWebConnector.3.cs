@@ -305,6 +305,161 @@ namespace QBWebConnector
             return appNextRun;
         }
 
+
+		/// <summary>
+		/// Creates HKEY_CURRENT_USER\Software\Intuit\appName with its Scheduler key, the Version
+		/// key and the NotifyWindowOn value (on unless it was set before)
+		/// </summary>
+		private void InitializeRegistry()
+		{
+			// A new Mono registry has no Software key yet; every setter below opens it.
+			Registry.CurrentUser.CreateSubKey("Software").Close();
+			setQBWCVersionInfoInRegistry(productLongName, productName, productVersion);
+			RegistryKey current = Registry.CurrentUser.OpenSubKey("Software",true);
+			RegistryKey intuit = current.OpenSubKey("Intuit",true);
+			RegistryKey app = intuit.OpenSubKey(productName,true);
+			app.CreateSubKey("Scheduler").Close();
+			bool notifyWindowIsDefined = app.GetValue("NotifyWindowOn") != null;
+			app.Close();
+			intuit.Close();
+			current.Close();
+			if(!notifyWindowIsDefined)
+			{
+				setNotifyWindowOn(true);
+			}
+			Logger.getLogger().log("InitializeRegistry()","HKEY_CURRENT_USER\\Software\\Intuit\\QBWebConnector has been initialized");
+		}
+
+		/// <summary>
+		/// Opens HKEY_CURRENT_USER\Software\Intuit\appName, or its Scheduler key, for writing
+		/// </summary>
+		private RegistryKey openProductKey(bool scheduler)
+		{
+			RegistryKey current = Registry.CurrentUser.OpenSubKey("Software",true);
+			RegistryKey intuit = current.CreateSubKey("Intuit");
+			RegistryKey app = intuit.CreateSubKey(productName);
+			intuit.Close();
+			current.Close();
+			if(!scheduler)
+				return app;
+			RegistryKey sched = app.CreateSubKey("Scheduler");
+			app.Close();
+			return sched;
+		}
+
+		/// <summary>
+		/// Reads the application names: the keys beside Scheduler and Version, or the Scheduler key's subkeys
+		/// </summary>
+		/// <param name="scheduler">true for the names under the Scheduler key</param>
+		private string[] getAppNamesFromRegistry(bool scheduler)
+		{
+			RegistryKey key = openProductKey(scheduler);
+			System.Collections.ArrayList names = new System.Collections.ArrayList();
+			foreach(string name in key.GetSubKeyNames())
+			{
+				if(scheduler || (!name.ToUpper().Equals("SCHEDULER") && !name.ToUpper().Equals("VERSION")))
+					names.Add(name);
+			}
+			key.Close();
+			return (string[])names.ToArray(typeof(string));
+		}
+
+		/// <summary>
+		/// Reads every key name under HKEY_CURRENT_USER\Software\Intuit\appName, Scheduler and Version included
+		/// </summary>
+		private string[] getAllKeyNames()
+		{
+			RegistryKey app = openProductKey(false);
+			string[] names = app.GetSubKeyNames();
+			app.Close();
+			return names;
+		}
+
+		/// <summary>
+		/// Reads a value of an application's key, or of its Scheduler key
+		/// </summary>
+		/// <returns>the value as text, null when the key or the value is absent</returns>
+		private string getAppParameterFromRegistry(string appName, bool scheduler, string paramName)
+		{
+			RegistryKey key = openProductKey(scheduler);
+			RegistryKey rApp = key.OpenSubKey(appName,false);
+			key.Close();
+			if(rApp == null)
+				return null;
+			object value = rApp.GetValue(paramName);
+			rApp.Close();
+			return value == null ? null : value.ToString();
+		}
+
+		/// <summary>
+		/// Sets a value of an application's key, or of its Scheduler key, creating the key when needed
+		/// </summary>
+		/// <returns>true when the value was written</returns>
+		private bool setAppParameterInRegistry(string appName, bool scheduler, string paramName, string paramValue)
+		{
+			try
+			{
+				RegistryKey key = openProductKey(scheduler);
+				RegistryKey rApp = key.CreateSubKey(appName);
+				rApp.SetValue(paramName,paramValue);
+				rApp.Close();
+				key.Close();
+				return true;
+			}
+			catch(Exception ex)
+			{
+				Logger.getLogger().log("setAppParameterInRegistry()","Unable to set "+paramName+" for "+appName+": "+ex.Message);
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Deletes a value of an application's key, or of its Scheduler key
+		/// </summary>
+		private void DeleteValueFromRegistry(bool scheduler, string appName, string paramName)
+		{
+			RegistryKey key = openProductKey(scheduler);
+			RegistryKey rApp = key.OpenSubKey(appName,true);
+			if(rApp != null)
+			{
+				rApp.DeleteValue(paramName,false);
+				rApp.Close();
+			}
+			key.Close();
+		}
+
+		/// <summary>
+		/// Deletes an application's key and its Scheduler key
+		/// </summary>
+		private void removeAppFromRegistry(string appName)
+		{
+			RegistryKey app = openProductKey(false);
+			app.DeleteSubKeyTree(appName,false);
+			app.Close();
+			RegistryKey sched = openProductKey(true);
+			sched.DeleteSubKeyTree(appName,false);
+			sched.Close();
+			Logger.getLogger().log("removeAppFromRegistry()","Application "+appName+" has been removed from registry.");
+		}
+
+		/// <summary>
+		/// Makes sure HKEY_CURRENT_USER\Software\Intuit\appName\Scheduler exists
+		/// </summary>
+		private bool scheduledKeyCreatedInRegistry()
+		{
+			RegistryKey sched = openProductKey(true);
+			sched.Close();
+			return true;
+		}
+
+		/// <summary>
+		/// Counts the registered applications
+		/// </summary>
+		private int countRowNum()
+		{
+			return getAppNamesFromRegistry(false).Length;
+		}
+
 		#endregion       
         
 		/// <summary>

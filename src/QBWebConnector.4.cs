@@ -7,13 +7,9 @@ using Syncfusion.Windows.Forms.Tools;
 using Interop.QBXMLRP2;
 using Interop.QBPOSXMLRPLIB;
 using System.Xml;
-using QBWC;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Windows.Forms;
-using AxSHDocVw;
-using Syncfusion.Shared;
-using Syncfusion.Grid;
 
 namespace QBWebConnector
 {

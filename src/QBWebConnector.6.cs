@@ -144,8 +144,8 @@ namespace QBWebConnector
                     }
                     gridControl1[i, 4].CellValue = this.intervalToShow(intervalInSec.ToString());
                     Microsoft.Win32.RegistryKey appkey = qbwc.OpenSubKey(wsName, true);
-                    lastrunstr = appkey.GetValue("llr").ToString();
-                    slastrunstr = appkey.GetValue("slr").ToString();
+                    lastrunstr = appkey.GetValue("Llr").ToString();
+                    slastrunstr = appkey.GetValue("Slr").ToString();
                     string type = "MSG";
                     // A last-run message containing a "QBWC1" code is shown as an error; any other
                     // message is shown as a plain message.
@@ -440,14 +440,15 @@ namespace QBWebConnector
             {
 			double result;
 			// Each keystroke is checked alone, so a non-digit key in the Every _ Min column
-			// triggers the error and the cell is restored from the stored interval in minutes.
+			// triggers the error and the edited row's cell is restored from its stored interval
+			// in minutes.
 			if(!double.TryParse(e.KeyChar.ToString(), System.Globalization.NumberStyles.Any, null, out result))
 			{
 				MessageBox.Show(this, "Only number is allowed for Every _ Min value.",
 					QBWebConnector.productName + " " + QBWebConnector.productVersion,
 					MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            string st_appName = this.getAppNameFromRTFText(gridControl1[row,2].Text.ToString());
-                            gridControl1[row, 4].Text = Convert.ToString(getInterval(st_appName)/60);
+                            string st_appName = this.getAppNameFromRTFText(gridControl1[gcc.RowIndex,2].Text.ToString());
+                            gridControl1[gcc.RowIndex, 4].Text = Convert.ToString(getInterval(st_appName)/60);
 			}
 		}
         }
@@ -546,8 +547,7 @@ namespace QBWebConnector
                 //Every _ Min field
                 if (e.Range.Left == 4)
                 {
-                    // appName is still null here unless the password branch set it, because the
-                    // Every _ Min branch only looks up the name after converting.
+                    appName = this.getAppNameFromRTFText(gridControl1[e.Range.Top, 2].Text);
                     runeveryNsecs = this.getActualInterval(appName, gridControl1[e.Range.Top, 4].Text);
                     if (runeveryNsecs <= 0)
                     {
@@ -560,7 +560,6 @@ namespace QBWebConnector
                     }
                     if (runeveryNsecs > 0)
                     {
-                        appName = this.getAppNameFromRTFText(gridControl1[e.Range.Top, 2].Text);
                         bool ret = setInterval(appName, Convert.ToString(runeveryNsecs));
                         if (ret)
                         {

@@ -3,8 +3,6 @@ namespace QBWebConnector
 	#region Imports needed
 
 	using Encryption;
-	using QBPOSXMLRPLib;
-	using QBXMLRP2Lib;
 	using Microsoft.Win32;
 	using Syncfusion.Windows.Forms;
 	using Syncfusion.Windows.Forms.Grid;

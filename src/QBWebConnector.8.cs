@@ -1,5 +1,3 @@
-using MessageHandlerLib;
-using Middleware;
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -16,16 +14,212 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 using System.Windows.Forms;
 using Syncfusion.Windows.Forms.Grid;
-using Intuit.Sbsn.WebConnector;
-using com.intuit.merchantmanager.client;
-using com.intuit.merchantmanager.encryption;
 using Microsoft.Win32;
-using Middleware.Common;
 
 namespace QBWebConnector
 {
     public partial class QBWebConnector : System.Windows.Forms.Form
     {        
+        /// <summary>
+        /// Creates and lays out the grid, the buttons, the labels, the progress bars and the picture,
+        /// then lets parts B (menus, tray icon, help buttons) and C (the form itself) finish the job.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.gridControl1 = new Syncfusion.Windows.Forms.Grid.GridControl();
+            this.btnExit = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.btnHide = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.btnSelectAll = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.btnSelectNone = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.btnUpdate = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.btnLoad = new Syncfusion.Windows.Forms.ButtonAdv();
+            this.lblcurrUpd = new System.Windows.Forms.Label();
+            this.lblstatus = new System.Windows.Forms.Label();
+            this.lblProgress = new System.Windows.Forms.Label();
+            this.lblNoApp = new System.Windows.Forms.Label();
+            this.lblTotalProgStatus = new System.Windows.Forms.Label();
+            this.progBarStatus = new Syncfusion.Windows.Forms.Tools.ProgressBarAdv();
+            this.totalProgStatus = new Syncfusion.Windows.Forms.Tools.ProgressBarAdv();
+            this.picBox = new System.Windows.Forms.PictureBox();
+            this.Scheduler = new System.Windows.Forms.Timer(this.components);
+            ((System.ComponentModel.ISupportInitialize)(this.gridControl1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.progBarStatus)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.totalProgStatus)).BeginInit();
+            this.SuspendLayout();
+            initializeComponentsPartB();
+            // 
+            // gridControl1
+            // 
+            this.gridControl1.ColCount = 7;
+            this.gridControl1.RowCount = 0;
+            this.gridControl1.DefaultRowHeight = 20;
+            this.gridControl1.Location = new System.Drawing.Point(4, 4);
+            this.gridControl1.Name = "gridControl1";
+            this.gridControl1.Size = new System.Drawing.Size(749, 282);
+            this.gridControl1.TabIndex = 0;
+            // 
+            // picBox
+            // 
+            this.picBox.BackColor = System.Drawing.Color.White;
+            this.picBox.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            this.picBox.Location = new System.Drawing.Point(60, 110);
+            this.picBox.Name = "picBox";
+            this.picBox.Size = new System.Drawing.Size(48, 48);
+            this.picBox.TabStop = false;
+            // 
+            // lblNoApp
+            // 
+            this.lblNoApp.Font = new System.Drawing.Font("Arial", 10F, System.Drawing.FontStyle.Bold);
+            this.lblNoApp.Location = new System.Drawing.Point(120, 104);
+            this.lblNoApp.Name = "lblNoApp";
+            this.lblNoApp.Size = new System.Drawing.Size(560, 60);
+            this.lblNoApp.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            // 
+            // lblcurrUpd
+            // 
+            this.lblcurrUpd.Location = new System.Drawing.Point(8, 292);
+            this.lblcurrUpd.Name = "lblcurrUpd";
+            this.lblcurrUpd.Size = new System.Drawing.Size(360, 16);
+            // 
+            // lblProgress
+            // 
+            this.lblProgress.Location = new System.Drawing.Point(8, 312);
+            this.lblProgress.Name = "lblProgress";
+            this.lblProgress.Size = new System.Drawing.Size(90, 16);
+            this.lblProgress.Text = "Progress";
+            // 
+            // progBarStatus
+            // 
+            this.progBarStatus.Location = new System.Drawing.Point(100, 312);
+            this.progBarStatus.Maximum = 100;
+            this.progBarStatus.Minimum = 0;
+            this.progBarStatus.Name = "progBarStatus";
+            this.progBarStatus.Size = new System.Drawing.Size(268, 16);
+            this.progBarStatus.Value = 0;
+            // 
+            // lblTotalProgStatus
+            // 
+            this.lblTotalProgStatus.Location = new System.Drawing.Point(8, 334);
+            this.lblTotalProgStatus.Name = "lblTotalProgStatus";
+            this.lblTotalProgStatus.Size = new System.Drawing.Size(90, 16);
+            this.lblTotalProgStatus.Text = "Total progress";
+            // 
+            // totalProgStatus
+            // 
+            this.totalProgStatus.Location = new System.Drawing.Point(100, 334);
+            this.totalProgStatus.Maximum = 100;
+            this.totalProgStatus.Minimum = 0;
+            this.totalProgStatus.Name = "totalProgStatus";
+            this.totalProgStatus.Size = new System.Drawing.Size(268, 16);
+            this.totalProgStatus.Value = 0;
+            // 
+            // lblstatus
+            // 
+            this.lblstatus.Location = new System.Drawing.Point(380, 292);
+            this.lblstatus.Name = "lblstatus";
+            this.lblstatus.Size = new System.Drawing.Size(372, 62);
+            // 
+            // btnSelectAll
+            // 
+            this.btnSelectAll.Location = new System.Drawing.Point(4, 362);
+            this.btnSelectAll.Name = "btnSelectAll";
+            this.btnSelectAll.Size = new System.Drawing.Size(76, 24);
+            this.btnSelectAll.TabIndex = 1;
+            this.btnSelectAll.Text = "Select All";
+            this.btnSelectAll.Click += new System.EventHandler(this.btnSelectAll_Click);
+            // 
+            // btnSelectNone
+            // 
+            this.btnSelectNone.Location = new System.Drawing.Point(84, 362);
+            this.btnSelectNone.Name = "btnSelectNone";
+            this.btnSelectNone.Size = new System.Drawing.Size(76, 24);
+            this.btnSelectNone.TabIndex = 2;
+            this.btnSelectNone.Text = "Select None";
+            this.btnSelectNone.Click += new System.EventHandler(this.btnSelectNone_Click);
+            // 
+            // btnUpdate
+            // 
+            this.btnUpdate.Location = new System.Drawing.Point(164, 362);
+            this.btnUpdate.Name = "btnUpdate";
+            this.btnUpdate.Size = new System.Drawing.Size(100, 24);
+            this.btnUpdate.TabIndex = 3;
+            this.btnUpdate.Text = "Update Selected";
+            this.btnUpdate.Click += new System.EventHandler(this.btnUpdate_Click);
+            // 
+            // btnLoad
+            // 
+            this.btnLoad.Location = new System.Drawing.Point(268, 362);
+            this.btnLoad.Name = "btnLoad";
+            this.btnLoad.Size = new System.Drawing.Size(110, 24);
+            this.btnLoad.TabIndex = 4;
+            this.btnLoad.Text = "Add an application";
+            this.btnLoad.Click += new System.EventHandler(this.btnLoad_Click);
+            // 
+            // btnHelp
+            // 
+            this.btnHelp.Location = new System.Drawing.Point(382, 362);
+            this.btnHelp.Name = "btnHelp";
+            this.btnHelp.Size = new System.Drawing.Size(60, 24);
+            this.btnHelp.TabIndex = 5;
+            this.btnHelp.Text = "Help";
+            this.btnHelp.Click += new System.EventHandler(this.btnHelp_Click);
+            // 
+            // btnTroubleShoot
+            // 
+            this.btnTroubleShoot.Location = new System.Drawing.Point(446, 362);
+            this.btnTroubleShoot.Name = "btnTroubleShoot";
+            this.btnTroubleShoot.Size = new System.Drawing.Size(84, 24);
+            this.btnTroubleShoot.TabIndex = 6;
+            this.btnTroubleShoot.Text = "Troubleshoot";
+            this.btnTroubleShoot.Click += new System.EventHandler(this.btnTroubleShoot_Click);
+            // 
+            // btnViewLog
+            // 
+            this.btnViewLog.Location = new System.Drawing.Point(534, 362);
+            this.btnViewLog.Name = "btnViewLog";
+            this.btnViewLog.Size = new System.Drawing.Size(70, 24);
+            this.btnViewLog.TabIndex = 7;
+            this.btnViewLog.Text = "View Log";
+            this.btnViewLog.Click += new System.EventHandler(this.btnViewLog_Click);
+            // 
+            // btnHide
+            // 
+            this.btnHide.Location = new System.Drawing.Point(608, 362);
+            this.btnHide.Name = "btnHide";
+            this.btnHide.Size = new System.Drawing.Size(70, 24);
+            this.btnHide.TabIndex = 8;
+            this.btnHide.Text = "Hide";
+            this.btnHide.Click += new System.EventHandler(this.btnHide_Click);
+            // 
+            // btnExit
+            // 
+            this.btnExit.Location = new System.Drawing.Point(682, 362);
+            this.btnExit.Name = "btnExit";
+            this.btnExit.Size = new System.Drawing.Size(70, 24);
+            this.btnExit.TabIndex = 9;
+            this.btnExit.Text = "Exit";
+            this.btnExit.Click += new System.EventHandler(this.btnExit_Click);
+            initializeComponentsPartC();
+        }
+
+        /// <summary>
+        /// Shows again what LoadFromRegistry hid while no application was registered.
+        /// </summary>
+        private void repeatSomeUIMagicFromInitializeComponents()
+        {
+            this.gridControl1.Show();
+            this.btnSelectAll.Show();
+            this.btnSelectNone.Show();
+            this.lblcurrUpd.Show();
+            this.lblProgress.Show();
+            this.lblstatus.Show();
+            this.lblTotalProgStatus.Show();
+            this.totalProgStatus.Show();
+            this.progBarStatus.Show();
+            this.btnUpdate.Show();
+        }
+
         public void initializeComponentsPartB()
         {
             System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(QBWebConnector));
