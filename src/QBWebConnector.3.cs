@@ -358,7 +358,7 @@ namespace QBWebConnector
 			foreach(string name in key.GetSubKeyNames())
 			{
 				if(scheduler || (!name.ToUpper().Equals("SCHEDULER") && !name.ToUpper().Equals("VERSION")))
-					names.Add(name);
+					names.Add(getRegisteredAppName(name));
 			}
 			key.Close();
 			return (string[])names.ToArray(typeof(string));
@@ -372,7 +372,19 @@ namespace QBWebConnector
 			RegistryKey app = openProductKey(false);
 			string[] names = app.GetSubKeyNames();
 			app.Close();
+			for(int i=0;i<names.Length;i++)
+				names[i] = getRegisteredAppName(names[i]);
 			return names;
+		}
+
+		/// <summary>
+		/// The application's name as it was registered (its AppName value), else the key's name.
+		/// Mono's registry hands key names back in lower case.
+		/// </summary>
+		private string getRegisteredAppName(string keyName)
+		{
+			string appName = getAppParameterFromRegistry(keyName, false, "AppName");
+			return appName == null ? keyName : appName;
 		}
 
 		/// <summary>

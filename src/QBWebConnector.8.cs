@@ -1027,9 +1027,9 @@ namespace QBWebConnector
                         bool appExists = false;
                         for (int i = 0; i < sub.Length; i++)
                         {
-                            // The existence check here compares names with exact case.
-                            // setLastResult compares them ignoring case.
-                            if (sub[i].ToString().Equals(QWC.AppName))
+                            // Key names are compared ignoring case, as the registry itself
+                            // does (Mono's hands them back in lower case).
+                            if (sub[i].ToString().ToUpper().Equals(QWC.AppName.ToUpper()))
                             {
                                 appExists = true;
                             }

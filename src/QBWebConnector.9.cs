@@ -27,6 +27,15 @@ namespace QBWebConnector
 		public static string productVersion = "1.5";
 		public static string productName = "QBWebConnector";
 		public static string productLongName = "QuickBooks Web Connector";
+
+		/// <summary>
+		/// The assembly's informational version. Mono's Control.ProductVersion looks for an
+		/// AssemblyVersion attribute, which compilers don't emit, and always answers 1.0.0.0.
+		/// </summary>
+		public new string ProductVersion
+		{
+			get { return ((AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(typeof(QBWebConnector).Assembly, typeof(AssemblyInformationalVersionAttribute))).InformationalVersion; }
+		}
 		#region Static Variables
 		private static long classANonRoutable = Convert.ToInt64(0);
 		private static long classBNonRoutable = Convert.ToInt64(0);

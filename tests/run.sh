@@ -14,6 +14,6 @@ set -e
 total=$(grep -oE "Total: [0-9]+" "$HOME/result.txt" | awk '{s+=$2} END {print s+0}')
 failed=$(grep -oE "(Errors|Failed): [0-9]+" "$HOME/result.txt" | awk '{s+=$2} END {print s+0}')
 skipped=$(grep -oE "Skipped: [0-9]+" "$HOME/result.txt" | awk '{s+=$2} END {print s+0}')
-[ "$total" -gt 0 ] || failed=$((failed + 1))
+[ "$total" -gt 0 ] || { total=1; failed=$((failed + 1)); }
 echo "$((total - failed - skipped)) passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -141,7 +141,8 @@ namespace Syncfusion.Windows.Forms.Grid
         protected virtual void OnClick(int rowIndex, int colIndex, MouseEventArgs e) { }
         protected virtual void OnDeactivate() { }
 
-        internal void Initialize(int r, int c) { RowIndex = r; ColIndex = c; controlValue = null; hasControlValue = false; OnInitialize(r, c); }
+        internal void Initialize(int r, int c) { RowIndex = r; ColIndex = c; controlValue = null; hasControlValue = false; OnInitialize(r, c); AfterInitialize(); }
+        internal virtual void AfterInitialize() { }
         internal void Draw(Graphics g, Rectangle rc, int r, int c, GridStyleInfo st) { OnDraw(g, rc, r, c, st); }
         internal void Click(int r, int c, MouseEventArgs e) { OnClick(r, c, e); }
         internal bool SaveChanges() { return OnSaveChanges(); }
@@ -242,6 +243,21 @@ namespace Syncfusion.Windows.Forms.Grid
             t.Visible = true;
             t.BringToFront();
             if (plain != null) { t.Focus(); t.SelectionStart = t.TextLength; }
+        }
+
+        /// <summary>
+        /// Mono's RichTextBox drops RTF fields (such as hyperlinks) with their shown text, so there the
+        /// loaded RTF is reloaded with each field replaced by its shown text.
+        /// </summary>
+        internal override void AfterInitialize()
+        {
+            var rich = textBox as RichTextBox;
+            string rtf = ControlValue as string;
+            if (rich == null || rtf == null || Type.GetType("Mono.Runtime") == null || rtf.IndexOf(@"\field", StringComparison.Ordinal) < 0) return;
+            Loading = true;
+            try { rich.Rtf = RichTextPaint.FlattenFields(rtf); }
+            catch (ArgumentException) { }
+            finally { Loading = false; }
         }
 
         /// <summary>Where the editor goes: inside the margins and frame, vertically aligned when one line high.</summary>

@@ -36,6 +36,31 @@ namespace Syncfusion.Drawing
             return depth == 0;
         }
 
+        /// <summary>Replaces each {\field ...{\fldrslt shown}} group by {shown}.</summary>
+        internal static string FlattenFields(string rtf)
+        {
+            int start;
+            while ((start = rtf.IndexOf(@"{\field", StringComparison.Ordinal)) >= 0)
+            {
+                int end = GroupEnd(rtf, start), res = rtf.IndexOf(@"{\fldrslt", start, StringComparison.Ordinal);
+                if (end < 0) break;
+                string shown = res > start && res < end ? rtf.Substring(res + 9, GroupEnd(rtf, res) - res - 9) : "";
+                rtf = rtf.Substring(0, start) + "{" + shown + "}" + rtf.Substring(end + 1);
+            }
+            return rtf;
+        }
+
+        static int GroupEnd(string s, int open)
+        {
+            for (int i = open, depth = 0; i < s.Length; i++)
+            {
+                if (s[i] == '\\') i++;
+                else if (s[i] == '{') depth++;
+                else if (s[i] == '}' && --depth == 0) return i;
+            }
+            return -1;
+        }
+
         static List<Run> Parse(string rtf, List<Color> colors)
         {
             var runs = new List<Run>();
