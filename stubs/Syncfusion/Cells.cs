@@ -113,10 +113,11 @@ namespace Syncfusion.Windows.Forms.Grid
             control.KeyPress += (s, e) =>
             {
                 if (RowIndex < 0 || !CurrentCell.IsEditing || CurrentCell.Renderer != this) return;
-                Grid.RaiseCurrentCellKeyPress(e);
                 var tb = s as TextBoxBase;
-                if (e.KeyChar == (char)27) { e.Handled = true; CurrentCell.CancelEdit(); }
-                else if (e.KeyChar == '\r' && (tb == null || !tb.Multiline)) { e.Handled = true; CurrentCell.EndEdit(); }
+                // Enter ends a one-line edit and is not passed on as a typed key.
+                if (e.KeyChar == '\r' && (tb == null || !tb.Multiline)) { e.Handled = true; CurrentCell.EndEdit(); return; }
+                Grid.RaiseCurrentCellKeyPress(e);
+                if (e.KeyChar == (char)27 && CurrentCell.Renderer == this) { e.Handled = true; CurrentCell.CancelEdit(); }
             };
             control.Leave += (s, e) => { if (RowIndex >= 0 && CurrentCell.Renderer == this) CurrentCell.EndEdit(); };
             var t = control as TextBoxBase;

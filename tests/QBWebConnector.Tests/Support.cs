@@ -283,7 +283,9 @@ namespace QBWebConnector.Tests
 
         public static string Texts(Control control)
         {
-            string text = "";
+            // Mono's message box draws its text itself, from this field.
+            FieldInfo message = control.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            string text = message == null ? "" : message.GetValue(control) + " ";
             foreach (Control child in control.Controls)
                 text += (child is Label || child is TextBox ? child.Text + " " : "") + Texts(child);
             return text;
