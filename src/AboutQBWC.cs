@@ -94,7 +94,7 @@ namespace QBWebConnector
 			this.lblVersion.Name = "lblVersion";
 			this.lblVersion.Size = new System.Drawing.Size(312, 23);
 			this.lblVersion.TabIndex = 1;
-			this.lblVersion.Text = "Version";
+			this.lblVersion.Text = "Version ";
 			this.lblVersion.TextAlign = System.Drawing.ContentAlignment.TopCenter;
 			// 
 			// label4

@@ -16,7 +16,6 @@ namespace QBWebConnector
 		#region Enums
 		public enum BackgroundStyles
 		{
-			Solid,
 			VerticalGradient
 		}
 
@@ -171,19 +170,9 @@ namespace QBWebConnector
 			Rectangle rect = this.ClientRectangle;
 			if (rect.Width <= 0 || rect.Height <= 0)
 				return;
-			if (myBackgroundStyle == BackgroundStyles.VerticalGradient)
+			using (LinearGradientBrush brush = new LinearGradientBrush(rect, this.BackColor, myGradientColor, LinearGradientMode.Vertical))
 			{
-				using (LinearGradientBrush brush = new LinearGradientBrush(rect, this.BackColor, myGradientColor, LinearGradientMode.Vertical))
-				{
-					e.Graphics.FillRectangle(brush, rect);
-				}
-			}
-			else
-			{
-				using (SolidBrush brush = new SolidBrush(this.BackColor))
-				{
-					e.Graphics.FillRectangle(brush, rect);
-				}
+				e.Graphics.FillRectangle(brush, rect);
 			}
 		}
 

@@ -798,6 +798,7 @@ namespace QBWebConnector
             Logger.getLogger().log("changeMK()", "Checking if QBWebConnector has master key in memory");
             /*If QBWC has a master key other than std MK, get it from the user anyway.
             It may happen that there was some exception while getting MK when QBWC was laoded and masterKey is null.*/
+            string oldMasterKey = masterKey; //if we're generating a new one, old MK may be null
             if (masterKey != null && masterKey.Length > 0 && !masterKey.Equals(stdMK))//If there's an intial key (possibly not null, but masterKey is in memory and not the broken standard one)
             {
                 Logger.getLogger().log("changeMK()", "QBWebConnector has user's own master key.");
@@ -808,6 +809,7 @@ namespace QBWebConnector
                     MessageBox.Show("QBWC1038:No master key entered.  Master Key is unchanged", "Change master key", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     //The user cancelled out of the dialog.
                     Logger.getLogger().log("changeMK()", "QBWC1038: User cancelled from master key input. Need master key to continue.");
+                    masterKey = oldMasterKey;
                     Logger.getLogger().log("changeMK()", "Master key was not changed.");
                     Logger.getLogger().log("changeMK()", "********************* ChangeMK() -- Ended. *********************");
                     return;
@@ -819,6 +821,7 @@ namespace QBWebConnector
                     {
                         MessageBox.Show("QBWC1038:Incorrect master key entered.  Master Key is unchanged", "Change master key", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         Logger.getLogger().log("changeMK()", "QBWC1038: User entered invalid master key input. Need master key to continue.");
+                        masterKey = oldMasterKey;
                         Logger.getLogger().log("changeMK()", "Master key was not changed.");
                         Logger.getLogger().log("changeMK()", "********************* ChangeMK() -- Ended. *********************");
                         return;
@@ -827,8 +830,6 @@ namespace QBWebConnector
                         Logger.getLogger().log("changeMK()", "Current master key provided by user is valid.");
                 }
             }
-
-            string oldMasterKey = masterKey; //if we're generating a new one, old MK may be null
 
             if (oldMasterKey == null)
             {
@@ -860,6 +861,8 @@ namespace QBWebConnector
                     masterKey = oldMasterKey; //set it back again to old master key
                 }
             }
+            else
+                masterKey = oldMasterKey; //cancelled: keep the old master key
             Logger.getLogger().log("changeMK()", "********************* ChangeMK() -- Ended. *********************");
         }
 

@@ -327,6 +327,7 @@ namespace QBWebConnector
 			{
 				setNotifyWindowOn(true);
 			}
+			notifyWindowOn = getNotifyWindowOn();
 			Logger.getLogger().log("InitializeRegistry()","HKEY_CURRENT_USER\\Software\\Intuit\\QBWebConnector has been initialized");
 		}
 

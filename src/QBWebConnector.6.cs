@@ -80,6 +80,9 @@ namespace QBWebConnector
             string nextrunstr;
             string lastrunstr;
             bool found = false;
+            // Read before the keys below are opened: the helper closes its own handles on them,
+            // which under Mono's registry ends these too.
+            int secsToWait = this.getSecondsToWait(wsName);
             Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
             Microsoft.Win32.RegistryKey software = hklm.OpenSubKey("Software", true);
             Microsoft.Win32.RegistryKey intuit = software.OpenSubKey("Intuit", true);
@@ -89,7 +92,6 @@ namespace QBWebConnector
             int intervalInSec = System.Convert.ToInt32(currappkey.GetValue("IntervalInSeconds").ToString());
             int currsec = this.secondSinceEpoc(System.DateTime.Now);
             int next = 0;
-            int secsToWait = this.getSecondsToWait(wsName);
             if (secsToWait > 0)
             {
                 // For example, currsec 5000 and a hold of 300 gives NextRun 5300, whatever

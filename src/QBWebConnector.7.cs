@@ -165,6 +165,10 @@ namespace QBWebConnector
 							String time_interval = null;
 							String result = null;
 
+							// Setting the interval cell above ran the CellsChanged handler, whose
+							// setInterval closed its own handles on these keys, which under Mono's
+							// registry ends these too: reopen it.
+							appKeyValue = openProductKey(true).OpenSubKey(appName, true);
 							time_lastRun = appKeyValue.GetValue("LastRun").ToString();
 							time_nextRun = appKeyValue.GetValue("NextRun").ToString();
 							time_interval = appKeyValue.GetValue("IntervalInSeconds").ToString();
@@ -294,7 +298,9 @@ namespace QBWebConnector
 					String result = null;
 
 					// These values are read back from the registry rather than reused from the
-					// locals, so the display matches what was stored.
+					// locals, so the display matches what was stored. setInterval closed its own
+					// handles on these keys, which under Mono's registry ends these too: reopen it.
+					appKeyValue = openProductKey(true).OpenSubKey(appName, true);
 					time_lastRun = appKeyValue.GetValue("LastRun").ToString();
 					time_nextRun = appKeyValue.GetValue("NextRun").ToString();
 					time_interval = appKeyValue.GetValue("IntervalInSeconds").ToString();

@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace QBWebConnector.Tests
+{
+    /// <summary>
+    /// Job 5: auto-run. The Clock timer's Scheduler_Tick runs runScheduler, which exchanges each due
+    /// application, sets its next run and notifies; the interval rules behind Every _ Min.
+    /// </summary>
+    public class ScheduleTests
+    {
+        const string App = "Sched App";
+        static readonly DateTime Base = new DateTime(2000, 1, 1, 12, 0, 0);
+
+        static int Now() { return (int)(DateTime.Now - Base).TotalSeconds; }
+
+        static string Sched(string name) { return Support.AppValue(App, true, name); }
+
+        /// <summary>Registers App for url with these Scheduler values (name, value...) and builds the main form.</summary>
+        static QBWebConnector Form(string url, params string[] schedule)
+        {
+            Support.FreshRegistry();
+            using (RegistryKey key = Support.ProductKey().CreateSubKey(App))
+            {
+                string[] values = { "AppName", App, "AppID", "", "AppURL", url, "AppDescription", "Test", "AppSupport", url, "UserName", "qbwcuser",
+                    "OwnerID", "{57F3B9B1-86F1-4fcc-B1EE-566DE1813D20}", "FileID", "{90A44FB5-33D9-4815-AC85-BC87A7E7D1EB}", "QBType", "QBFS",
+                    "Style", "Document", "Slr", "Ready", "Llr", "" };
+                for (int i = 0; i < values.Length; i += 2)
+                    key.SetValue(values[i], values[i + 1]);
+            }
+            using (RegistryKey key = Support.ProductKey().CreateSubKey("Scheduler\\" + App))
+            {
+                string[] values = { "Enabled", "true", "LastRun", Now().ToString(), "NextRun", (Now() + 3600).ToString() };
+                foreach (string[] pairs in new[] { values, schedule })
+                    for (int i = 0; i < pairs.Length; i += 2)
+                        key.SetValue(pairs[i], pairs[i + 1]);
+            }
+            return Support.NewForm();
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ADueApplicationIsExchangedOnTheClockThenShowsItsLastAndNextRunAndPopsUpWhenNotificationIsOn(bool notification)
+        {
+            Support.OpenCompany("us-company.xml");
+            string request = File.ReadAllText(Path.Combine(Support.Repo, "stubs", "WCWebService", "example", "requests", "01-CustomerQuery.xml"));
+            using (WebService ws = new WebService("CompanyFile=\n", request))
+            {
+                QBWebConnector form = Form(ws.Url, "IntervalInSeconds", "60");
+                try
+                {
+                    string before = Sched("LastRun");
+                    bool popup = false;
+                    Support.Ui(() =>
+                    {
+                        using (new Dialogs("Yes"))
+                            Support.Field<PasswordManager>(form, "pwMgr").setPassword(App, "secret");
+                        Support.ProductKey().SetValue("NotifyWindowOn", notification.ToString());
+                        Support.ProductKey().CreateSubKey("Scheduler\\" + App).SetValue("NextRun", (Now() - 1).ToString());
+                        for (int i = 0; i < 100 && Sched("LastRun") == before; i++)
+                            Support.Pump(100);
+                        Form[] popups = Application.OpenForms.Cast().Where(f => f is Notification).ToArray();
+                        popup = popups.Length > 0;
+                        foreach (Form f in popups)
+                            f.Close();
+                    });
+                    Assert.Single(ws.Responses());
+                    int last = int.Parse(Sched("LastRun"));
+                    Assert.InRange(last, Now() - 15, Now());
+                    Assert.Equal(last + 60, int.Parse(Sched("NextRun")));
+                    Support.Ui(() => Assert.Contains("Next run: " + Base.AddSeconds(last + 60), Support.Grid(form)[1, 5].Text));
+                    Assert.Equal(notification, popup);
+                }
+                finally
+                {
+                    Support.Close(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void StoredSecondsShowAsWholeMinutesAndTypedMinutesBecomeSeconds()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "90");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Assert.Equal("5", Support.Call(form, "intervalToShow", "300"));
+                    Assert.Equal("1", Support.Call(form, "intervalToShow", "119"));
+                    Assert.Equal("Real Time", Support.Call(form, "intervalToShow", "59"));
+                    Assert.Equal(900, Support.Call(form, "getActualInterval", App, "15"));
+                    Assert.Equal(90, Support.Call(form, "getActualInterval", App, "Real Time"));
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void TheScheduleListIsSortedByNextRunWithItsEmptyRowsRemoved()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "60");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    string[,] list = new string[5, 2];
+                    list[1, 0] = "b"; list[1, 1] = "300";
+                    list[2, 0] = "a"; list[2, 1] = "100";
+                    list[4, 0] = "c"; list[4, 1] = "200";
+                    list = (string[,])Support.Call(form, "getRidofNullsFromArray", Support.Call(form, "sortArrayAscByNextRun", list));
+                    Assert.Equal(new[,] { { "a", "100" }, { "c", "200" }, { "b", "300" } }, list);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Theory]
+        [InlineData("0", 120)]
+        [InlineData("300", 300)]
+        public void TheNextRunIsTheIntervalAwayOrOnceAPendingPostponement(string secondsToWait, int wait)
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "120", "SecondsToWait", secondsToWait);
+            try
+            {
+                Support.Ui(() => Support.Call(form, "setNextRunTime", App));
+                int last = int.Parse(Sched("LastRun"));
+                Assert.InRange(last, Now() - 5, Now());
+                Assert.Equal(last + wait, int.Parse(Sched("NextRun")));
+                Assert.Equal("0", Sched("SecondsToWait"));
+                Support.Ui(() =>
+                {
+                    Assert.Contains("Next run: " + Base.AddSeconds(last + wait), Support.Grid(form)[1, 5].Text);
+                    Assert.Equal("2", Support.Grid(form)[1, 4].Text);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Theory]
+        [InlineData("300", "300", "5")]
+        [InlineData("30", "60", "1")]
+        [InlineData("0", "60", "1")]
+        public void AMinimumIntervalFromTheApplicationRaisesAShorterInterval(string minimum, string interval, string shown)
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "60", "MinIntervalInSeconds", minimum);
+            try
+            {
+                string seen = null;
+                Support.Ui(() =>
+                {
+                    using (Dialogs dialogs = new Dialogs("OK"))
+                    {
+                        Support.Call(form, "validateRunEveryNSeconds", App, true);
+                        seen = dialogs.All;
+                    }
+                    Assert.Equal(shown, Support.Grid(form)[1, 4].Text);
+                });
+                Assert.Equal(interval, Sched("IntervalInSeconds"));
+                Assert.Equal(interval != "60", seen.Contains("does not allow update interval less than every 300 seconds"));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void AnOldPerMinuteIntervalIsMovedIntoIntervalInSecondsAtStart()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "Interval", "10");
+            try
+            {
+                Assert.Equal("600", Sched("IntervalInSeconds"));
+                Assert.Null(Sched("Interval"));
+                Support.Ui(() => Assert.Equal("10", Support.Grid(form)[1, 4].Text));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void ALetterTypedIntoEveryMinIsRefusedAndTheRowsIntervalRestored()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "120");
+            try
+            {
+                string seen = null;
+                Support.Ui(() =>
+                {
+                    Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
+                    grid.CurrentCell.MoveTo(1, 4);
+                    using (Dialogs dialogs = new Dialogs("OK"))
+                    {
+                        Support.Call(grid, "OnKeyPress", new KeyPressEventArgs('a'));
+                        seen = dialogs.All;
+                    }
+                    Assert.False(grid.CurrentCell.IsEditing);
+                    Assert.Equal("2", grid[1, 4].Text);
+                });
+                Assert.Contains("Only number is allowed for Every _ Min value.", seen);
+                Assert.Equal("120", Sched("IntervalInSeconds"));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+    }
+}
