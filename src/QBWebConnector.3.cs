@@ -328,6 +328,8 @@ namespace QBWebConnector
 				setNotifyWindowOn(true);
 			}
 			notifyWindowOn = getNotifyWindowOn();
+			// No update runs before this start; a lock left by a run that ended mid-update goes.
+			setUpdateLock(false);
 			Logger.getLogger().log("InitializeRegistry()","HKEY_CURRENT_USER\\Software\\Intuit\\QBWebConnector has been initialized");
 		}
 

@@ -50,10 +50,10 @@ namespace QBWebConnector
             {
                 wsListForSched = this.sortArrayAscByNextRun(wsListForSched);
                 wsListForSched = this.getRidofNullsFromArray(wsListForSched);
-                // The wake-up delay is relative. For example, a NextRun of 1000 with now at 940
-                // gives 60 seconds. If an entry is already overdue, the value passed is zero or
-                // negative.
-                this.setNextWakeupTime(System.Convert.ToInt32(wsListForSched[0, 1]) - this.secondSinceEpoc(System.DateTime.Now));
+                // The wake-up delay is relative and passed in minutes, as setNextWakeupTime takes
+                // them. For example, a NextRun of 1000 with now at 940 gives 1 minute. If an entry
+                // is already overdue, the value passed is zero or negative.
+                this.setNextWakeupTime((System.Convert.ToInt32(wsListForSched[0, 1]) - this.secondSinceEpoc(System.DateTime.Now)) / 60);
             }
         }
         /// <summary>
@@ -145,7 +145,9 @@ namespace QBWebConnector
                         gridControl1[i, 4].ShowButtons = GridShowButtons.Show;
                     }
                     gridControl1[i, 4].CellValue = this.intervalToShow(intervalInSec.ToString());
-                    Microsoft.Win32.RegistryKey appkey = qbwc.OpenSubKey(wsName, true);
+                    // A changed cell runs the CellsChanged handler, whose setInterval closes its own
+                    // handles on these keys, which under Mono's registry ends qbwc too: open afresh.
+                    Microsoft.Win32.RegistryKey appkey = openProductKey(false).OpenSubKey(wsName, true);
                     lastrunstr = appkey.GetValue("Llr").ToString();
                     slastrunstr = appkey.GetValue("Slr").ToString();
                     string type = "MSG";
@@ -217,7 +219,7 @@ namespace QBWebConnector
                     Microsoft.Win32.RegistryKey appSchedKey = schedulerKey.OpenSubKey(AppName.ToString(), true);
                     // An unchanged value is still written back; the flag only suppresses the
                     // status and log message.
-                    if (interval.Equals(appSchedKey.GetValue("IntervalInSeconds").ToString().Trim()))
+                    if (interval.Equals(Convert.ToString(appSchedKey.GetValue("IntervalInSeconds")).Trim()))
                     {
                         valueChanged = false;
                     }

@@ -96,10 +96,10 @@ namespace QBWebConnector.Tests
         public void ADuplicateNameTakesTheNumberAfterTheHighestInUse()
         {
             Support.FreshRegistry();
+            QBWebConnector form = Support.NewForm();
             foreach (string name in new[] { "App", "App-2", "App-5", "Other-9" })
                 using (RegistryKey key = Support.ProductKey().CreateSubKey(name))
                     key.SetValue("AppName", name);
-            QBWebConnector form = Support.NewForm();
             try
             {
                 Support.Ui(() =>
@@ -125,9 +125,10 @@ namespace QBWebConnector.Tests
             QBWebConnector form = Support.NewForm();
             try
             {
-                Environment.SetEnvironmentVariable("QBSTUB_COMPANY_FILE", company == null ? null : Path.Combine(Path.GetTempPath(), company));
                 if (company == "us-company.xml")
                     Support.OpenCompany(company);
+                else
+                    Environment.SetEnvironmentVariable("QBSTUB_COMPANY_FILE", company == null ? null : Path.Combine(Path.GetTempPath(), company));
                 string seen;
                 Assert.False(Add(form, Support.Qwc("Refused", url, FileA, "Document", ""), out seen, url == Url ? "OK" : answer, answer, "OK"));
                 Assert.Contains(expected, seen);

@@ -37,8 +37,10 @@ namespace QBWebConnector.Tests
             {
                 key.SetValue("Enabled", "true");
                 key.SetValue("IntervalInSeconds", "600");
-                key.SetValue("LastRun", "0");
-                key.SetValue("NextRun", "900000000");
+                // Seconds from noon on 1 January 2000: run last a minute ago, next in an hour.
+                long now = (long)(DateTime.Now - new DateTime(2000, 1, 1, 12, 0, 0)).TotalSeconds;
+                key.SetValue("LastRun", (now - 60).ToString());
+                key.SetValue("NextRun", (now + 3600).ToString());
             }
         }
 

@@ -16,11 +16,11 @@ namespace QBWebConnector.Tests
         const string App = "Sched App";
         static readonly DateTime Base = new DateTime(2000, 1, 1, 12, 0, 0);
 
-        static int Now() { return (int)(DateTime.Now - Base).TotalSeconds; }
+        static int Now() { return Convert.ToInt32((DateTime.Now - Base).TotalSeconds); }
 
         static string Sched(string name) { return Support.AppValue(App, true, name); }
 
-        /// <summary>Registers App for url with these Scheduler values (name, value...) and builds the main form.</summary>
+        /// <summary>Registers App for url with these Scheduler values (name, value...; null: none) and builds the main form.</summary>
         static QBWebConnector Form(string url, params string[] schedule)
         {
             Support.FreshRegistry();
@@ -32,14 +32,28 @@ namespace QBWebConnector.Tests
                 for (int i = 0; i < values.Length; i += 2)
                     key.SetValue(values[i], values[i + 1]);
             }
-            using (RegistryKey key = Support.ProductKey().CreateSubKey("Scheduler\\" + App))
+            if (schedule != null)
             {
-                string[] values = { "Enabled", "true", "LastRun", Now().ToString(), "NextRun", (Now() + 3600).ToString() };
-                foreach (string[] pairs in new[] { values, schedule })
-                    for (int i = 0; i < pairs.Length; i += 2)
-                        key.SetValue(pairs[i], pairs[i + 1]);
+                using (RegistryKey key = Support.ProductKey().CreateSubKey("Scheduler\\" + App))
+                {
+                    string[] values = { "Enabled", "true", "LastRun", Now().ToString(), "NextRun", (Now() + 3600).ToString() };
+                    foreach (string[] pairs in new[] { values, schedule })
+                        for (int i = 0; i < pairs.Length; i += 2)
+                            key.SetValue(pairs[i], pairs[i + 1]);
+                }
             }
-            return Support.NewForm();
+            // The start asks for the password no application has stored yet: Cancel.
+            Dialogs cancel = null;
+            Support.Ui(() => cancel = new Dialogs());
+            try { return Support.NewForm(); }
+            finally { Support.Ui(() => cancel.Dispose()); }
+        }
+
+        /// <summary>Stops the form's Clock, which outlives the form, then closes it.</summary>
+        static void Close(QBWebConnector form)
+        {
+            Support.Ui(() => Support.Field<Timer>(form, "Clock").Stop());
+            Support.Close(form);
         }
 
         [Theory]
@@ -54,7 +68,6 @@ namespace QBWebConnector.Tests
                 QBWebConnector form = Form(ws.Url, "IntervalInSeconds", "60");
                 try
                 {
-                    string before = Sched("LastRun");
                     bool popup = false;
                     Support.Ui(() =>
                     {
@@ -62,8 +75,8 @@ namespace QBWebConnector.Tests
                             Support.Field<PasswordManager>(form, "pwMgr").setPassword(App, "secret");
                         Support.ProductKey().SetValue("NotifyWindowOn", notification.ToString());
                         Support.ProductKey().CreateSubKey("Scheduler\\" + App).SetValue("NextRun", (Now() - 1).ToString());
-                        for (int i = 0; i < 100 && Sched("LastRun") == before; i++)
-                            Support.Pump(100);
+                        // The Clock's tick, called here so no earlier test's form can take the run.
+                        Support.Call(form, "Scheduler_Tick", null, EventArgs.Empty);
                         Form[] popups = Application.OpenForms.Cast().Where(f => f is Notification).ToArray();
                         popup = popups.Length > 0;
                         foreach (Form f in popups)
@@ -78,8 +91,32 @@ namespace QBWebConnector.Tests
                 }
                 finally
                 {
-                    Support.Close(form);
+                    Close(form);
                 }
+            }
+        }
+
+        [Theory]
+        [InlineData(null, "1", "60")]
+        [InlineData("180", "3", "180")]
+        public void TickingAutoRunSchedulesANewApplicationEveryMinuteOrTurnsAStoredScheduleBackOn(string stored, string shown, string interval)
+        {
+            QBWebConnector form = Form("http://localhost:1/x", stored == null ? null : new[] { "Enabled", "false", "IntervalInSeconds", stored });
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
+                    Support.Call(form, "gridControl1_CheckBoxClicked", grid, new Syncfusion.Windows.Forms.Grid.GridCellClickEventArgs(1, 3, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                    Assert.Equal(shown, grid[1, 4].Text);
+                    Assert.Contains("Next run: ", grid[1, 5].Text);
+                });
+                Assert.Equal("true", Sched("Enabled"));
+                Assert.Equal(interval, Sched("IntervalInSeconds"));
+            }
+            finally
+            {
+                Close(form);
             }
         }
 
@@ -100,18 +137,20 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
 
         [Fact]
-        public void TheScheduleListIsSortedByNextRunWithItsEmptyRowsRemoved()
+        public void TheScheduleListIsSortedByNextRunWithItsEmptyRowsRemovedAndItsFirstEntryWaitedFor()
         {
-            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "60");
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "43200", "NextRun", (Now() + 43200).ToString());
             try
             {
                 Support.Ui(() =>
                 {
+                    Support.Call(form, "runScheduler");
+                    Assert.InRange(Support.Field<Timer>(form, "Scheduler").Interval, 719 * 60000, 720 * 60000);
                     string[,] list = new string[5, 2];
                     list[1, 0] = "b"; list[1, 1] = "300";
                     list[2, 0] = "a"; list[2, 1] = "100";
@@ -122,7 +161,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
 
@@ -134,7 +173,11 @@ namespace QBWebConnector.Tests
             QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "120", "SecondsToWait", secondsToWait);
             try
             {
-                Support.Ui(() => Support.Call(form, "setNextRunTime", App));
+                Support.Ui(() =>
+                {
+                    Support.Grid(form)[1, 4].Text = "02";
+                    Support.Call(form, "setNextRunTime", App);
+                });
                 int last = int.Parse(Sched("LastRun"));
                 Assert.InRange(last, Now() - 5, Now());
                 Assert.Equal(last + wait, int.Parse(Sched("NextRun")));
@@ -147,7 +190,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
 
@@ -175,7 +218,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
 
@@ -191,7 +234,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
 
@@ -219,7 +262,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Support.Close(form);
+                Close(form);
             }
         }
     }

@@ -18,9 +18,13 @@ namespace QBWebConnector.Tests
         const string Request = "<?xml version=\"1.0\"?><?qbxml version=\"13.0\"?><QBXML><QBXMLMsgsRq onError=\"stopOnError\"><CompanyQueryRq requestID=\"1\"/></QBXMLMsgsRq></QBXML>";
 
         readonly string company = Support.OpenCompany("us-company.xml");
+        string[] schedule = { };
 
-        /// <summary>Registers App for url as AddToRegistry leaves it and builds the main form.</summary>
-        static QBWebConnector Form(string url, string style)
+        /// <summary>
+        /// Registers App for url as AddToRegistry leaves it, with the password "secret" stored, and
+        /// builds the main form. schedule holds name/value pairs of its Scheduler key, if any.
+        /// </summary>
+        QBWebConnector Form(string url, string style)
         {
             Support.FreshRegistry();
             using (RegistryKey key = Support.ProductKey().CreateSubKey(App))
@@ -30,11 +34,15 @@ namespace QBWebConnector.Tests
                 for (int i = 0; i < values.Length; i += 2)
                     key.SetValue(values[i], values[i + 1]);
             }
+            for (int i = 0; i < schedule.Length; i += 2)
+                using (RegistryKey key = Support.ProductKey().CreateSubKey("Scheduler\\" + App))
+                    key.SetValue(schedule[i], schedule[i + 1]);
+            Support.Ui(() => { using (new Dialogs("Yes")) new PasswordManager("QBWebConnector", "1.5").setPassword(App, "secret"); });
             return Support.NewForm();
         }
 
         /// <summary>updateWS for App at url, the dialogs answered in order; their texts go to seen.</summary>
-        static bool Update(string url, string style, string password, out string seen, params object[] answers)
+        bool Update(string url, string style, string password, out string seen, params object[] answers)
         {
             QBWebConnector form = Form(url, style);
             try
@@ -58,10 +66,10 @@ namespace QBWebConnector.Tests
             }
         }
 
-        static bool Update(WebService ws, string password = "secret", params object[] answers)
+        bool Update(WebService ws)
         {
             string seen;
-            return Update(ws.Url, "Document", password, out seen, answers);
+            return Update(ws.Url, "Document", "secret", out seen);
         }
 
         [Fact]
@@ -70,9 +78,6 @@ namespace QBWebConnector.Tests
             using (WebService ws = new WebService("", Request, Request.Replace("CompanyQueryRq", "CustomerQueryRq")))
             {
                 QBWebConnector form = Form(ws.Url, "Document");
-                Support.Ui(() => { using (new Dialogs("Yes")) Support.Field<PasswordManager>(form, "pwMgr").setPassword(App, "secret"); });
-                Support.Close(form);
-                form = Support.NewForm();
                 try
                 {
                     Support.Ui(() =>
@@ -126,7 +131,7 @@ namespace QBWebConnector.Tests
                 string seen;
                 Assert.Equal(result, Update(ws.Url, "Document", "secret", out seen, answer));
                 Assert.Contains("QBWC1037: Application sent following " + (kind == "E" ? "error" : "warning"), seen);
-                Assert.Contains("version 9.0 or later", seen);
+                Assert.Contains("<QBWebConnector 1.5 is", seen);
                 Assert.Equal(lastResult, Support.AppValue(App, false, "Slr"));
                 Assert.Equal(result ? 1 : 0, ws.Responses().Length);
             }
@@ -174,10 +179,12 @@ namespace QBWebConnector.Tests
                 Assert.Equal("600", Support.AppValue(App, true, "SecondsToWait"));
                 Assert.Empty(ws.Responses());
             }
+            schedule = new[] { "Enabled", "true", "IntervalInSeconds", "60", "LastRun", "0", "NextRun", "60" };
             using (WebService ws = new WebService("MinInterval=900", Request))
             {
                 Assert.True(Update(ws));
                 Assert.Equal("900", Support.AppValue(App, true, "MinIntervalInSeconds"));
+                Assert.Equal("900", Support.AppValue(App, true, "IntervalInSeconds"));
                 Assert.Single(ws.Responses());
             }
         }
