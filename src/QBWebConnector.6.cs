@@ -551,6 +551,12 @@ namespace QBWebConnector
                 //Every _ Min field
                 if (e.Range.Left == 4)
                 {
+                    // The cell is blanked when scheduling is turned off and below when no Scheduler
+                    // entry exists; a blank holds no interval to read.
+                    if (gridControl1[e.Range.Top, e.Range.Left].Text == "")
+                    {
+                        return;
+                    }
                     appName = this.getAppNameFromRTFText(gridControl1[e.Range.Top, 2].Text);
                     runeveryNsecs = this.getActualInterval(appName, gridControl1[e.Range.Top, 4].Text);
                     if (runeveryNsecs <= 0)

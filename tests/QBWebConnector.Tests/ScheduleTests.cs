@@ -99,7 +99,7 @@ namespace QBWebConnector.Tests
         [Theory]
         [InlineData(null, "1", "60")]
         [InlineData("180", "3", "180")]
-        public void TickingAutoRunSchedulesANewApplicationEveryMinuteOrTurnsAStoredScheduleBackOn(string stored, string shown, string interval)
+        public void TickingAutoRunSchedulesANewApplicationEveryMinuteOrTurnsAStoredScheduleBackOnAndUntickingTurnsItOff(string stored, string shown, string interval)
         {
             QBWebConnector form = Form("http://localhost:1/x", stored == null ? null : new[] { "Enabled", "false", "IntervalInSeconds", stored });
             try
@@ -107,12 +107,16 @@ namespace QBWebConnector.Tests
                 Support.Ui(() =>
                 {
                     Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
-                    Support.Call(form, "gridControl1_CheckBoxClicked", grid, new Syncfusion.Windows.Forms.Grid.GridCellClickEventArgs(1, 3, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                    var click = new Syncfusion.Windows.Forms.Grid.GridCellClickEventArgs(1, 3, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                    Support.Call(form, "gridControl1_CheckBoxClicked", grid, click);
                     Assert.Equal(shown, grid[1, 4].Text);
                     Assert.Contains("Next run: ", grid[1, 5].Text);
+                    Assert.Equal("true", Sched("Enabled"));
+                    Assert.Equal(interval, Sched("IntervalInSeconds"));
+                    Support.Call(form, "gridControl1_CheckBoxClicked", grid, click);
+                    Assert.Equal("", grid[1, 4].Text);
+                    Assert.Equal("false", Sched("Enabled"));
                 });
-                Assert.Equal("true", Sched("Enabled"));
-                Assert.Equal(interval, Sched("IntervalInSeconds"));
             }
             finally
             {

@@ -123,7 +123,8 @@ namespace QBWebConnector.Tests
 
         public static void Close(QBWebConnector form)
         {
-            Ui(() => { if (!form.IsDisposed) form.Dispose(); });
+            // The scheduler's clock is no component of the form: it would go on ticking.
+            Ui(() => { if (form.Clock != null) form.Clock.Stop(); if (!form.IsDisposed) form.Dispose(); });
         }
 
         public static object Call(object target, string method, params object[] args)
