@@ -6,7 +6,8 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 bash "$top/scripts/install.sh"
 dotnet build "$top/tests/QBWebConnector.Tests/QBWebConnector.Tests.csproj" -nologo -v q
 out="$top/tests/QBWebConnector.Tests/bin/Debug/net48"
-runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
+packages=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export HOME=$(mktemp -d) MONO_IOMAP=all
 set +e
 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" "$out/QBWebConnector.Tests.dll" -noshadow -parallel none "$@" | tee "$HOME/result.txt"
