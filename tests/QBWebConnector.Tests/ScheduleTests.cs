@@ -50,12 +50,6 @@ namespace QBWebConnector.Tests
         }
 
         /// <summary>Stops the form's Clock, which outlives the form, then closes it.</summary>
-        static void Close(QBWebConnector form)
-        {
-            Support.Ui(() => Support.Field<Timer>(form, "Clock").Stop());
-            Support.Close(form);
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -91,7 +85,7 @@ namespace QBWebConnector.Tests
                 }
                 finally
                 {
-                    Close(form);
+                    Support.Close(form);
                 }
             }
         }
@@ -120,7 +114,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -141,7 +135,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -165,7 +159,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -194,7 +188,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -222,7 +216,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -238,7 +232,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
 
@@ -266,7 +260,7 @@ namespace QBWebConnector.Tests
             }
             finally
             {
-                Close(form);
+                Support.Close(form);
             }
         }
     }
