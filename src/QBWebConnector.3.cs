@@ -287,8 +287,8 @@ namespace QBWebConnector
                     RegistryKey rKeyAppName = rKeySched.OpenSubKey(appName, true);
                     
                     // Only subkeys whose Enabled value reads "true" in any case are returned. A
-                    // subkey with no Enabled value throws here, because GetValue returns null.
-                    if (rKeyAppName.GetValue("Enabled").ToString().ToUpper().Trim().Equals("TRUE"))
+                    // subkey with no Enabled value counts as disabled.
+                    if (Convert.ToString(rKeyAppName.GetValue("Enabled")).ToUpper().Trim().Equals("TRUE"))
                     {
                         x = x + 1;
                         appNextRun[x, 0] = appName.ToString();

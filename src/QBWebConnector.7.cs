@@ -48,8 +48,8 @@ namespace QBWebConnector
 						appKeyValue = scheduler.OpenSubKey(appName.ToString(), true);
 						// Enabled is stored as the string "true" or "false", not as a DWORD.
 						// Convert.ToBoolean accepts only those words in any case, and a missing
-						// value throws at ToString.
-						enabledAlready = System.Convert.ToBoolean(appKeyValue.GetValue("Enabled").ToString());
+						// value counts as "false".
+						enabledAlready = System.Convert.ToBoolean(appKeyValue.GetValue("Enabled", "false").ToString());
 						break;
 					}
 				}

@@ -188,12 +188,9 @@ namespace QBWebConnector
 
             if ((args.Length > 0) && (processArgs(args)))
             {
-                //try to read the app name from that QWC file we just processed
-                QWCReader qwc = new QWCReader(args[0]);
-
-                string someAppName = qwc.AppName;
-
-                LoadOneWSFromRegistry(someAppName);
+                // QWC.AppName is read after processArgs because the duplicate path may have
+                // renamed it.
+                LoadOneWSFromRegistry(QWC.AppName);
 
             }
 

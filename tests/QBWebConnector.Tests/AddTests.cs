@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -85,6 +86,32 @@ namespace QBWebConnector.Tests
                 Assert.Equal("Dup-1", form.QWC.AppName);
                 Assert.Equal(FileA, Support.AppValue("Dup-1", false, "FileID"));
                 Assert.Equal(FileB, Support.AppValue("Dup", false, "FileID"));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void ALaterLaunchWithASameNameQwcAnsweredNoShowsTheDuplicateAndStoresItsPassword()
+        {
+            Support.FreshRegistry();
+            Support.OpenCompany("us-company.xml");
+            QBWebConnector form = Support.NewForm();
+            try
+            {
+                WithDialogs(() => form.StartQBWC(new[] { Support.Qwc("Dup", Url, FileA, "Document", "") }), "OK", "Cancel");
+                Action<Form> password = f => { Support.Field<TextBox>(f, "txtPassword").Text = "secret"; Dialogs.Find(f, "OK").PerformClick(); };
+                string seen = WithDialogs(() => form.StartQBWC(new[] { Support.Qwc("Dup", Url, FileB, "Document", "") }), "No", "OK", password, "Yes");
+                Assert.Contains("Enter password for \"Dup-1\"", seen);
+                Assert.NotNull(Support.AppValue("Dup-1", false, "Password"));
+                Assert.Null(Support.AppValue("Dup", false, "Password"));
+                Support.Ui(() =>
+                {
+                    Assert.Equal(2, Support.Grid(form).RowCount);
+                    Assert.Equal("Dup-1", form.getAppNameFromRTFText(Support.Grid(form)[2, 2].Text));
+                });
             }
             finally
             {

@@ -39,7 +39,10 @@ namespace QBWebConnector.Tests
                     string[] values = { "Enabled", "true", "LastRun", Now().ToString(), "NextRun", (Now() + 3600).ToString() };
                     foreach (string[] pairs in new[] { values, schedule })
                         for (int i = 0; i < pairs.Length; i += 2)
-                            key.SetValue(pairs[i], pairs[i + 1]);
+                            if (pairs[i + 1] == null)
+                                key.DeleteValue(pairs[i]);
+                            else
+                                key.SetValue(pairs[i], pairs[i + 1]);
                 }
             }
             // The start asks for the password no application has stored yet: Cancel.
@@ -53,7 +56,7 @@ namespace QBWebConnector.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void ADueApplicationIsExchangedOnTheClockThenShowsItsLastAndNextRunAndPopsUpWhenNotificationIsOn(bool notification)
+        public void ADueApplicationBesideAnEntryWithoutEnabledIsExchangedOnTheClockThenShowsItsLastAndNextRunAndPopsUpWhenNotificationIsOn(bool notification)
         {
             Support.OpenCompany("us-company.xml");
             string request = File.ReadAllText(Path.Combine(Support.Repo, "stubs", "WCWebService", "example", "requests", "01-CustomerQuery.xml"));
@@ -69,6 +72,10 @@ namespace QBWebConnector.Tests
                             Support.Field<PasswordManager>(form, "pwMgr").setPassword(App, "secret");
                         Support.ProductKey().SetValue("NotifyWindowOn", notification.ToString());
                         Support.ProductKey().CreateSubKey("Scheduler\\" + App).SetValue("NextRun", (Now() - 1).ToString());
+                        // A postponed update leaves a Scheduler entry with no Enabled value.
+                        using (RegistryKey postponed = Support.ProductKey().CreateSubKey("Scheduler\\Postponed App"))
+                            foreach (string name in new[] { "LastRun", "NextRun", "SecondsToWait" })
+                                postponed.SetValue(name, (Now() - 1).ToString());
                         // The Clock's tick, called here so no earlier test's form can take the run.
                         Support.Call(form, "Scheduler_Tick", null, EventArgs.Empty);
                         Form[] popups = Application.OpenForms.Cast().Where(f => f is Notification).ToArray();
@@ -92,17 +99,20 @@ namespace QBWebConnector.Tests
 
         [Theory]
         [InlineData(null, "1", "60")]
-        [InlineData("180", "3", "180")]
-        public void TickingAutoRunSchedulesANewApplicationEveryMinuteOrTurnsAStoredScheduleBackOnAndUntickingTurnsItOff(string stored, string shown, string interval)
+        [InlineData(new[] { "Enabled", "false", "IntervalInSeconds", "180" }, "3", "180")]
+        [InlineData(new[] { "Enabled", null, "SecondsToWait", "300" }, "1", "60")]
+        public void TickingAutoRunSchedulesANewApplicationEveryMinuteOrTurnsAStoredOrPostponedScheduleOnAndUntickingTurnsItOff(string[] schedule, string shown, string interval)
         {
-            QBWebConnector form = Form("http://localhost:1/x", stored == null ? null : new[] { "Enabled", "false", "IntervalInSeconds", stored });
+            QBWebConnector form = Form("http://localhost:1/x", schedule);
             try
             {
                 Support.Ui(() =>
                 {
                     Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
                     var click = new Syncfusion.Windows.Forms.Grid.GridCellClickEventArgs(1, 3, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
-                    Support.Call(form, "gridControl1_CheckBoxClicked", grid, click);
+                    // A schedule with no interval is refused below a minute, then set to one.
+                    using (new Dialogs("OK"))
+                        Support.Call(form, "gridControl1_CheckBoxClicked", grid, click);
                     Assert.Equal(shown, grid[1, 4].Text);
                     Assert.Contains("Next run: ", grid[1, 5].Text);
                     Assert.Equal("true", Sched("Enabled"));
