@@ -22,6 +22,7 @@ namespace QBWebConnector
 		public QBWCInteractive()
 		{
 			InitializeComponent(); // Do not remove needed for designer
+			this.Text = QBWebConnector.productLongName + " - " + this.Text;
 		}
 		#endregion
 
@@ -74,7 +75,7 @@ namespace QBWebConnector
 			this.Controls.Add(this.txtURL);
 			this.Name = "QBWCInteractive";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-			this.Text = "QuickBooks Web Connector - Interactive";
+			this.Text = "Interactive";
 			this.ResumeLayout(false);
 
 		}

@@ -213,7 +213,7 @@ namespace QBWebConnector
                     {
                         try
                         {
-                            slog("updateWS()", "Opening a session with QuickBooks (attempt " + attempt + " of " + maxRetries + "), company file = '" + companyFile + "'");
+                            slog("updateWS()", "Opening a session with the host (attempt " + attempt + " of " + maxRetries + "), company file = '" + companyFile + "'");
                             if (qbType.ToUpper().Trim().Equals("QBFS"))
                             {
                                 qbXMLRP = new Interop.QBXMLRP2.RequestProcessor2Class();
@@ -232,7 +232,7 @@ namespace QBWebConnector
                         catch (Exception ex)
                         {
                             lastError = ex;
-                            Logger.getLogger().log("updateWS()", "Unable to begin a session with QuickBooks: " + ex.Message);
+                            Logger.getLogger().log("updateWS()", "Unable to begin a session with the host: " + ex.Message);
                         }
                     }
                     if (!sessionBegun)
@@ -245,8 +245,8 @@ namespace QBWebConnector
                         }
                         if (tryAgain.Trim().Length == 0 || tryAgain.ToUpper().Trim().Equals("DONE"))
                         {
-                            slog("updateWS()", "QBWC1005: Unable to connect to QuickBooks: " + lastError.Message);
-                            setLastResult(appName, "Unable to connect to QuickBooks.", "QBWC1005: Unable to connect to QuickBooks. " + lastError.Message, "ERR");
+                            slog("updateWS()", "Unable to connect to the host: " + lastError.Message);
+                            setLastResult(appName, "Unable to connect to the host.", "Unable to connect to the host. " + lastError.Message, "ERR");
                             setProgBarStatus(100, -1);
                             setUpdateLock(false);
                             return false;
@@ -290,7 +290,7 @@ namespace QBWebConnector
                     {
                         hresult = getHRESULT(ex.Message);
                         message = ex.Message;
-                        slog("updateWS()", "QuickBooks could not process the request: " + message);
+                        slog("updateWS()", "The host could not process the request: " + message);
                     }
                     int percentDone = ws.receiveResponseXML(wcTicket, response, hresult, message);
                     setDataExchanged(true);
@@ -324,8 +324,8 @@ namespace QBWebConnector
             }
             catch (Exception ex)
             {
-                slog("updateWS()", "QBWC1013: Error connecting to application: " + ex.Message + "\r\nMore info:\r\nStackTrace = " + ex.StackTrace);
-                setLastResult(appName, "Error connecting to application.", "QBWC1013: Error connecting to application: " + ex.Message, "ERR");
+                slog("updateWS()", "Error connecting to application: " + ex.Message + "\r\nMore info:\r\nStackTrace = " + ex.StackTrace);
+                setLastResult(appName, "Error connecting to application.", "Error connecting to application: " + ex.Message, "ERR");
                 if (sessionBegun)
                 {
                     try { endHostSession(qbType); } catch (Exception) { }
@@ -363,7 +363,7 @@ namespace QBWebConnector
                 qbXMLRP.EndSession(strTicket);
                 qbXMLRP.CloseConnection();
             }
-            Logger.getLogger().log("updateWS()", "Session ended and connection to QuickBooks closed.");
+            Logger.getLogger().log("updateWS()", "Session ended and connection to the host closed.");
         }
 
         private bool do_clientVersion(localhost.WCWebService ws, string productVersion, string appName)

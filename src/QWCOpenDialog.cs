@@ -77,7 +77,7 @@ namespace QBWebConnector
 			this.Prompt.Name = "Prompt";
 			this.Prompt.Size = new System.Drawing.Size(424, 32);
 			this.Prompt.TabIndex = 0;
-			this.Prompt.Text = "An application wants to exchange data with QuickBooks through the Web Connector. " +
+			this.Prompt.Text = "An application wants to exchange data with the host's company file through this program. " +
 				"Authorize it only if you trust it.";
 			// 
 			// lblNameCaption

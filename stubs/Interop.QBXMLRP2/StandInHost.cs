@@ -23,7 +23,11 @@ namespace QBStandIn
 
         internal Host(bool pos) { this.pos = pos; root = pos ? "QBPOSXML" : "QBXML"; }
 
-        // The message ends with the HRESULT in parentheses, e.g. "... (0x80040410)", the only "(" in it.
+        // The stand-in's own HRESULTs (customer bit set), and the statusCode of every request it refuses.
+        const uint NotConnected = 0xA0040001, NotRunning = 0xA0040002, NoFileOpen = 0xA0040003, BadFile = 0xA0040004, BadTicket = 0xA0040005;
+        const int Refused = -1;
+
+        // The message ends with the HRESULT in parentheses, e.g. "... (0xA0040001)", the only "(" in it.
         static COMException Err(uint hr, string text)
         {
             return new COMException(text.Replace('(', '[').Replace(')', ']') + " (0x" + hr.ToString("X8") + ")", unchecked((int)hr));
@@ -35,23 +39,23 @@ namespace QBStandIn
 
         internal string Begin(string name)
         {
-            if (!connected) throw Err(0x80040413, "The connection has not been opened; call OpenConnection first.");
+            if (!connected) throw Err(NotConnected, "The stand-in host has no open connection: OpenConnection comes before BeginSession.");
             if (pos && name != null && name.Contains("Company Data="))
                 name = name.Substring(name.IndexOf("Company Data=") + 13).Split(';')[0];
             string open = Environment.GetEnvironmentVariable("QBSTUB_COMPANY_FILE");
             if (string.IsNullOrEmpty(name))
             {
                 if (open == null)
-                    throw Err(0x80040410, "Could not start QuickBooks. If QuickBooks is not running, a call to the \"BeginSession\" method must include the name of the QuickBooks company data file.");
+                    throw Err(NotRunning, "The stand-in host is not running: QBSTUB_COMPANY_FILE is unset and BeginSession named no company file.");
                 if (!File.Exists(open))
-                    throw Err(0x80040411, "No company data file is open. If the QuickBooks company data file is not open, a call to the \"BeginSession\" method must include the name of the data file.");
+                    throw Err(NoFileOpen, "The stand-in host has no company file open and BeginSession named none.");
                 name = open;
             }
             else if (!File.Exists(name))
-                throw Err(0x80040412, "The company data file \"" + name + "\" could not be found.");
+                throw Err(BadFile, "The company file \"" + name + "\" could not be found.");
             co = new XmlDocument();
             try { co.Load(name); }
-            catch (XmlException e) { throw Err(0x80040412, "The company data file \"" + name + "\" is not valid: " + e.Message); }
+            catch (XmlException e) { throw Err(BadFile, "The company file \"" + name + "\" is not valid XML: " + e.Message); }
             file = Path.GetFullPath(name);
             return ticket = "{" + Guid.NewGuid().ToString() + "}";
         }
@@ -59,7 +63,7 @@ namespace QBStandIn
         void Check(string t)
         {
             if (!connected || ticket == null || t != ticket)
-                throw Err(0x80040414, "The ticket parameter is invalid or the session has ended.");
+                throw Err(BadTicket, "The stand-in host has no session open with this ticket.");
         }
 
         string Text(string name) { XmlNode n = co.DocumentElement.SelectSingleNode(name); return n == null ? null : n.InnerText.Trim(); }
@@ -111,7 +115,7 @@ namespace QBStandIn
             }
             catch (Exception e)
             {
-                return head + " statusCode=\"-1\" statusSeverity=\"Error\" statusMessage=\"" + E("The request could not be parsed: " + e.Message) + "\" /></" + root + ">";
+                return head + " statusCode=\"" + Refused + "\" statusSeverity=\"Error\" statusMessage=\"" + E("The request could not be parsed: " + e.Message) + "\" /></" + root + ">";
             }
             co.Load(file);
             bool stop = msgs.Attributes["onError"]?.Value == "stopOnError";
@@ -124,7 +128,7 @@ namespace QBStandIn
         // Appends the ...Rs for one ...Rq; true when it is an error.
         bool Answer(XmlElement r, StringBuilder sb)
         {
-            string n = r.Name.Substring(0, r.Name.Length - 2), owner = Val(r, "OwnerID"), body = "", msg = "Status OK";
+            string n = r.Name.Substring(0, r.Name.Length - 2), owner = Val(r, "OwnerID"), body = "", msg = "Done.";
             int code = 0;
             XmlNode add = r.SelectSingleNode(n);
             string extOwner = Val(add, "OwnerID"), extName = Val(add, "DataExtName");
@@ -133,7 +137,7 @@ namespace QBStandIn
                 switch (n)
                 {
                     case "HostQuery":
-                        body = "<HostRet><ProductName>QuickBooks stand-in</ProductName>" + El("Country", Text("Country") ?? "US")
+                        body = "<HostRet><ProductName>Stand-in host</ProductName>" + El("Country", Text("Country") ?? "US")
                             + string.Concat(Versions(ticket).Select(v => El("SupportedQBXMLVersion", v))) + "</HostRet>";
                         break;
                     case "CompanyQuery":
@@ -146,32 +150,35 @@ namespace QBStandIn
                         break;
                     case "DataExtDefQuery":
                         body = string.Concat(Stored("DataExtDef", owner == "" ? null : owner, null).Select(d => "<DataExtDefRet>" + d.InnerXml + "</DataExtDefRet>"));
-                        if (body == "") { code = 1; msg = "The query did not find a matching object in the company file."; }
+                        if (body == "") { code = 1; msg = "The stand-in host did not find a matching object for this query."; }
                         break;
                     case "DataExtDefAdd":
-                        if (Stored("DataExtDef", extOwner, extName).Length > 0) { code = 3100; msg = "The data extension name \"" + extName + "\" is already in use for OwnerID " + extOwner + "."; }
+                        if (Stored("DataExtDef", extOwner, extName).Length > 0) { code = Refused; msg = "OwnerID " + extOwner + " already defines \"" + extName + "\"."; }
                         else { Store("DataExtDef", add); body = "<DataExtDefRet>" + add.InnerXml + "</DataExtDefRet>"; }
                         break;
                     case "DataExtAdd":
-                        if (Stored("DataExtDef", extOwner, extName).Length == 0) { code = 3120; msg = "There is no data extension definition \"" + extName + "\" for OwnerID " + extOwner + "."; break; }
+                        if (Stored("DataExtDef", extOwner, extName).Length == 0) { code = Refused; msg = "OwnerID " + extOwner + " defines no \"" + extName + "\"."; break; }
                         foreach (XmlNode old in Stored("DataExt", extOwner, extName)) co.DocumentElement.RemoveChild(old);
                         Store("DataExt", add);
                         body = ExtRet(add);
                         break;
                     case "DataExtDel":
                         XmlNode[] gone = Stored("DataExt", extOwner, extName);
-                        if (gone.Length == 0) { code = 3120; msg = "There is no data extension \"" + extName + "\" for OwnerID " + extOwner + "."; break; }
+                        if (gone.Length == 0) { code = Refused; msg = "OwnerID " + extOwner + " has no stored \"" + extName + "\"."; break; }
                         foreach (XmlNode old in gone) co.DocumentElement.RemoveChild(old);
                         co.Save(file);
                         body = "<DataExtDelRet>" + El("OwnerID", extOwner) + El("DataExtName", extName) + "</DataExtDelRet>";
                         break;
+                    default:
+                        code = Refused; msg = "The stand-in host does not handle " + r.Name + ".";
+                        break;
                 }
             }
-            catch (Exception e) { code = 3000; body = ""; msg = "The request could not be handled: " + e.Message; }
+            catch (Exception e) { code = Refused; body = ""; msg = "The stand-in host failed on " + r.Name + ": " + e.Message; }
             XmlAttribute id = r.Attributes["requestID"];
             sb.Append("<" + n + "Rs" + (id == null ? "" : " requestID=\"" + E(id.Value) + "\"") + " statusCode=\"" + code
-                + "\" statusSeverity=\"" + (code > 1 ? "Error" : "Info") + "\" statusMessage=\"" + E(msg) + "\">" + body + "</" + n + "Rs>");
-            return code > 1;
+                + "\" statusSeverity=\"" + (code == Refused ? "Error" : "Info") + "\" statusMessage=\"" + E(msg) + "\">" + body + "</" + n + "Rs>");
+            return code == Refused;
         }
     }
 }

@@ -295,7 +295,7 @@ namespace WCWebService
 				File.WriteAllText(Path.Combine(Folder("ResponseFolder"), DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "-" + name + "-response.xml"), response);
 			}
 			if (!string.IsNullOrEmpty(hresult))
-				error = "QuickBooks error " + hresult + ": " + message;
+				error = "Host error " + hresult + ": " + message;
 			else
 			{
 				try

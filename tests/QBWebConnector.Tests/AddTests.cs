@@ -194,7 +194,10 @@ namespace QBWebConnector.Tests
             {
                 result = ex.Message;
             }
-            Assert.Contains(expected, result);
+            if (expected == "valid")
+                Assert.Equal(expected, result);
+            else
+                Assert.Contains(expected, result);
         }
 
         /// <summary>

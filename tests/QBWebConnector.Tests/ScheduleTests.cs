@@ -59,7 +59,7 @@ namespace QBWebConnector.Tests
         public void ADueApplicationBesideAnEntryWithoutEnabledIsExchangedOnTheClockThenShowsItsLastAndNextRunAndPopsUpWhenNotificationIsOn(bool notification)
         {
             Support.OpenCompany("us-company.xml");
-            string request = File.ReadAllText(Path.Combine(Support.Repo, "stubs", "WCWebService", "example", "requests", "01-CustomerQuery.xml"));
+            string request = File.ReadAllText(Path.Combine(Support.Repo, "stubs", "WCWebService", "example", "requests", "01-CompanyQuery.xml"));
             using (WebService ws = new WebService("CompanyFile=\n", request))
             {
                 QBWebConnector form = Form(ws.Url, "IntervalInSeconds", "60");
@@ -83,7 +83,7 @@ namespace QBWebConnector.Tests
                         foreach (Form f in popups)
                             f.Close();
                     });
-                    Assert.Single(ws.Responses());
+                    Assert.Contains("<CompanyName>Example Company US</CompanyName>", File.ReadAllText(Assert.Single(ws.Responses())));
                     int last = int.Parse(Sched("LastRun"));
                     Assert.InRange(last, Now() - 15, Now());
                     Assert.Equal(last + 60, int.Parse(Sched("NextRun")));

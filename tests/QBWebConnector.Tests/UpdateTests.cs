@@ -75,7 +75,7 @@ namespace QBWebConnector.Tests
         [Fact]
         public void UpdateSelectedRelaysBothRequestsWithTheStoredPasswordAndShowsTheResult()
         {
-            using (WebService ws = new WebService("", Request, Request.Replace("CompanyQueryRq", "CustomerQueryRq")))
+            using (WebService ws = new WebService("", Request, Request.Replace("CompanyQueryRq", "PreferencesQueryRq")))
             {
                 QBWebConnector form = Form(ws.Url, "Document");
                 try
@@ -92,7 +92,8 @@ namespace QBWebConnector.Tests
                         Assert.EndsWith("Update complete.", Support.Field<System.Windows.Forms.Label>(form, "lblstatus").Text);
                     });
                     Assert.Equal(2, ws.Responses().Length);
-                    Assert.Contains(ws.Responses(), f => File.ReadAllText(f).Contains("<CustomerQueryRs"));
+                    Assert.Contains(ws.Responses(), f => File.ReadAllText(f).Contains("<CompanyName>Example Company US</CompanyName>"));
+                    Assert.Contains(ws.Responses(), f => File.ReadAllText(f).Contains("<IsUsingAccountNumbers>false</IsUsingAccountNumbers>"));
                     Assert.Equal("Update completed. Application says: OK", Support.AppValue(App, false, "Llr"));
                 }
                 finally
@@ -206,8 +207,8 @@ namespace QBWebConnector.Tests
             using (WebService ws = new WebService("CompanyFile=/nonexistent/company.xml", Request))
             {
                 Assert.False(Update(ws));
-                Assert.Equal("Unable to connect to QuickBooks.", Support.AppValue(App, false, "Slr"));
-                Assert.Contains("could not be found. (0x80040412)", Support.AppValue(App, false, "Llr"));
+                Assert.Equal("Unable to connect to the host.", Support.AppValue(App, false, "Slr"));
+                Assert.Contains("could not be found. (0xA0040004)", Support.AppValue(App, false, "Llr"));
                 Assert.Empty(ws.Responses());
             }
         }
