@@ -122,14 +122,14 @@ namespace QBWebConnector
                 else
                 {
                     slog("btnUpdate_Click()", "Update completed with errors. See log (QWClog.txt) for details.");
+                    failedApps = failedApps + "'" + appName + "' ";
                 }
                 slog("btnUpdate_Click()", "updateWS() for application = '" + appName + "' has ENDED");
                 lblstatus.Text = "Update session for application = '" + appName + "' has ended.";
                 lblcurrUpd.Text = "";
                 lblcurrUpd.Refresh();
             }
-            // Nothing in this method appends to failedApps, so this branch only runs if updateWS
-            // or another callee changes it.
+            // failedApps names each selected application whose update returned false.
             if (failedApps.Trim().Length > 0)
             {
                 failedApps = "QBWC1017: Following applications could not be updated. Applications named " + failedApps;

@@ -685,9 +685,9 @@ namespace QBWebConnector
                         QBVer = "UK" + QBVer;
                     if (qbNationality.ToUpper().Trim().Equals("AU"))
                     {
-                        // Any AU version string that contains "2.0" is given the older "OZ"
-                        // prefix, and every other AU version gets "AU".
-                        if (QBVer.ToString().IndexOf("2.0") >= 0)
+                        // Only AU version "2.0" is given the older "OZ" prefix, and every other
+                        // AU version gets "AU".
+                        if (QBVer.Equals("2.0"))
                             QBVer = "OZ" + QBVer;
                         else
                             QBVer = "AU" + QBVer;

@@ -215,6 +215,7 @@ namespace QBWebConnector
                 qbPOSXMLRP = new Interop.QBPOSXMLRPLIB.RequestProcessor();
             }            
 
+            bool connOpened = false;
             try
             {
                 // open the QB connection
@@ -226,6 +227,7 @@ namespace QBWebConnector
                 {
                     qbPOSXMLRP.OpenConnection(appID, appName);
                 }
+                connOpened = true;
 
                 Logger.getLogger().log("setQBNationality()", "Opened connection to QuickBooks.");
                 lblstatus.Text = "Opennd connection to QuickBooks.";
@@ -242,6 +244,7 @@ namespace QBWebConnector
                 {
                     strTicket = qbPOSXMLRP.BeginSession(cfname);
                 }
+                booSessionBegun = true;
                 Logger.getLogger().log("setQBNationality()", "Session to QuickBooks has started.");
                 lblstatus.Text = "Session to QuickBooks has started.";
                 lblstatus.Refresh();
@@ -286,6 +289,13 @@ namespace QBWebConnector
                         Logger.getLogger().log("setQBNationality()", "Trying to begin session again");
                         lblstatus.Text = "Trying to begin session again";
                         lblstatus.Refresh();
+
+                        // A first failure at opening the connection leaves none to begin on.
+                        if (!connOpened && qbType.ToUpper().Trim().Equals("QBFS"))
+                            qbXMLRP.OpenConnection2(appID, appName, Interop.QBXMLRP2.QBXMLRPConnectionType.localQBD);
+                        if (!connOpened && qbType.ToUpper().Trim().Equals("QBPOS"))
+                            qbPOSXMLRP.OpenConnection(appID, appName);
+                        connOpened = true;
 
                         if (qbType.ToUpper().Trim().Equals("QBFS"))
                         {
@@ -332,6 +342,10 @@ namespace QBWebConnector
                         // cfname still holds the name passed in, because the lookup that would
                         // replace it threw. This puts cfn back to the caller's value.
                         cfn = cfname; // resets cfn which was set to the real cmpfile name if running for the second time
+                        if (connOpened && qbType.ToUpper().Trim().Equals("QBFS"))
+                            qbXMLRP.CloseConnection();
+                        if (connOpened && qbType.ToUpper().Trim().Equals("QBPOS"))
+                            qbPOSXMLRP.CloseConnection();
                         return (false);
                     }
                 }
@@ -342,6 +356,10 @@ namespace QBWebConnector
                 lblstatus.Refresh();
                 MessageBox.Show(this, "QBWC1009: Unable to connect to QuickBooks. Task could not be completed." + Environment.NewLine + Environment.NewLine + "Reason:" + Environment.NewLine + message, productName + " " + productVersion + " - Error message", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 cfn = cfname; // resets cfn which was set to the real cmpfile name if running for the second time
+                if (connOpened && qbType.ToUpper().Trim().Equals("QBFS"))
+                    qbXMLRP.CloseConnection();
+                if (connOpened && qbType.ToUpper().Trim().Equals("QBPOS"))
+                    qbPOSXMLRP.CloseConnection();
                 return (false);
                 }
             }                       
@@ -563,7 +581,7 @@ namespace QBWebConnector
                 // Item(0) is null and the caller's catch handles the exception.
                 XmlNodeList DataExtDefRetNodeList = DataExtDefQueryRsNodeList.Item(0).ChildNodes;
 
-                if (DataExtDefRetNodeList.Count == 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
+                if (DataExtDefRetNodeList.Count >= 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
                 {
                     // loop though nodes and compare values
                     XmlNodeList XARET = DataExtDefRetNodeList.Item(0).ChildNodes;
@@ -590,8 +608,8 @@ namespace QBWebConnector
                         }
                     }
 
-                    // Status 0 but no matching OwnerID child, or more than one child under the
-                    // response, counts as "not found". This returns 1 with the session left open.
+                    // Status 0 but no matching OwnerID child under the first definition counts
+                    // as "not found". This returns 1 with the session left open.
                     return (1);
                 }
                 else
@@ -612,7 +630,7 @@ namespace QBWebConnector
                 DataExtDefQueryRsNodeList = outputXMLDoc.GetElementsByTagName("DataExtDefQueryRs");
                 XmlNodeList DataExtDefRetNodeList = DataExtDefQueryRsNodeList.Item(0).ChildNodes;
 
-                if (DataExtDefRetNodeList.Count == 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
+                if (DataExtDefRetNodeList.Count >= 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
                 {
                     // loop though nodes and compare values
                     XmlNodeList XARET = DataExtDefRetNodeList.Item(0).ChildNodes;
@@ -679,12 +697,12 @@ namespace QBWebConnector
                     {
                         QBVer = "UK" + QBVer;
                     }
-                    // For Australian files the prefix depends on the version string: anything
-                    // containing "2.0" (for example "2.0" or "12.0") gets "OZ", and everything
-                    // else gets "AU". For example, "3.0" becomes "AU3.0".
+                    // For Australian files the prefix depends on the version string: "2.0"
+                    // gets "OZ", and everything else gets "AU". For example, "3.0" becomes
+                    // "AU3.0" and "12.0" becomes "AU12.0".
                     if (n.ToUpper().Trim().Equals("AU"))
                     {
-                        if (QBVer.ToString().IndexOf("2.0") >= 0)
+                        if (QBVer.Equals("2.0"))
                         {
                             QBVer = "OZ" + QBVer;
                         }

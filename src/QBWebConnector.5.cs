@@ -765,7 +765,7 @@ namespace QBWebConnector
         private void Scheduler_Tick(Object sender, EventArgs e)
         {
             RegistryKey swKey = Registry.CurrentUser.OpenSubKey("Software", true);
-            swKey.CreateSubKey("Intuit");
+            swKey.CreateSubKey("Intuit").Close();
             RegistryKey swKey3 = Registry.CurrentUser.OpenSubKey("Software", true);
             RegistryKey intKey = swKey3.OpenSubKey("Intuit", true);
             RegistryKey appKey = intKey.OpenSubKey(productName, true);
@@ -787,10 +787,16 @@ namespace QBWebConnector
                     break;
                 }
             }
+            // With no subkeys under the product key the loop never runs.
+            if (reg1 == null)
+            {
+                reg1 = appKey.CreateSubKey("Scheduler");
+            }
             reg1.Close();
             appKey.Close();
             intKey.Close();
             swKey3.Close();
+            swKey.Close();
 
             if (anyAppScheduled())
             {
@@ -834,8 +840,17 @@ namespace QBWebConnector
                     {
                         isabool = false;
                     }
+                    finally
+                    {
+                        if (awKey != null)
+                            awKey.Close();
+                    }
                 }
             }
+            schedKey.Close();
+            appKey.Close();
+            intKey.Close();
+            swKey.Close();
             return isabool;
         }
 

@@ -275,10 +275,6 @@ namespace QBWebConnector
             gridControl1.CellsChanged += new Syncfusion.Windows.Forms.Grid.GridCellsChangedEventHandler(this.gridControl1_TextBox_CellsChanged);
             gridControl1.CurrentCell.MoveTo(0, 0);
 
-            // Whatever LoadThisWS returned is overwritten, so this method always reports true,
-            // even when the URL was rejected.
-            boolLoadNewApp = true;
-
             this.Refresh();
 
             return boolLoadNewApp;
@@ -299,13 +295,17 @@ namespace QBWebConnector
                 this.picBox.Hide();
 
                 set_GridProperties();
-                // The rows are sized before loading, and app i goes into row i+1. A rejected URL
-                // takes one row off the count, so any later apps fill rows beyond that count.
+                // The rows are sized before loading. A rejected URL takes one row off the count,
+                // so the next app goes into the row it would have used.
                 gridControl1.RowCount = RowNum;
                 string[] allAppNames = getAppNamesFromRegistry(false);
+                int rowN = 1;
                 for (int i=0; i< allAppNames.Length; i++)
                 {
-                    LoadThisWS(allAppNames[i].ToString(),(i+1));
+                    if (LoadThisWS(allAppNames[i].ToString(), rowN))
+                    {
+                        rowN++;
+                    }
                 }
 
                 gridControl1.CellsChanged += new Syncfusion.Windows.Forms.Grid.GridCellsChangedEventHandler(this.gridControl1_TextBox_CellsChanged);
@@ -485,6 +485,12 @@ namespace QBWebConnector
 
         private void set_NameNDesc(int row, string AppName, string AppDescription, string AppSupport)
         {
+            // Backslashes and braces are escaped so the RTF shows them as text. The name is not,
+            // because getAppNameFromRTFText reads it back from this text as it stands.
+            if (AppDescription != null)
+                AppDescription = AppDescription.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+            if (AppSupport != null)
+                AppSupport = AppSupport.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
             string theText = "{\\rtf1\\ansi\\ansicpg1252\\deff0\\deftab709{\\fonttbl{\\f0\\farial\\fprq2\\fcharset0 Arial;}}"
                 + "{\\colortbl ;\\red0\\green0\\blue255;\\red0\\green0\\blue128;}{\\*\\generator Msftedit 5.41.15.1507;}\\viewkind4\\uc1\\pard"
                 + "\\lang1033\\b\\f0\\fs16 " + AppName + "\\b0\\par\\i " +
@@ -757,8 +763,11 @@ namespace QBWebConnector
         //validate the URL for this web service app
         private bool validateAppURL(string AppName, string AppURL)
         {
+            // The scheme and host are read from the parsed URL, not found anywhere in its text.
+            Uri appUri;
+            Uri.TryCreate(AppURL, UriKind.Absolute, out appUri);
             //If is localhost
-            if (AppURL.IndexOf("http://localhost") >= 0)
+            if (appUri != null && appUri.Scheme == Uri.UriSchemeHttp && appUri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
             {
                 //Check if the DNS has been resolved properly
                 if (!DnsResolved("localhost"))
@@ -786,7 +795,7 @@ namespace QBWebConnector
                 else
                 {
                     //the URL is non-local and is routable... may not have SSL however
-                    if (AppURL.IndexOf("https") < 0)
+                    if (appUri == null || appUri.Scheme != Uri.UriSchemeHttps)
                     {
                         //the URL has no SSL
                         string errorMessage2 = "QBWC1010: Application '" + AppName.ToString() +

@@ -97,6 +97,24 @@ namespace QBWebConnector.Tests
             }
         }
 
+        [Fact]
+        public void TheClockCreatesTheSchedulerKeyWhenTheProductKeyHasNoSubkeys()
+        {
+            Support.FreshRegistry();
+            QBWebConnector form = Support.NewForm();
+            try
+            {
+                Support.ProductKey().DeleteSubKeyTree("Scheduler");
+                Support.ProductKey().DeleteSubKeyTree("Version");
+                Support.Ui(() => Support.Call(form, "Scheduler_Tick", null, EventArgs.Empty));
+                Assert.NotNull(Support.ProductKey().OpenSubKey("Scheduler"));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
         [Theory]
         [InlineData(null, "1", "60")]
         [InlineData(new[] { "Enabled", "false", "IntervalInSeconds", "180" }, "3", "180")]

@@ -38,6 +38,38 @@ namespace QBWebConnector.Tests
         }
 
         [Fact]
+        public void AStartShowsOnlyTheApplicationsWhoseAddressMayBeUsedInRowsFromOneOn()
+        {
+            Support.FreshRegistry();
+            string[] apps = { "Plain Https Path", "http://www.example.com/https/ws.asmx", "Secure", "https://www.example.com/ws.asmx",
+                "Local", "http://localhost:1/ws.asmx", "Localhost Prefix", "http://localhost.example.com/ws.asmx", "Refused", "http://www.example.com/ws.asmx" };
+            for (int i = 0; i < apps.Length; i += 2)
+                using (RegistryKey key = Support.ProductKey().CreateSubKey(apps[i]))
+                    foreach (string name in new[] { "AppName", "AppURL", "AppDescription", "AppSupport" })
+                        key.SetValue(name, name == "AppName" ? apps[i] : apps[i + 1]);
+            // The start asks for the passwords no application has stored yet: Cancel.
+            Dialogs cancel = null;
+            Support.Ui(() => cancel = new Dialogs());
+            QBWebConnector form = Support.NewForm();
+            Support.Ui(() => cancel.Dispose());
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
+                    Assert.Equal(2, grid.RowCount);
+                    string[] shown = { form.getAppNameFromRTFText(grid[1, 2].Text), form.getAppNameFromRTFText(grid[2, 2].Text) };
+                    Array.Sort(shown);
+                    Assert.Equal(new[] { "Local", "Secure" }, shown);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
         public void APasswordStoredUnderTheMasterKeyReadsBackWithItAndNotWithAnother()
         {
             Support.FreshRegistry();

@@ -103,6 +103,30 @@ namespace QBWebConnector.Tests
             }
         }
 
+        [Fact]
+        public void UpdateSelectedNamesAnApplicationThatCouldNotBeUpdatedAndDoesNotReportItComplete()
+        {
+            // No web service listens on this port.
+            QBWebConnector form = Form("http://localhost:" + Support.FreePort() + "/WCWebService.asmx", "Document");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    using (Dialogs dialogs = new Dialogs("OK"))
+                    {
+                        Support.Grid(form)[1, 1].CellValue = 1;
+                        Support.Call(form, "btnUpdate_Click", null, EventArgs.Empty);
+                        Assert.Contains("QBWC1017: Following applications could not be updated. Applications named '" + App + "'", dialogs.All);
+                    }
+                    Assert.DoesNotContain("Update complete.", Support.Field<System.Windows.Forms.Label>(form, "lblstatus").Text);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
         [Theory]
         [InlineData("", "wrong", "Invalid username/password", false)]
         [InlineData("CompanyFile=BUSY", "secret", "Application is busy. Try again later.", false)]
