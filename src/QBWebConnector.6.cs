@@ -150,6 +150,7 @@ namespace QBWebConnector
                     Microsoft.Win32.RegistryKey appkey = openProductKey(false).OpenSubKey(wsName, true);
                     lastrunstr = appkey.GetValue("Llr").ToString();
                     slastrunstr = appkey.GetValue("Slr").ToString();
+                    appkey.Close();
                     string type = "MSG";
                     // A last-run message containing a "QBWC1" code is shown as an error; any other
                     // message is shown as a plain message.
@@ -443,10 +444,10 @@ namespace QBWebConnector
             if(gcc.ColIndex == 4)
             {
 			double result;
-			// Each keystroke is checked alone, so a non-digit key in the Every _ Min column
-			// triggers the error and the edited row's cell is restored from its stored interval
-			// in minutes.
-			if(!double.TryParse(e.KeyChar.ToString(), System.Globalization.NumberStyles.Any, null, out result))
+			// Each keystroke is checked alone, so a non-digit key other than Backspace in the
+			// Every _ Min column triggers the error and the edited row's cell is restored from
+			// its stored interval in minutes.
+			if(e.KeyChar != Convert.ToChar(Keys.Back) && !double.TryParse(e.KeyChar.ToString(), System.Globalization.NumberStyles.Any, null, out result))
 			{
 				MessageBox.Show(this, "Only number is allowed for Every _ Min value.",
 					QBWebConnector.productName + " " + QBWebConnector.productVersion,
@@ -516,6 +517,7 @@ namespace QBWebConnector
                 }
                 appkey.Close();
                 pkey.Close();
+                intkey.Close();
                 softkey.Close();
                 // The window opens even when no registry key matched; its fields are then null.
                 ShowLastResult showlr = new ShowLastResult(this);
@@ -658,10 +660,10 @@ namespace QBWebConnector
                         }
                         if (ret_int > 0)
                         {
-                            // The stored value is an interval in seconds, and one less than it is
-                            // put into the cell. The click that follows presumably steps it back,
-                            // though this depends on the spin handling not shown here.
-                            gridControl1[rowindex, colindex].CellValue = ret_int - 1;
+                            // The stored value is an interval in seconds and the cell shows minutes:
+                            // one less than its minutes is put into the cell, and the up spin that
+                            // follows the click steps it back to them.
+                            gridControl1[rowindex, colindex].CellValue = ret_int / 60 - 1;
                         }
                         else
                         {

@@ -59,6 +59,7 @@ namespace QBWebConnector
 					if (enabledAlready) // already has schedule. Turn it off and reset related text
 					{
 						appKeyValue.SetValue("Enabled", "false");
+						appKeyValue.Close();
 
 						// Turning the schedule off makes the interval cell a blank, flat, disabled
 						// static cell, and resets the run info to an empty last run.
@@ -93,6 +94,7 @@ namespace QBWebConnector
 					else // otherwise, turn it on and retrieve its records from registry if there is any
 					{
 						appKeyValue.SetValue("Enabled", "true");
+						appKeyValue.Close();
 
 						int defaultInterval = 0;
 						// The interval text is read before the cell is reformatted. Non-blank text
@@ -229,6 +231,7 @@ namespace QBWebConnector
 
 							gridControl1[rowindex, 5].Text = runInfo;
 						}
+						appKeyValue.Close();
 
 						lblstatus.Text =
 							"Scheduling has been enabled for '" + appName +

@@ -431,7 +431,9 @@ namespace QBWebConnector
                     // This creates the vendor key under Software if it is missing, so the
                     // OpenSubKey calls below can find it. The product key under it is only opened,
                     // never created, so it is expected to exist already.
-                    Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Intuit");
+                    RegistryKey rVendor = Registry.CurrentUser.OpenSubKey("Software", true);
+                    rVendor.CreateSubKey("Intuit").Close();
+                    rVendor.Close();
                     RegistryKey rSoftware = Registry.CurrentUser.OpenSubKey("Software", true);
                     RegistryKey rIntuit = rSoftware.OpenSubKey("Intuit", true);
                     RegistryKey rQBWC = rIntuit.OpenSubKey(productName, true);
@@ -500,11 +502,12 @@ namespace QBWebConnector
                 cfstatus = "\\cf2 ";
             }
             string staus = null;
+            strLastResult = strLastResult.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
             // A blank or whitespace-only next run leaves out the "Next run" line.
             if (strNextRun.Trim().Equals(""))
             {
-                // The arguments are joined into the RTF as they are, without escaping. A backslash
-                // or brace in the result text is therefore read as RTF markup.
+                // A backslash or brace in the result text is escaped so it shows as text and is
+                // not read as RTF markup.
                 staus = "{\\rtf1\\ansi"
                 + "{\\fonttbl\\f0\\fswiss Arial;}"
                 + "{\\colortbl\\red0\\green0\\blue0;\\red0\\green0\\blue255;\\red0\\green150\\blue0;\\red255\\green0\\blue0;}"
@@ -649,7 +652,8 @@ namespace QBWebConnector
             {
                 if (gridControl1[i, 4].Text.ToString().Equals("") == false)
                 {
-                    sJ = Convert.ToDouble(gridControl1[i, 4].Text.ToString().Trim());
+                    // The cell shows minutes or "Real Time"; getActualInterval reads both.
+                    sJ = getActualInterval(getAppNameFromRTFText(gridControl1[i, 2].Text), gridControl1[i, 4].Text.ToString().Trim());
                 }
                 if (sJ > 0)
                 {
@@ -1055,6 +1059,10 @@ namespace QBWebConnector
                                 }
                                 this.BringToFront();
                                 this.TopMost = false;
+                                rApp.Close();
+                                rQBWC.Close();
+                                rIntuit.Close();
+                                rSoftware.Close();
                                 return false;
                             }
                             else
@@ -1102,8 +1110,8 @@ namespace QBWebConnector
                                     bSkipReg = true;
                                 }
                             }
-                            // The subkey was opened read-only. The keys are closed here only on
-                            // this path; the early returns above leave them open.
+                            // The subkey was opened read-only. The keys are closed here and on
+                            // the same-FileID return; the other early returns above leave them open.
                             rApp.Close();
                         }
                         rQBWC.Close();
@@ -1160,6 +1168,7 @@ namespace QBWebConnector
 
             if (frmOpenDialog.ShowDialog() == DialogResult.OK)
             {
+                frmOpenDialog.Dispose();
                 // A wait cursor covers the registry write and is reset to the default on both
                 // outcomes.
                 this.Cursor = Cursors.WaitCursor;
@@ -1178,6 +1187,7 @@ namespace QBWebConnector
                     return false;
                 }
             }
+            frmOpenDialog.Dispose();
             this.BringToFront();
             return false;
         }      

@@ -138,7 +138,7 @@ namespace QBWebConnector
 			output = "";
 
 			// Rebuild it into a temporary array without any empty ticks at the bottom
-			for (int x = 0; x < Convert.ToInt32(wsList.GetLongLength(0)); x++) {
+			for (int x = 0; x < Convert.ToInt32(input.GetLongLength(0)); x++) {
 				if (input[x, 0] == null) {  // no tick, we're done, break out
 					break;
 				}
@@ -148,12 +148,12 @@ namespace QBWebConnector
 					
 				} else {
 					tempArray[i, 0] = input[x, 0].ToString();
-					tempArray[i, 1] = input[x, 1].ToString();
-					tempArray[i, 2] = input[x, 2].ToString();
-					tempArray[i, 3] = input[x, 3].ToString();
-					tempArray[i, 4] = input[x, 4].ToString();
-					tempArray[i, 5] = input[x, 5].ToString();
-					tempArray[i, 6] = input[x, 6].ToString();
+					tempArray[i, 1] = input[x, 1];
+					tempArray[i, 2] = input[x, 2];
+					tempArray[i, 3] = input[x, 3];
+					tempArray[i, 4] = input[x, 4];
+					tempArray[i, 5] = input[x, 5];
+					tempArray[i, 6] = input[x, 6];
 					i = i + 1;
 				}
 			}
@@ -296,7 +296,7 @@ namespace QBWebConnector
 			{
 				qwcIM = new QBWCInteractive();
 			}
-			qwcIM.loadURL("c:\\Talsania\\MyProjects\\QBWebConnector\\APPTest\\APPTestSDK.htm");
+			qwcIM.loadURL(Application.StartupPath + "\\APPTest\\APPTestSDK.htm");
 			qwcIM.Show();
 			qwcIM.BringToFront();
 		}
@@ -316,7 +316,7 @@ namespace QBWebConnector
 			MessageBox.Show("2 - authenticate()" + "\r\n\r\nauthRet[0] = " + authRet[0].ToString() + "\r\nauthRet[1] = " + authRet[1].ToString() + "\r\nauthRet[2] = " + authRet[2].ToString() + "\r\nauthRet[3] = " + authRet[3].ToString());
 			
 			// The same ticket is passed to every call after authentication.
-			string ticket = System.Guid.NewGuid().ToString();
+			string ticket = authRet[0];
 			
 			// report connectionError -------------------------
 			string connectionErrorRet = this.rest_connectionError(ticket, "0x80040401", "Error parsing");
@@ -345,7 +345,7 @@ namespace QBWebConnector
 			string wsURL = "http://localhost/RestWebService/RestWebService.asmx/clientVersion";
 			
 			// the parameters
-			string paramString = "strVersion=1.2";
+			string paramString = "strVersion=" + productVersion;
 
 			// call the webservice
 			string resp = this.callTheService(wsURL, "GET", paramString);
@@ -564,6 +564,8 @@ namespace QBWebConnector
 					//get the response
 					StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
 					input = streamReader.ReadToEnd().Trim();
+					streamReader.Close();
+					webResponse.Close();
 				
 				} 
 				catch (System.Net.WebException ex) 

@@ -335,6 +335,32 @@ namespace QBWebConnector.Tests
         }
 
         [Fact]
+        public void ExitAsksFirstAlsoWhileARowRunsInRealTime()
+        {
+            QBWebConnector form = Open(true, "App1");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    // What the row shows for a stored interval under a minute.
+                    Grid(form)[1, 4].Text = "Real Time";
+                    using (Dialogs d = new Dialogs("No", "No"))
+                    {
+                        Support.Call(form, "menuItem_Exit_Click", null, EventArgs.Empty);
+                        Support.Call(form, "menuItem2_Click", null, EventArgs.Empty);
+                        Assert.Equal(2, d.Seen.Count);
+                        Assert.Contains("There are scheduled jobs", d.All);
+                    }
+                    Assert.False(form.IsDisposed);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
         public void AboutShowsTheProductNameAndVersion()
         {
             QBWebConnector form = Open(false);
@@ -420,6 +446,52 @@ namespace QBWebConnector.Tests
                         Assert.Equal(int.Parse(c[1]), (int)Support.Call(form, "getMaxConnRetries"));
                         Assert.Equal(c[1], Product("MaxConnRetries"));
                     }
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Theory]
+        [InlineData(4)]
+        [InlineData(3)]
+        public void CompactingKeepsTheNamedRowsAlsoWithEmptyColumnsAndWithoutAClosingNullRow(int rows)
+        {
+            QBWebConnector form = Open(false);
+            try
+            {
+                Support.Ui(() =>
+                {
+                    // The rows "A", " ", "B" with nothing else set, then a null row when there are four.
+                    string[,] input = new string[rows, 7];
+                    input[0, 0] = "A"; input[1, 0] = " "; input[2, 0] = "B";
+                    string[,] compact = form.compactStringArray(input);
+                    Assert.Equal("A", compact[0, 0]);
+                    Assert.Equal("B", compact[1, 0]);
+                    Assert.Null(compact[2, 0]);
+                    Assert.Null(compact[0, 1]);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void TheInteractivePageIsLookedForBesideTheProgram()
+        {
+            QBWebConnector form = Open(false);
+            try
+            {
+                Support.Ui(() =>
+                {
+                    form.goInteractive();
+                    QBWCInteractive page = OpenForm<QBWCInteractive>();
+                    Assert.StartsWith(Application.StartupPath + "\\", Support.Field<TextBox>(page, "txtURL").Text);
+                    page.Dispose();
                 });
             }
             finally

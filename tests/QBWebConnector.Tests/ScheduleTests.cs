@@ -273,5 +273,56 @@ namespace QBWebConnector.Tests
                 Support.Close(form);
             }
         }
+
+        [Fact]
+        public void BackspaceWhileEditingEveryMinIsNoError()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "120");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
+                    grid.CurrentCell.MoveTo(1, 4);
+                    using (Dialogs dialogs = new Dialogs("OK"))
+                    {
+                        Support.Call(grid, "OnKeyPress", new KeyPressEventArgs('3'));
+                        // The key goes on to the edited cell's text box, as a typed one does.
+                        Support.Call(((Syncfusion.Windows.Forms.Grid.GridTextBoxCellRenderer)grid.CurrentCell.Renderer).TextBox, "OnKeyPress", new KeyPressEventArgs('\b'));
+                        Assert.Empty(dialogs.Seen);
+                    }
+                    Assert.True(grid.CurrentCell.IsEditing);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void TheUpSpinOnAnEmptiedEveryMinCellBringsBackTheStoredMinutes()
+        {
+            QBWebConnector form = Form("http://localhost:1/x", "IntervalInSeconds", "300");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
+                    grid[1, 4].Text = "";
+                    // The up button: the upper half of the 15-pixel strip inside the cell's margins.
+                    System.Drawing.Rectangle cell = (System.Drawing.Rectangle)Support.Call(grid, "CellRect", 1, 4);
+                    MouseEventArgs up = new MouseEventArgs(MouseButtons.Left, 1, cell.Right - 18, cell.Top + 25, 0);
+                    Support.Call(grid, "OnMouseDown", up);
+                    Support.Call(grid, "OnMouseUp", up);
+                    Assert.Equal("5", grid[1, 4].Text);
+                });
+                Assert.Equal("300", Sched("IntervalInSeconds"));
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
     }
 }
