@@ -42,6 +42,7 @@ namespace QBWebConnector
             int LocYVar=0;
             LocXVar = LocX - (SizeW*10);
             LocYVar = LocY - (SizeH*10);
+            this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Location = new System.Drawing.Point(LocXVar, LocYVar);
         }
 

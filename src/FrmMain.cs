@@ -44,11 +44,13 @@ namespace QBWebConnector
                     if (!initLogFile())
                     {
                         Application.ExitThread();
+                        return;
                     }
                 }
                 catch
                 {
                     Application.ExitThread();
+                    return;
                 }
 
                 try

@@ -47,7 +47,7 @@ namespace QBWebConnector
             {
                 if (style.CellValue != null)
                 {
-                    rtb.Rtf = style.CellValue.ToString();
+                    InPlaceRichTextCellRenderer.AssignRtf(rtb, style.CellValue.ToString());
                 }
                 else
                 {
@@ -81,7 +81,7 @@ namespace QBWebConnector
 
             if (style.CellValue != null)
             {
-                rtb.Rtf = style.CellValue.ToString();
+                InPlaceRichTextCellRenderer.AssignRtf(rtb, style.CellValue.ToString());
 
 	            int compareHeight = 0;
 

@@ -104,6 +104,7 @@ namespace QBWebConnector
 				activeRichTextBox.SelectionFont = fd.Font;
 				activeRichTextBox.SelectionColor = fd.Color;
 			}
+			fd.Dispose();
 		}
 
 		private void activeRichTextBox_TextChanged(object sender, EventArgs e)
@@ -114,7 +115,7 @@ namespace QBWebConnector
         /// <summary>
         /// Setting Rtf to text that is not valid RTF throws, so such text is loaded as plain text.
         /// </summary>
-        private void AssignRtf(RichTextBox rtb, string rtf)
+        internal static void AssignRtf(RichTextBox rtb, string rtf)
         {
             if (RichTextPaint.IsValidRtf(rtf))
             {
@@ -173,7 +174,11 @@ namespace QBWebConnector
 		public override bool CanPaste()
 		{
 			bool format=false;
-			string[] str=System.Windows.Forms.Clipboard.GetDataObject().GetFormats();
+			// The clipboard gives no data object at all when it holds nothing.
+			IDataObject data=System.Windows.Forms.Clipboard.GetDataObject();
+			if(data == null)
+				return false;
+			string[] str=data.GetFormats();
 			
 			foreach(string s in str)
 			{

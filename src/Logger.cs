@@ -97,7 +97,7 @@ namespace QBWebConnector
             {
                 // If the file is missing, it is created with a header and opened again. Other
                 // failures are swallowed.
-                if( e.Message.IndexOf("The system cannot find the file specified") >= 0)
+                if( e is System.ComponentModel.Win32Exception && ((System.ComponentModel.Win32Exception)e).NativeErrorCode == 2 )
                 {
                     try
                     {
@@ -146,9 +146,9 @@ namespace QBWebConnector
                     }
                 catch (Exception e)
                 {
-                    // Matches the exception message text, so only the missing-file case recreates
-                    // the log. All other failures are ignored.
-                    if( e.Message.IndexOf("Could not find file") >= 0)
+                    // Only the missing-file case recreates the log. All other failures are
+                    // ignored.
+                    if( e is FileNotFoundException )
                     {
                         try
                         {
@@ -494,8 +494,8 @@ namespace QBWebConnector
             softwareFolder = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software", true);
             intuitFolder = softwareFolder.OpenSubKey("Intuit", true);
             qbFolder = intuitFolder.OpenSubKey(myProductName, true);
-            // A missing Level value makes ToString throw, so the catch supplies "DEBUG".
-            lvl = qbFolder.GetValue("Level").ToString();
+            // A missing Level value reads as "Debug".
+            lvl = qbFolder.GetValue("Level", "Debug").ToString();
             if(lvl==null)
             {
                 lvl="Debug";

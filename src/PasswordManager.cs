@@ -169,7 +169,9 @@ namespace QBWebConnector
 
         private void setAllWSWithSaveThisPassword()
         {
-            Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Intuit");
+            RegistryKey software = Registry.CurrentUser.OpenSubKey("Software", true);
+            software.CreateSubKey("Intuit").Close();
+            software.Close();
             RegistryKey rKey = Registry.CurrentUser.OpenSubKey("Software", true);
             RegistryKey Intuit = rKey.OpenSubKey("Intuit", true);
             RegistryKey ConnectedApp = Intuit.OpenSubKey(myProductName, true);
@@ -180,6 +182,8 @@ namespace QBWebConnector
                 if (!appNames[i].ToUpper().Equals("SCHEDULER") &&
                     !appNames[i].ToUpper().Equals("VERSION"))
                 {
+                    if (appKey != null)
+                        appKey.Close();
                     appKey = ConnectedApp.OpenSubKey(appNames[i].ToString(), true);
                     appKey.SetValue("saveThisPassword", "True");
                 }
@@ -198,7 +202,9 @@ namespace QBWebConnector
             string encryptedPassword = null;
             string password = null;
 
-            Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Intuit");
+            RegistryKey software = Registry.CurrentUser.OpenSubKey("Software", true);
+            software.CreateSubKey("Intuit").Close();
+            software.Close();
             RegistryKey rKey = Registry.CurrentUser.OpenSubKey("Software", true);
             RegistryKey Intuit = rKey.OpenSubKey("Intuit", true);
             RegistryKey ConnectedApp = Intuit.OpenSubKey(myProductName, true);
@@ -210,6 +216,8 @@ namespace QBWebConnector
                 if (!apps[i].ToUpper().Equals("SCHEDULER") &&
                     !apps[i].ToUpper().Equals("VERSION"))
                 {
+                    if (onePath != null)
+                        onePath.Close();
                     onePath = ConnectedApp.OpenSubKey(apps[i].ToString(), true);
                     String[] value_names = onePath.GetValueNames();
                     foreach (String value_name in value_names)
@@ -223,6 +231,10 @@ namespace QBWebConnector
                             {
                                 Logger.getLogger().log("setAllPasswordsWithNewKey()", "for app '" +apps[i].ToString()+ "' password decrypted with oldMKey is empty");
                                 success = false;
+                                // The logger closed its own handles on these keys, which under Mono's
+                                // registry ends ConnectedApp too: reopen it.
+                                ConnectedApp.Close();
+                                ConnectedApp = Registry.CurrentUser.OpenSubKey("Software\\Intuit\\" + myProductName, true);
                             }
                             else
                             {
@@ -324,6 +336,7 @@ namespace QBWebConnector
             }
 
             //No valid key: cancel out and set MK to null
+            fmMasterKey.Dispose();
             Logger.getLogger().log("initMK()", "User cancelled from master key input window.");
             masterKey = null;
             return false;
@@ -414,7 +427,7 @@ namespace QBWebConnector
                 //Decrypt using key - byte array encrypted returned
                 byte[] decryptedBytes = decryptor.Decrypt(cipherBytes, key);
                 //Convert to a string
-                decrypted = System.Text.Encoding.ASCII.GetString(decryptedBytes);
+                decrypted = System.Text.Encoding.UTF8.GetString(decryptedBytes);
                 return decrypted;
             }
             catch (Exception e)
@@ -491,7 +504,7 @@ namespace QBWebConnector
                 //Instantiate encryptor using algorithm
                 Encryptor encryptor = new Encryptor(EncryptionAlgorithm.Rijndael);
                 //Encode string to be encrypted to a byte array
-                byte[] plainBytes = System.Text.Encoding.ASCII.GetBytes(text);
+                byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(text);
 
                 //Set key and init vector
                 if ((designatedAlgorithm == EncryptionAlgorithm.Rijndael256) ||
@@ -758,7 +771,9 @@ namespace QBWebConnector
 
         public void clearAllStoredPasswords()
         {
-            Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("Intuit");
+            RegistryKey software = Registry.CurrentUser.OpenSubKey("Software", true);
+            software.CreateSubKey("Intuit").Close();
+            software.Close();
             RegistryKey rKey = Registry.CurrentUser.OpenSubKey("Software", true);
             RegistryKey Intuit = rKey.OpenSubKey("Intuit", true);
             RegistryKey ConnectedApp = Intuit.OpenSubKey(myProductName, true);
@@ -769,6 +784,8 @@ namespace QBWebConnector
                 if (!appNames[i].ToUpper().Equals("SCHEDULER") &&
                     !appNames[i].ToUpper().Equals("VERSION"))
                 {
+                    if (appKey != null)
+                        appKey.Close();
                     appKey = ConnectedApp.OpenSubKey(appNames[i].ToString(), true);
 
                     //Clear any stored passwords
@@ -858,6 +875,7 @@ namespace QBWebConnector
                 {
                     System.Windows.Forms.MessageBox.Show("QBWC1038: Problem updating stored passwords with new master key, passwords may need to be reset", "Change Master Key", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     Logger.getLogger().log("changeMK()", "Problem updating stored passwords with new master key, using old master key");
+                    setAllPasswordsWithNewKey(masterKey, oldMasterKey); //what was re-encrypted goes back to the old master key
                     masterKey = oldMasterKey; //set it back again to old master key
                 }
             }

@@ -77,7 +77,8 @@ namespace QBWebConnector
 				// Comments between data elements are skipped too. Element names not listed below
 				// are ignored.
 				while (nav.NodeType.ToString()=="Comment")
-					nav.MoveToNext();
+					if (!nav.MoveToNext())
+						break;
 				string elemName = nav.LocalName;
 				switch(elemName)
 				{
@@ -333,7 +334,7 @@ namespace QBWebConnector
 		{
 			bool retVal;
 			retVal = false;
-			Regex urlParse = new Regex(@"^(?<proto>\w+)://(?<host>[\w\-]+)*(?<port>:\d+)?(/.*)?$", RegexOptions.IgnoreCase);
+			Regex urlParse = new Regex(@"^(?<proto>\w+)://(?<host>[\w\-]*)(?<port>:\d+)?(/.*)?$", RegexOptions.IgnoreCase);
 			string aUrlHost = "";
 			string sUrlHost = "";
 			Match aUrlMatch = urlParse.Match(AppURL);
@@ -508,7 +509,7 @@ namespace QBWebConnector
 		{
 			bool retVal;
 			retVal = false;
-			Regex urlParse = new Regex(@"^(?<proto>\w+)://(?<host>[\w\-]+)*(?<port>:\d+)?(/.*)?$", RegexOptions.IgnoreCase);
+			Regex urlParse = new Regex(@"^(?<proto>\w+)://(?<host>[\w\-]*)(?<port>:\d+)?(/.*)?$", RegexOptions.IgnoreCase);
 			string aUrlHost = "";
 			string cUrlHost = "";
 			Match aUrlMatch = urlParse.Match(AppURL);

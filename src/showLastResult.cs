@@ -186,6 +186,7 @@ namespace QBWebConnector
 			helpProc.StartInfo.FileName="iexplore";
 			helpProc.StartInfo.Arguments=AppSupportURL;
 			helpProc.Start(); 
+			helpProc.Dispose();
 		}
 
 		

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -16,6 +17,7 @@ namespace QBWebConnector.Tests
         const string FileA = "{90A44FB5-33D9-4815-AC85-BC87A7E7D1EB}";
         const string FileB = "{11111111-2222-3333-4444-555555555555}";
         const string Url = "http://localhost:8080/WCWebService.asmx";
+        const string LongLabel = "https://aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa.example.com/ws";
 
         /// <summary>Runs action on the UI thread with the dialogs answered; returns their texts.</summary>
         static string WithDialogs(Action action, params object[] answers)
@@ -179,21 +181,30 @@ namespace QBWebConnector.Tests
         [InlineData("http://www.example.com/ws", null, null, "The application App's Service URL is not on a secure (https) server")]
         [InlineData("https://server/ws", "https://server/support", "https://other/support", "QBWC1000: The host names for App's service and support URLs do no match")]
         [InlineData("https://www.example.com/ws", "www.example.com/support", "www.other.com/support", "QBWC1000: The domain names for App's service and support URLs do not match")]
+        [InlineData(Url, "</QBWCXML>", "<!-- the last child is a comment --></QBWCXML>", "valid")]
+        [InlineData(LongLabel, "example.com/support", "example.org/support", "QBWC1000: The domain names for App's service and support URLs do not match")]
+        [InlineData(LongLabel, "</QBWCXML>", "<CertURL>https://www.example.org/cert</CertURL></QBWCXML>", "QBWC1000: The domain names for App's service and ssl certificate URLs do not match")]
         public void TheReaderRefusesABadFileOrAnAddressItMayNotUse(string url, string from, string to, string expected)
         {
             string qwc = Support.Qwc("App", url, FileA, "Document", "");
             if (from != null)
                 File.WriteAllText(qwc, File.ReadAllText(qwc).Replace(from, to));
-            string result;
-            try
+            string result = null;
+            Thread read = new Thread(() =>
             {
-                QWCReader reader = new QWCReader(qwc);
-                result = reader.Validate() ? "valid" : reader.ValidateMsg;
-            }
-            catch (Exception ex)
-            {
-                result = ex.Message;
-            }
+                try
+                {
+                    QWCReader reader = new QWCReader(qwc);
+                    result = reader.Validate() ? "valid" : reader.ValidateMsg;
+                }
+                catch (Exception ex)
+                {
+                    result = ex.Message;
+                }
+            });
+            read.IsBackground = true;
+            read.Start();
+            Assert.True(read.Join(TimeSpan.FromSeconds(20)), "The reader did not end");
             if (expected == "valid")
                 Assert.Equal(expected, result);
             else

@@ -164,6 +164,13 @@ namespace QBWebConnector.Tests
                     }
                     Assert.Equal("first***", pwMgr.masterKey);
                     Assert.Equal(randText, Product("RandText"));
+                    // Cancelling the current key or the new one keeps the key in use.
+                    using (new Dialogs("OK", "Cancel", "OK"))
+                        Support.Call(form, "menuItem_ChangeMK_Click", null, EventArgs.Empty);
+                    Assert.Equal("first***", pwMgr.masterKey);
+                    using (new Dialogs("OK", Key("first"), "Cancel"))
+                        Support.Call(form, "menuItem_ChangeMK_Click", null, EventArgs.Empty);
+                    Assert.Equal("first***", pwMgr.masterKey);
 
                     using (Dialogs d = new Dialogs("OK", Key("first"), Key("second"), "OK"))
                     {
@@ -172,6 +179,36 @@ namespace QBWebConnector.Tests
                     }
                     Assert.Equal("secret", Decrypt(form, "App1", "second**"));
                     Assert.NotEqual("secret", Decrypt(form, "App1", "first***"));
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void AChangeOfMasterKeyThatCannotReencryptEveryPasswordLeavesThemAllUnderTheOldKey()
+        {
+            QBWebConnector form = Open(false, "App1", "App2");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    PasswordManager pwMgr = Support.Field<PasswordManager>(form, "pwMgr");
+                    using (new Dialogs("Yes"))
+                        pwMgr.setPassword("App1", "secret");
+                    // App2's password was stored under another key, which the key in use can't read.
+                    using (RegistryKey key = Support.ProductKey().CreateSubKey("App2"))
+                        key.SetValue("Password", Support.Call(pwMgr, "encryptWithKey", "other", "another*"));
+                    using (Dialogs d = new Dialogs(Key("first"), "OK"))
+                    {
+                        Support.Call(form, "menuItem_ChangeMK_Click", null, EventArgs.Empty);
+                        Assert.Contains("Problem updating stored passwords", d.All);
+                    }
+                    Assert.Equal("*yU5uFF*", pwMgr.masterKey);
+                    Assert.Equal("secret", Decrypt(form, "App1", "*yU5uFF*"));
+                    Assert.True((bool)Support.Call(pwMgr, "verifyMasterKey"));
                 });
             }
             finally
@@ -230,6 +267,26 @@ namespace QBWebConnector.Tests
                     Assert.Equal(text, Clipboard.GetText());
                     Support.Call(shown, "btnClose_Click", null, EventArgs.Empty);
                     Assert.True(shown.IsDisposed);
+                });
+            }
+            finally
+            {
+                Support.Close(form);
+            }
+        }
+
+        [Fact]
+        public void TheApplicationCellsMenuOpensWithNothingOnTheClipboard()
+        {
+            QBWebConnector form = Open(false, "App1");
+            try
+            {
+                Support.Ui(() =>
+                {
+                    Clipboard.Clear();
+                    InPlaceRichTextCellRenderer renderer = (InPlaceRichTextCellRenderer)Support.Call(Grid(form), "GetRenderer", "InPlaceRTB");
+                    Support.Call(renderer, "contextMenu_Popup", null, EventArgs.Empty);
+                    Assert.False(renderer.RtbContextMenu.MenuItems[1].Enabled);
                 });
             }
             finally

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -38,7 +40,37 @@ namespace QBWebConnector.Tests
         }
 
         [Fact]
-        public void APasswordStoredUnderTheMasterKeyReadsBackWithItAndNotWithAnother()
+        public void AStartWhoseLogCannotBeCreatedEndsWithoutBuildingTheMainWindow()
+        {
+            Support.FreshRegistry();
+            string logFile = FrmMain.logFileName;
+            FrmMain.logFileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "QWCLog.txt");
+            object mainForm = "not reached";
+            // On a thread of its own, as the refusal ends its thread's message loop.
+            Thread start = new Thread(() =>
+            {
+                FrmMain host = new FrmMain();
+                host.StartUp(null, new StartUpEventArgs(true, new string[0]));
+                mainForm = Support.Field<QBWebConnector>(host, "m_MainForm");
+            });
+            start.IsBackground = true;
+            start.SetApartmentState(ApartmentState.STA);
+            start.Start();
+            try
+            {
+                Assert.True(start.Join(TimeSpan.FromSeconds(60)), "The start did not end");
+                Assert.Null(mainForm);
+            }
+            finally
+            {
+                FrmMain.logFileName = logFile;
+            }
+        }
+
+        [Theory]
+        [InlineData("secret")]
+        [InlineData("s\u00e9cret")]
+        public void APasswordStoredUnderTheMasterKeyReadsBackWithItAndNotWithAnother(string password)
         {
             Support.FreshRegistry();
             Support.ProductKey().CreateSubKey("App").Close();
@@ -48,11 +80,11 @@ namespace QBWebConnector.Tests
                 manager.masterKey = "mykey***";
                 using (new Dialogs("Yes"))
                 {
-                    Assert.True(manager.setPassword("App", "secret"));
+                    Assert.True(manager.setPassword("App", password));
                 }
-                Assert.NotEqual("secret", Support.AppValue("App", false, "Password"));
-                Assert.Equal("secret", new PasswordManager("QBWebConnector", "1.5") { masterKey = "mykey***" }.getPassword("App", false));
-                Assert.NotEqual("secret", new PasswordManager("QBWebConnector", "1.5") { masterKey = "other***" }.getPassword("App", false));
+                Assert.NotEqual(password, Support.AppValue("App", false, "Password"));
+                Assert.Equal(password, new PasswordManager("QBWebConnector", "1.5") { masterKey = "mykey***" }.getPassword("App", false));
+                Assert.NotEqual(password, new PasswordManager("QBWebConnector", "1.5") { masterKey = "other***" }.getPassword("App", false));
             });
         }
     }
