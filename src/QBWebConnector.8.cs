@@ -912,7 +912,8 @@ namespace QBWebConnector
         private bool isNonRoutable(string AppURL)
         {
             //Regexes are Expensive, so we want to match parts before extracting IP
-            Regex matchIPv4 = new Regex(@"/\d+\.\d+\.\d+\.\d+", RegexOptions.Compiled);
+            // Only a literal IP in the host place counts; getIP reads the host.
+            Regex matchIPv4 = new Regex(@"^\w+://\d+\.\d+\.\d+\.\d+", RegexOptions.Compiled);
             if (matchIPv4.IsMatch(AppURL))
             {
                 if (IsThisNonRoutable(getIP(AppURL)))

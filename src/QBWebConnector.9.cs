@@ -605,7 +605,8 @@ namespace QBWebConnector
 		
 			while (xpn.NodeType.ToString() == "Comment")
 			{
-				xpn.MoveToNext();
+				if (!xpn.MoveToNext())
+					break;
 			}
 			
 			bool success = true;
@@ -616,7 +617,8 @@ namespace QBWebConnector
 
 				while (xpn.NodeType.ToString() == "Comment")
 				{
-					xpn.MoveToNext();
+					if (!xpn.MoveToNext())
+						break;
 				}
 				
 				// <ArrayOfString><string>a</string><string>b</string></ArrayOfString> gives ["a",

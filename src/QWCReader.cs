@@ -221,11 +221,12 @@ namespace QBWebConnector
 		}
 		
 		/// <summary>
-		/// Case-sensitive search of the whole AppURL text for "https".
+		/// True only when AppURL is an absolute URL whose scheme is https.
 		/// </summary>
 		private bool CheckHttps()
 		{
-			if( AppURL.IndexOf("https") < 0 )
+			Uri appUri;
+			if( !Uri.TryCreate(AppURL, UriKind.Absolute, out appUri) || appUri.Scheme != Uri.UriSchemeHttps )
 			{
 				validateMsg = "The application " + AppName + "'s Service URL is not on a secure (https) server";
 				return false;

@@ -179,6 +179,7 @@ namespace QBWebConnector.Tests
         [InlineData("http://192.168.1.20/ws", null, null, "valid")]
         [InlineData("http://8.8.8.8/ws", null, null, "QBWC1001: The application App's service URL is a routable IP Address")]
         [InlineData("http://www.example.com/ws", null, null, "The application App's Service URL is not on a secure (https) server")]
+        [InlineData("http://www.example.com/https/ws", null, null, "The application App's Service URL is not on a secure (https) server")]
         [InlineData("https://server/ws", "https://server/support", "https://other/support", "QBWC1000: The host names for App's service and support URLs do no match")]
         [InlineData("https://www.example.com/ws", "www.example.com/support", "www.other.com/support", "QBWC1000: The domain names for App's service and support URLs do not match")]
         [InlineData(Url, "</QBWCXML>", "<!-- the last child is a comment --></QBWCXML>", "valid")]

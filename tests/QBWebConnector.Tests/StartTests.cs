@@ -44,7 +44,8 @@ namespace QBWebConnector.Tests
         {
             Support.FreshRegistry();
             string[] apps = { "Plain Https Path", "http://www.example.com/https/ws.asmx", "Secure", "https://www.example.com/ws.asmx",
-                "Local", "http://localhost:1/ws.asmx", "Localhost Prefix", "http://localhost.example.com/ws.asmx", "Refused", "http://www.example.com/ws.asmx" };
+                "Local", "http://localhost:1/ws.asmx", "Localhost Prefix", "http://localhost.example.com/ws.asmx", "Refused", "http://www.example.com/ws.asmx",
+                "Numbered Path", "https://www.example.com/1.0.0.1/ws.asmx" };
             for (int i = 0; i < apps.Length; i += 2)
                 using (RegistryKey key = Support.ProductKey().CreateSubKey(apps[i]))
                     foreach (string name in new[] { "AppName", "AppURL", "AppDescription", "AppSupport" })
@@ -59,10 +60,10 @@ namespace QBWebConnector.Tests
                 Support.Ui(() =>
                 {
                     Syncfusion.Windows.Forms.Grid.GridControl grid = Support.Grid(form);
-                    Assert.Equal(2, grid.RowCount);
-                    string[] shown = { form.getAppNameFromRTFText(grid[1, 2].Text), form.getAppNameFromRTFText(grid[2, 2].Text) };
+                    Assert.Equal(3, grid.RowCount);
+                    string[] shown = { form.getAppNameFromRTFText(grid[1, 2].Text), form.getAppNameFromRTFText(grid[2, 2].Text), form.getAppNameFromRTFText(grid[3, 2].Text) };
                     Array.Sort(shown);
-                    Assert.Equal(new[] { "Local", "Secure" }, shown);
+                    Assert.Equal(new[] { "Local", "Numbered Path", "Secure" }, shown);
                 });
             }
             finally
