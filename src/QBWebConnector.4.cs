@@ -216,6 +216,7 @@ namespace QBWebConnector
             }            
 
             bool connOpened = false;
+            bool sessionBegun = false;
             try
             {
                 // open the QB connection
@@ -245,6 +246,7 @@ namespace QBWebConnector
                     strTicket = qbPOSXMLRP.BeginSession(cfname);
                 }
                 booSessionBegun = true;
+                sessionBegun = true;
                 Logger.getLogger().log("setQBNationality()", "Session to QuickBooks has started.");
                 lblstatus.Text = "Session to QuickBooks has started.";
                 lblstatus.Refresh();
@@ -297,7 +299,8 @@ namespace QBWebConnector
                             qbPOSXMLRP.OpenConnection(appID, appName);
                         connOpened = true;
 
-                        if (qbType.ToUpper().Trim().Equals("QBFS"))
+                        // A session begun before the first failure is used again, not begun twice.
+                        if (!sessionBegun && qbType.ToUpper().Trim().Equals("QBFS"))
                         {
                             setAuthFlags(appName, qbXMLRP);
                             // The retry passes cfn instead of cfname for the desktop file. cfn was
@@ -305,12 +308,13 @@ namespace QBWebConnector
                             // open.
                             strTicket = qbXMLRP.BeginSession(cfn, Interop.QBXMLRP2.QBFileMode.qbFileOpenDoNotCare);
                         }
-                        if (qbType.ToUpper().Trim().Equals("QBPOS"))
+                        if (!sessionBegun && qbType.ToUpper().Trim().Equals("QBPOS"))
                         {
                             strTicket = qbPOSXMLRP.BeginSession(cfname);
                         }
 
                         booSessionBegun = true;
+                        sessionBegun = true;
 
                         // get the current company file name
                         cfname = getCurrentCompanyFileName(qbXMLRP, qbPOSXMLRP, appName, qbType, strTicket);
@@ -342,6 +346,10 @@ namespace QBWebConnector
                         // cfname still holds the name passed in, because the lookup that would
                         // replace it threw. This puts cfn back to the caller's value.
                         cfn = cfname; // resets cfn which was set to the real cmpfile name if running for the second time
+                        if (sessionBegun && qbType.ToUpper().Trim().Equals("QBFS"))
+                            qbXMLRP.EndSession(strTicket);
+                        if (sessionBegun && qbType.ToUpper().Trim().Equals("QBPOS"))
+                            qbPOSXMLRP.EndSession(strTicket);
                         if (connOpened && qbType.ToUpper().Trim().Equals("QBFS"))
                             qbXMLRP.CloseConnection();
                         if (connOpened && qbType.ToUpper().Trim().Equals("QBPOS"))
@@ -356,6 +364,10 @@ namespace QBWebConnector
                 lblstatus.Refresh();
                 MessageBox.Show(this, "QBWC1009: Unable to connect to QuickBooks. Task could not be completed." + Environment.NewLine + Environment.NewLine + "Reason:" + Environment.NewLine + message, productName + " " + productVersion + " - Error message", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 cfn = cfname; // resets cfn which was set to the real cmpfile name if running for the second time
+                if (sessionBegun && qbType.ToUpper().Trim().Equals("QBFS"))
+                    qbXMLRP.EndSession(strTicket);
+                if (sessionBegun && qbType.ToUpper().Trim().Equals("QBPOS"))
+                    qbPOSXMLRP.EndSession(strTicket);
                 if (connOpened && qbType.ToUpper().Trim().Equals("QBFS"))
                     qbXMLRP.CloseConnection();
                 if (connOpened && qbType.ToUpper().Trim().Equals("QBPOS"))
