@@ -502,7 +502,7 @@ namespace QBWebConnector
                 cfstatus = "\\cf2 ";
             }
             string staus = null;
-            strLastResult = strLastResult.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+            strLastResult = escapeRTFText(strLastResult);
             // A blank or whitespace-only next run leaves out the "Next run" line.
             if (strNextRun.Trim().Equals(""))
             {

@@ -483,14 +483,19 @@ namespace QBWebConnector
             gridControl1[row, 1].BorderMargins.Bottom = 17;
         }
 
+        // Backslashes and braces in text put into an RTF cell, so they show as text and are not
+        // read as RTF markup. Null stays null.
+        private static string escapeRTFText(string text)
+        {
+            return text == null ? null : text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+        }
+
         private void set_NameNDesc(int row, string AppName, string AppDescription, string AppSupport)
         {
             // Backslashes and braces are escaped so the RTF shows them as text. The name is not,
             // because getAppNameFromRTFText reads it back from this text as it stands.
-            if (AppDescription != null)
-                AppDescription = AppDescription.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
-            if (AppSupport != null)
-                AppSupport = AppSupport.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+            AppDescription = escapeRTFText(AppDescription);
+            AppSupport = escapeRTFText(AppSupport);
             string theText = "{\\rtf1\\ansi\\ansicpg1252\\deff0\\deftab709{\\fonttbl{\\f0\\farial\\fprq2\\fcharset0 Arial;}}"
                 + "{\\colortbl ;\\red0\\green0\\blue255;\\red0\\green0\\blue128;}{\\*\\generator Msftedit 5.41.15.1507;}\\viewkind4\\uc1\\pard"
                 + "\\lang1033\\b\\f0\\fs16 " + AppName + "\\b0\\par\\i " +
