@@ -22,7 +22,8 @@ namespace QBWebConnector
     {        
         /// <summary>
         /// Creates and lays out the grid, the buttons, the labels, the progress bars and the picture,
-        /// then lets parts B (menus, tray icon, help buttons) and C (the form itself) finish the job.
+        /// then lets initializeMenusAndTrayIcon (menus, tray icon, help buttons) and initializeForm
+        /// (the form itself) finish the job.
         /// </summary>
         private void InitializeComponent()
         {
@@ -47,7 +48,7 @@ namespace QBWebConnector
             ((System.ComponentModel.ISupportInitialize)(this.progBarStatus)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.totalProgStatus)).BeginInit();
             this.SuspendLayout();
-            initializeComponentsPartB();
+            initializeMenusAndTrayIcon();
             // 
             // gridControl1
             // 
@@ -200,7 +201,7 @@ namespace QBWebConnector
             this.btnExit.TabIndex = 9;
             this.btnExit.Text = "Exit";
             this.btnExit.Click += new System.EventHandler(this.btnExit_Click);
-            initializeComponentsPartC();
+            initializeForm();
         }
 
         /// <summary>
@@ -220,15 +221,15 @@ namespace QBWebConnector
             this.btnUpdate.Show();
         }
 
-        public void initializeComponentsPartB()
+        public void initializeMenusAndTrayIcon()
         {
             System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(QBWebConnector));
             this.contextMenu1 = new System.Windows.Forms.ContextMenu();
-            this.menuItem4 = new System.Windows.Forms.MenuItem();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
-            this.menuItem5 = new System.Windows.Forms.MenuItem();
-            this.menuItem6 = new System.Windows.Forms.MenuItem();
+            this.menuItem_TrayEnableDisableNotification = new System.Windows.Forms.MenuItem();
+            this.menuItem_TrayRestore = new System.Windows.Forms.MenuItem();
+            this.menuItem_TrayExit = new System.Windows.Forms.MenuItem();
+            this.menuItem_TrayHelp = new System.Windows.Forms.MenuItem();
+            this.menuItem_TrayClearLog = new System.Windows.Forms.MenuItem();
             this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
             this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
             this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
@@ -250,41 +251,41 @@ namespace QBWebConnector
             // The Index values below must follow this order: Disable Notification, Restore, Exit,
             // Help, Clear Log.
             this.contextMenu1.MenuItems.AddRange(
-                       new System.Windows.Forms.MenuItem[] { this.menuItem4,
-            this.menuItem1,
-            this.menuItem2,
-            this.menuItem5,
-            this.menuItem6});
+                       new System.Windows.Forms.MenuItem[] { this.menuItem_TrayEnableDisableNotification,
+            this.menuItem_TrayRestore,
+            this.menuItem_TrayExit,
+            this.menuItem_TrayHelp,
+            this.menuItem_TrayClearLog});
             // 
-            // menuItem4
+            // menuItem_TrayEnableDisableNotification
             // 
-            this.menuItem4.Index = 0;
-            this.menuItem4.Text = "Disable Notification";
-            this.menuItem4.Click += new System.EventHandler(this.menuItem4_Click);
+            this.menuItem_TrayEnableDisableNotification.Index = 0;
+            this.menuItem_TrayEnableDisableNotification.Text = "Disable Notification";
+            this.menuItem_TrayEnableDisableNotification.Click += new System.EventHandler(this.menuItem_TrayEnableDisableNotification_Click);
             // 
-            // menuItem1
+            // menuItem_TrayRestore
             // 
-            this.menuItem1.Index = 1;
-            this.menuItem1.Text = "Restore";
-            this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+            this.menuItem_TrayRestore.Index = 1;
+            this.menuItem_TrayRestore.Text = "Restore";
+            this.menuItem_TrayRestore.Click += new System.EventHandler(this.menuItem_TrayRestore_Click);
             // 
-            // menuItem2
+            // menuItem_TrayExit
             // 
-            this.menuItem2.Index = 2;
-            this.menuItem2.Text = "Exit";
-            this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+            this.menuItem_TrayExit.Index = 2;
+            this.menuItem_TrayExit.Text = "Exit";
+            this.menuItem_TrayExit.Click += new System.EventHandler(this.menuItem_TrayExit_Click);
             // 
-            // menuItem5
+            // menuItem_TrayHelp
             // 
-            this.menuItem5.Index = 3;
-            this.menuItem5.Text = "Help";
-            this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
+            this.menuItem_TrayHelp.Index = 3;
+            this.menuItem_TrayHelp.Text = "Help";
+            this.menuItem_TrayHelp.Click += new System.EventHandler(this.menuItem_TrayHelp_Click);
             // 
-            // menuItem6
+            // menuItem_TrayClearLog
             // 
-            this.menuItem6.Index = 4;
-            this.menuItem6.Text = "Clear Log";
-            this.menuItem6.Click += new System.EventHandler(this.menuItem6_Click);
+            this.menuItem_TrayClearLog.Index = 4;
+            this.menuItem_TrayClearLog.Text = "Clear Log";
+            this.menuItem_TrayClearLog.Click += new System.EventHandler(this.menuItem_TrayClearLog_Click);
             // 
             // notifyIcon1
             // 
@@ -376,7 +377,7 @@ namespace QBWebConnector
             this.menuItem_HelpAboutQBWC.Click += new System.EventHandler(this.menuItem_HelpAboutQBWC_Click);
         }
 
-        public void initializeComponentsPartC()
+        public void initializeForm()
         {
             System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(QBWebConnector));
 
@@ -630,7 +631,7 @@ namespace QBWebConnector
                 this.Hide();
             }
         }
-        private void menuItem1_Click(object sender, System.EventArgs e)
+        private void menuItem_TrayRestore_Click(object sender, System.EventArgs e)
         {
             this.Show();
             this.WindowState = FormWindowState.Normal;
@@ -640,7 +641,7 @@ namespace QBWebConnector
             this.SetTopLevel(true);
         }
 
-        private void menuItem2_Click(object sender, System.EventArgs e)
+        private void menuItem_TrayExit_Click(object sender, System.EventArgs e)
         {
             exitFromQBWC();
         }
@@ -677,7 +678,7 @@ namespace QBWebConnector
             }        
         }
 
-        private void menuItem4_Click(object sender, System.EventArgs e)
+        private void menuItem_TrayEnableDisableNotification_Click(object sender, System.EventArgs e)
         {
             enableDisableNotification();
         }
@@ -696,14 +697,14 @@ namespace QBWebConnector
                 value = "disabled";
                 // The tray item and the File menu item are kept in step. Both always show the
                 // action that the next click will perform.
-                this.menuItem4.Text = "Enable &Notification";
+                this.menuItem_TrayEnableDisableNotification.Text = "Enable &Notification";
                 this.menuItem_EnableDisableNotification.Text = "Enable &Notification";
             }
             else
             {
                 notifyWindowOn = true;
                 value = "enabled";
-                this.menuItem4.Text = "Disable &Notification";
+                this.menuItem_TrayEnableDisableNotification.Text = "Disable &Notification";
                 this.menuItem_EnableDisableNotification.Text = "Disable &Notification";
             }
             // ToString writes "True" or "False", the same form that Convert.ToBoolean reads back
@@ -714,12 +715,12 @@ namespace QBWebConnector
             rSoftware.Close();
             MessageBox.Show(this, "Notification has been " + value + ".", productName + " " + productVersion, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
-        private void menuItem5_Click(object sender, System.EventArgs e)
+        private void menuItem_TrayHelp_Click(object sender, System.EventArgs e)
         {
             showHelp();
         }
 
-        private void menuItem6_Click(object sender, System.EventArgs e)
+        private void menuItem_TrayClearLog_Click(object sender, System.EventArgs e)
         {
             Logger.getLogger().clearLog();
             lblstatus.Text = "Log file has been cleared.";

@@ -405,12 +405,12 @@ namespace QBWebConnector
         {
             if (notifyWindowOn)
             {
-                menuItem4.Text = "Disable &Notification";
+                menuItem_TrayEnableDisableNotification.Text = "Disable &Notification";
                 menuItem_EnableDisableNotification.Text = "Disable &Notification";
             }
             else
             {
-                menuItem4.Text = "Enable &Notification";
+                menuItem_TrayEnableDisableNotification.Text = "Enable &Notification";
                 menuItem_EnableDisableNotification.Text = "Enable &Notification";
             }
         }

@@ -32,11 +32,11 @@ namespace QBWebConnector
 		private Syncfusion.Windows.Forms.Tools.ProgressBarAdv progBarStatus;
 		private System.Windows.Forms.ContextMenu contextMenu1;
 		private System.Windows.Forms.MainMenu mainMenu1;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem2;
-		private System.Windows.Forms.MenuItem menuItem4;
-		private System.Windows.Forms.MenuItem menuItem5;
-		private System.Windows.Forms.MenuItem menuItem6;
+		private System.Windows.Forms.MenuItem menuItem_TrayRestore;
+		private System.Windows.Forms.MenuItem menuItem_TrayExit;
+		private System.Windows.Forms.MenuItem menuItem_TrayEnableDisableNotification;
+		private System.Windows.Forms.MenuItem menuItem_TrayHelp;
+		private System.Windows.Forms.MenuItem menuItem_TrayClearLog;
 		private System.Windows.Forms.MenuItem menuItem_File;
 		private System.Windows.Forms.MenuItem menuItem_AddAnApp;
 		private System.Windows.Forms.MenuItem menuItem_EnableDisableNotification;

@@ -8,7 +8,7 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Job 3: adding an application from its .qwc file (processArgs, QWCReader, QWCOpenDialog,
+    /// Adding an application from its .qwc file (processArgs, QWCReader, QWCOpenDialog,
     /// AddToRegistry, the owner/file id in the company file, the grid row).
     /// </summary>
     public class AddTests

@@ -8,8 +8,8 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Jobs 6 to 9, 11, 12 and About: the grid's and the menus' own jobs, through the form's
-    /// handlers; then the rules behind them.
+    /// The grid's and the menus' own jobs (passwords, remove, last result, selection, notification,
+    /// tray and exit, About), through the form's handlers; then the rules behind them.
     /// </summary>
     public class FormJobTests
     {
@@ -334,17 +334,17 @@ namespace QBWebConnector.Tests
                     }
                     Assert.Equal("False", Product("NotifyWindowOn"));
                     Assert.Equal("Enable &Notification", Support.Field<MenuItem>(form, "menuItem_EnableDisableNotification").Text);
-                    Assert.Equal("Enable &Notification", Support.Field<MenuItem>(form, "menuItem4").Text);
+                    Assert.Equal("Enable &Notification", Support.Field<MenuItem>(form, "menuItem_TrayEnableDisableNotification").Text);
                 });
                 again = Support.NewForm();
                 Support.Ui(() =>
                 {
                     Assert.Equal("Enable &Notification", Support.Field<MenuItem>(again, "menuItem_EnableDisableNotification").Text);
                     using (new Dialogs("OK"))
-                        Support.Call(again, "menuItem4_Click", null, EventArgs.Empty);
+                        Support.Call(again, "menuItem_TrayEnableDisableNotification_Click", null, EventArgs.Empty);
                     Assert.Equal("True", Product("NotifyWindowOn"));
                     Assert.Equal("Disable &Notification", Support.Field<MenuItem>(again, "menuItem_EnableDisableNotification").Text);
-                    Assert.Equal("Disable &Notification", Support.Field<MenuItem>(again, "menuItem4").Text);
+                    Assert.Equal("Disable &Notification", Support.Field<MenuItem>(again, "menuItem_TrayEnableDisableNotification").Text);
                 });
             }
             finally
@@ -365,7 +365,7 @@ namespace QBWebConnector.Tests
                     Support.Call(form, "btnHide_Click", null, EventArgs.Empty);
                     Assert.False(form.Visible);
                     Assert.True(Support.Field<NotifyIcon>(form, "notifyIcon1").Visible);
-                    Support.Call(form, "menuItem1_Click", null, EventArgs.Empty);
+                    Support.Call(form, "menuItem_TrayRestore_Click", null, EventArgs.Empty);
                     Assert.True(form.Visible);
                     Assert.Equal(FormWindowState.Normal, form.WindowState);
                     Support.Call(form, "btnHide_Click", null, EventArgs.Empty);
@@ -381,7 +381,7 @@ namespace QBWebConnector.Tests
                     }
                     Assert.False(form.IsDisposed);
                     using (new Dialogs("Yes"))
-                        Support.Call(form, "menuItem2_Click", null, EventArgs.Empty);
+                        Support.Call(form, "menuItem_TrayExit_Click", null, EventArgs.Empty);
                     Assert.True(form.IsDisposed);
                 });
             }
@@ -404,7 +404,7 @@ namespace QBWebConnector.Tests
                     using (Dialogs d = new Dialogs("No", "No"))
                     {
                         Support.Call(form, "menuItem_Exit_Click", null, EventArgs.Empty);
-                        Support.Call(form, "menuItem2_Click", null, EventArgs.Empty);
+                        Support.Call(form, "menuItem_TrayExit_Click", null, EventArgs.Empty);
                         Assert.Equal(2, d.Seen.Count);
                         Assert.Contains("There are scheduled jobs", d.All);
                     }

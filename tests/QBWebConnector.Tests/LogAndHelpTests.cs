@@ -8,7 +8,7 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Jobs 8, 10 and 13: the log (Clear Log, the Logger's level and size rules), and Help,
+    /// The log (Clear Log, the Logger's level and size rules), and Help,
     /// Troubleshoot and Contact Application Support reaching the desktop stand-ins.
     /// </summary>
     public class LogAndHelpTests
@@ -70,7 +70,7 @@ namespace QBWebConnector.Tests
                     Assert.NotEqual(0, new FileInfo(LogFile).Length);
                     // The tray icon's menu can't be opened without a system tray, so its item is
                     // clicked from here.
-                    Support.Field<MenuItem>(form, "menuItem6").PerformClick();
+                    Support.Field<MenuItem>(form, "menuItem_TrayClearLog").PerformClick();
                     Assert.Equal(0, new FileInfo(LogFile).Length);
                 });
             }
@@ -142,7 +142,7 @@ namespace QBWebConnector.Tests
                     help = "helpviewer " + form.helpFileName.Replace('\\', '/');
                     Support.Field<Button>(form, "btnHelp").PerformClick();
                     Support.Field<MenuItem>(form, "menuItem_HelpOnQBWC").PerformClick();
-                    Support.Field<MenuItem>(form, "menuItem5").PerformClick();
+                    Support.Field<MenuItem>(form, "menuItem_TrayHelp").PerformClick();
                     Support.Call(form, "OnKeyUp", new KeyEventArgs(Keys.F1));
                 });
                 Assert.Equal(new[] { help, help, help, help }, Record(record, 4));

@@ -8,7 +8,7 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Job 5: auto-run. The Clock timer's Scheduler_Tick runs runScheduler, which exchanges each due
+    /// Auto-run. The Clock timer's Scheduler_Tick runs runScheduler, which exchanges each due
     /// application, sets its next run and notifies; the interval rules behind Every _ Min.
     /// </summary>
     public class ScheduleTests

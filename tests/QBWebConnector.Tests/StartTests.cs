@@ -8,7 +8,7 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Job 1: the start, and the master key that guards stored passwords.
+    /// The start, and the master key that guards stored passwords.
     /// </summary>
     public class StartTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace QBWebConnector.Tests
 {
     /// <summary>
-    /// Job 4: Update Selected, the exchange updateWS runs with an application's web service, relaying
+    /// Update Selected, the exchange updateWS runs with an application's web service, relaying
     /// its requests to the host.
     /// </summary>
     public class UpdateTests
