@@ -310,7 +310,7 @@ namespace QBWebConnector
         {
             str = "Use file menu - enable logging or right click on the QBWebConnector system tray icon to enable logging.";
         }
-        SW.WriteLine(myProductName + " " + myProductVersion+ " has been initialized with its logging status to level = " + level.ToString() + ".\n" + str);
+        SW.WriteLine(myProductName + " " + myProductVersion+ " has been initialized with its logging status to level = " + level + ".\n" + str);
         SW.WriteLine("");
         SW.Close();
 

@@ -35,7 +35,7 @@ namespace QBWebConnector
             String[] value_names = product.GetValueNames();
             foreach (String value_name in value_names)
             {
-                if (value_name.ToString().Equals("HaveMK"))
+                if (value_name.Equals("HaveMK"))
                 {
                     HaveMK = true;
                     break;
@@ -184,7 +184,7 @@ namespace QBWebConnector
                 {
                     if (appKey != null)
                         appKey.Close();
-                    appKey = ConnectedApp.OpenSubKey(appNames[i].ToString(), true);
+                    appKey = ConnectedApp.OpenSubKey(appNames[i], true);
                     appKey.SetValue("saveThisPassword", "True");
                 }
             }
@@ -218,7 +218,7 @@ namespace QBWebConnector
                 {
                     if (onePath != null)
                         onePath.Close();
-                    onePath = ConnectedApp.OpenSubKey(apps[i].ToString(), true);
+                    onePath = ConnectedApp.OpenSubKey(apps[i], true);
                     String[] value_names = onePath.GetValueNames();
                     foreach (String value_name in value_names)
                     {
@@ -229,7 +229,7 @@ namespace QBWebConnector
                             password = decryptWithKey(encryptedPassword, oldMKey);
                             if (password.Equals(""))
                             {
-                                Logger.getLogger().log("setAllPasswordsWithNewKey()", "for app '" +apps[i].ToString()+ "' password decrypted with oldMKey is empty");
+                                Logger.getLogger().log("setAllPasswordsWithNewKey()", "for app '" +apps[i]+ "' password decrypted with oldMKey is empty");
                                 success = false;
                                 // The logger closed its own handles on these keys, which under Mono's
                                 // registry ends ConnectedApp too: reopen it.
@@ -654,7 +654,7 @@ namespace QBWebConnector
             RegistryKey path = product.OpenSubKey(AppName,true);
             foreach (String value_name in path.GetValueNames())
             {
-                if (value_name.ToString().Equals("Password"))
+                if (value_name.Equals("Password"))
                 {
                     encryptedPassword = path.GetValue("Password").ToString();
                     passwordToUse = decryptWithKey(encryptedPassword, masterKey);
@@ -786,7 +786,7 @@ namespace QBWebConnector
                 {
                     if (appKey != null)
                         appKey.Close();
-                    appKey = ConnectedApp.OpenSubKey(appNames[i].ToString(), true);
+                    appKey = ConnectedApp.OpenSubKey(appNames[i], true);
 
                     //Clear any stored passwords
                     String[] value_names = appKey.GetValueNames();

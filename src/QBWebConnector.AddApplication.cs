@@ -37,7 +37,7 @@ namespace QBWebConnector
                 bool foundApp = false;
                 for (int i = 0; i < apps.Length; i++)
                 {
-                    if (apps[i].ToString().Equals(QWC.AppName))
+                    if (apps[i].Equals(QWC.AppName))
                     {
                         Logger.getLogger().log("AddToRegistry()", "This webservice exists in registry. Overwriting with app data from QWC.");
                         lblstatus.Text = "This webservice exists in registry. Overwriting with app data from QWC.";
@@ -600,7 +600,7 @@ namespace QBWebConnector
                     string node = null;
                     foreach (XmlNode nd in XARET)
                     {
-                        node = nd.Name.ToString().ToUpper().Trim(); //gets the name of the node
+                        node = nd.Name.ToUpper().Trim(); //gets the name of the node
                         if (node.Equals("OWNERID"))
                         {
                             string foundOwnerID = nd.InnerText;
@@ -649,7 +649,7 @@ namespace QBWebConnector
                     string node = null;
                     foreach (XmlNode nd in XARET)
                     {
-                        node = nd.Name.ToString().ToUpper().Trim(); //gets the name of the node
+                        node = nd.Name.ToUpper().Trim(); //gets the name of the node
                         if (node.Equals("OWNERID"))
                         {
                             string foundOwnerID = nd.InnerText;
@@ -779,8 +779,8 @@ namespace QBWebConnector
                 // this phrase would not match and would fall through to the -1 path.
                 if (statusCode == 1 && statusMessage.ToUpper().Trim().IndexOf("DID NOT FIND A MATCHING OBJECT") > 0)
                 {
-                    Logger.getLogger().log("findFileIDinQB()", "Status message: " + statusMessage.ToString());
-                    lblstatus.Text = "Status message: " + statusMessage.ToString();
+                    Logger.getLogger().log("findFileIDinQB()", "Status message: " + statusMessage);
+                    lblstatus.Text = "Status message: " + statusMessage;
                     lblstatus.Refresh();
                     // The session and connection are left open here, so registerFileIDinQB can
                     // reuse strTicket for the insert without reconnecting.
@@ -812,8 +812,8 @@ namespace QBWebConnector
             }
             catch (System.Exception exc)
             {
-                Logger.getLogger().log("findFileIDinQB()", "QBWC1025: " + exc.Message.ToString() + "\nExiting the application");
-                lblstatus.Text = "QBWC1025: " + exc.Message.ToString() + "\nExiting the application";
+                Logger.getLogger().log("findFileIDinQB()", "QBWC1025: " + exc.Message + "\nExiting the application");
+                lblstatus.Text = "QBWC1025: " + exc.Message + "\nExiting the application";
                 lblstatus.Refresh();
                 
 

@@ -42,10 +42,10 @@ namespace QBWebConnector
 				{
 					// Names are compared trimmed and case-insensitively. The subkey is then opened
 					// by appName, which relies on registry key names being case-insensitive.
-					if (appsList[i].ToUpper().Trim().Equals(appName.ToString().ToUpper().Trim()))
+					if (appsList[i].ToUpper().Trim().Equals(appName.ToUpper().Trim()))
 					{
 						exist = true;
-						appKeyValue = scheduler.OpenSubKey(appName.ToString(), true);
+						appKeyValue = scheduler.OpenSubKey(appName, true);
 						// Enabled is stored as the string "true" or "false", not as a DWORD.
 						// Convert.ToBoolean accepts only those words in any case, and a missing
 						// value counts as "false".
@@ -100,7 +100,7 @@ namespace QBWebConnector
 						// The interval text is read before the cell is reformatted. Non-blank text
 						// means the row already had an interval, which decides whether a new
 						// schedule is written below.
-						String interval = gridControl1[rowindex, 4].Text.ToString();
+						String interval = gridControl1[rowindex, 4].Text;
 						gridControl1[rowindex, 4].CellType = GridCellTypeName.NumericUpDown;
 						gridControl1[rowindex, 4].CellAppearance = GridCellAppearance.Sunken;
 						gridControl1[rowindex, 4].BorderMargins.Left = 10;
@@ -183,9 +183,9 @@ namespace QBWebConnector
 								System.DateTime Base = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
 
 								System.DateTime ttime_lastRun =
-									Base.AddSeconds(System.Convert.ToDouble(time_lastRun.ToString()));
+									Base.AddSeconds(System.Convert.ToDouble(time_lastRun));
 								System.DateTime ttime_nextRun =
-									Base.AddSeconds(System.Convert.ToDouble(time_nextRun.ToString()));
+									Base.AddSeconds(System.Convert.ToDouble(time_nextRun));
 								time_lastRun = ttime_lastRun.ToString();
 								time_nextRun = ttime_nextRun.ToString();
 							}
@@ -261,7 +261,7 @@ namespace QBWebConnector
 					gridControl1.CurrentCell.MoveTo(rowindex, 3);
 					gridControl1.CurrentCell.MoveTo(rowindex, 4);
 
-					String interval = gridControl1[rowindex, 4].Text.ToString();
+					String interval = gridControl1[rowindex, 4].Text;
 
 					if (!interval.Trim().Equals("")) // start the scheduling right away
 						// we only reset the actual interval value  in gridcontrol
@@ -313,9 +313,9 @@ namespace QBWebConnector
 						System.DateTime Base = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
 
 						System.DateTime ttime_lastRun =
-							Base.AddSeconds(System.Convert.ToDouble(time_lastRun.ToString()));
+							Base.AddSeconds(System.Convert.ToDouble(time_lastRun));
 						System.DateTime ttime_nextRun =
-							Base.AddSeconds(System.Convert.ToDouble(time_nextRun.ToString()));
+							Base.AddSeconds(System.Convert.ToDouble(time_nextRun));
 						time_lastRun = ttime_lastRun.ToString();
 						time_nextRun = ttime_nextRun.ToString();
 					}

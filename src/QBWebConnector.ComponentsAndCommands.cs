@@ -427,7 +427,7 @@ namespace QBWebConnector
                 // Only the first matching row is updated; the break stops at it.
                 string strAppName = getAppNameFromRTFText(gridControl1[j, 2].Text);
 
-                if (strAppName.ToString().ToUpper().Trim().Equals(appName.ToString().ToUpper().Trim()))
+                if (strAppName.ToUpper().Trim().Equals(appName.ToUpper().Trim()))
                 {
                     // This creates the vendor key under Software if it is missing, so the
                     // OpenSubKey calls below can find it. The product key under it is only opened,
@@ -447,7 +447,7 @@ namespace QBWebConnector
                         // without regard to case.
                         if (sub[i].ToUpper().Equals("SCHEDULER") == false && sub[i].ToUpper().Equals("VERSION") == false)
                         {
-                            if (sub[i].ToUpper().Equals(appName.ToString().ToUpper()))
+                            if (sub[i].ToUpper().Equals(appName.ToUpper()))
                             {
                                 rApp = rQBWC.OpenSubKey(appName, true);
                                 // Slr and Llr keep the short and long last result, so they survive
@@ -471,7 +471,7 @@ namespace QBWebConnector
                     // The length test uses the trimmed text, but the cut is made on the untrimmed
                     // text. A 100-character result becomes its first 70 characters plus "...", 73
                     // in all.
-                    if (lastRes.ToString().Trim().Length > 70)
+                    if (lastRes.Trim().Length > 70)
                     {
                         lastRes = lastRes.Substring(0, 70) + "...";
                     }
@@ -494,7 +494,7 @@ namespace QBWebConnector
             string cfstatus = null;
             // Only a status of "ERR" (any case, trimmed) shows the result in red. Every other
             // status, including an empty one, shows it in green.
-            if (status.ToString().ToUpper().Trim().Equals("ERR"))
+            if (status.ToUpper().Trim().Equals("ERR"))
             {
                 cfstatus = "\\cf3 ";
             }
@@ -595,7 +595,7 @@ namespace QBWebConnector
             // the form is disposed.
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
-                if (gridControl1[i, 3].Text.ToString().Equals("1") == true)
+                if (gridControl1[i, 3].Text.Equals("1") == true)
                 {
                     exitQBWC = true;
                     break;
@@ -605,7 +605,7 @@ namespace QBWebConnector
             {
                 string msg;
                 msg = "There are scheduled jobs. Web Connector will not be able to run these jobs if you exit (Error code QBWC1020). Do you still want to exit?";
-                DialogResult res = MessageBox.Show(this, msg, productLongName.ToString(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                DialogResult res = MessageBox.Show(this, msg, productLongName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (res == DialogResult.Yes)
                 {
                     // Disposing the main form ends the application. Answering No leaves everything
@@ -651,10 +651,10 @@ namespace QBWebConnector
             double sJ = 0;
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
-                if (gridControl1[i, 4].Text.ToString().Equals("") == false)
+                if (gridControl1[i, 4].Text.Equals("") == false)
                 {
                     // The cell shows minutes or "Real Time"; getActualInterval reads both.
-                    sJ = getActualInterval(getAppNameFromRTFText(gridControl1[i, 2].Text), gridControl1[i, 4].Text.ToString().Trim());
+                    sJ = getActualInterval(getAppNameFromRTFText(gridControl1[i, 2].Text), gridControl1[i, 4].Text.Trim());
                 }
                 if (sJ > 0)
                 {
@@ -666,7 +666,7 @@ namespace QBWebConnector
             {
                 string msg;
                 msg = "There are scheduled jobs. Web Connector will not be able to run these jobs if you exit (Error code QBWC1020). Do you still want to exit?";
-                DialogResult res = MessageBox.Show(this, msg, productLongName.ToString(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                DialogResult res = MessageBox.Show(this, msg, productLongName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (res == DialogResult.Yes)
                 {
                     this.Dispose();
@@ -751,7 +751,7 @@ namespace QBWebConnector
             if (openFileDialog1.ShowDialog() == DialogResult.OK)
             {
                 string[] args = new string[1];
-                args[0] = openFileDialog1.FileName.ToString();
+                args[0] = openFileDialog1.FileName;
 
                 if (processArgs(args))
                 {
@@ -1035,7 +1035,7 @@ namespace QBWebConnector
                         {
                             // Key names are compared ignoring case, as the registry itself
                             // does (Mono's hands them back in lower case).
-                            if (sub[i].ToString().ToUpper().Equals(QWC.AppName.ToUpper()))
+                            if (sub[i].ToUpper().Equals(QWC.AppName.ToUpper()))
                             {
                                 appExists = true;
                             }

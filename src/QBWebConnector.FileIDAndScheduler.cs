@@ -65,7 +65,7 @@ namespace QBWebConnector
                     DataExtDefAddRqElement.SetAttribute("requestID", "1");
                     XmlElement DataExtDefAddElement = doc.CreateElement("DataExtDefAdd");
                     DataExtDefAddRqElement.AppendChild(DataExtDefAddElement);
-                    DataExtDefAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID.ToString();
+                    DataExtDefAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID;
                     DataExtDefAddElement.AppendChild(doc.CreateElement("DataExtName")).InnerText = "FileID";
                     // STR255TYPE makes the extension a string field, so a fileID longer than 255
                     // characters cannot be stored.
@@ -90,7 +90,7 @@ namespace QBWebConnector
                     DataExtDefAddRqElement.SetAttribute("requestID", "1");
                     XmlElement DataExtDefAddElement = doc.CreateElement("DataExtDefAdd");
                     DataExtDefAddRqElement.AppendChild(DataExtDefAddElement);
-                    DataExtDefAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID.ToString();
+                    DataExtDefAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID;
                     DataExtDefAddElement.AppendChild(doc.CreateElement("DataExtName")).InnerText = "FileID";
                     DataExtDefAddElement.AppendChild(doc.CreateElement("DataExtType")).InnerText = "STR255TYPE";
                     DataExtDefAddElement.AppendChild(doc.CreateElement("AssignToObject")).InnerText = "Company";
@@ -169,10 +169,10 @@ namespace QBWebConnector
                     DataExtAddRqElement.SetAttribute("requestID", "1");
                     XmlElement DataExtAddElement = doc.CreateElement("DataExtAdd");
                     DataExtAddRqElement.AppendChild(DataExtAddElement);
-                    DataExtAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID.ToString();
+                    DataExtAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID;
                     DataExtAddElement.AppendChild(doc.CreateElement("DataExtName")).InnerText = "FileID";
                     DataExtAddElement.AppendChild(doc.CreateElement("OtherDataExtType")).InnerText = "Company";
-                    DataExtAddElement.AppendChild(doc.CreateElement("DataExtValue")).InnerText = fileID.ToString();
+                    DataExtAddElement.AppendChild(doc.CreateElement("DataExtValue")).InnerText = fileID;
 
                     strAdd = doc.OuterXml;
 
@@ -240,10 +240,10 @@ namespace QBWebConnector
                     DataExtAddRqElement.SetAttribute("requestID", "1");
                     XmlElement DataExtAddElement = doc.CreateElement("DataExtAdd");
                     DataExtAddRqElement.AppendChild(DataExtAddElement);
-                    DataExtAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID.ToString();
+                    DataExtAddElement.AppendChild(doc.CreateElement("OwnerID")).InnerText = ownerID;
                     DataExtAddElement.AppendChild(doc.CreateElement("DataExtName")).InnerText = "FileID";
                     DataExtAddElement.AppendChild(doc.CreateElement("OtherDataExtType")).InnerText = "Company";
-                    DataExtAddElement.AppendChild(doc.CreateElement("DataExtValue")).InnerText = fileID.ToString();
+                    DataExtAddElement.AppendChild(doc.CreateElement("DataExtValue")).InnerText = fileID;
 
                     strAdd = doc.OuterXml;
 
@@ -324,9 +324,9 @@ namespace QBWebConnector
             }
             catch (Exception qbe) 
             {
-                Logger.getLogger().log("registerFileIDinQB()", "QBWC1027: " + qbe.Message.ToString() + "\nExiting the application");
+                Logger.getLogger().log("registerFileIDinQB()", "QBWC1027: " + qbe.Message + "\nExiting the application");
 
-                lblstatus.Text = "QBWC1027: " + qbe.Message.ToString() + "\nExiting the application";
+                lblstatus.Text = "QBWC1027: " + qbe.Message + "\nExiting the application";
 
                 // Ending the session is attempted only when booSessionBegun is set. Otherwise the
                 // method returns false without touching the processor.
@@ -410,7 +410,7 @@ namespace QBWebConnector
 				string [] appList = getAppNamesFromRegistry(false);
 				bool found = false;
 				for(int i=0; i < appList.Length; i++){
-					if(appList.GetValue(i).ToString().ToUpper().Equals(wsName.ToString().ToUpper())){
+					if(appList.GetValue(i).ToString().ToUpper().Equals(wsName.ToUpper())){
 						found = true;
 						break;
 					}
@@ -450,11 +450,11 @@ namespace QBWebConnector
 					bool passwordExists = (appPassword != null && appPassword != "");
 					if(!passwordExists)
                     {
-                        lblstatus.Text = "QBWC1030: Password is not available for application named '" + appName.ToString() + "'. Please set password for this application.";
+                        lblstatus.Text = "QBWC1030: Password is not available for application named '" + appName + "'. Please set password for this application.";
 						lblstatus.Refresh();
 
-                        Logger.getLogger().log("updateThisSchedWS()", "QBWC1030: Password is not available for application named '" + appName.ToString() + "'. Please set password for this application.");
-						setLastResult(appName.ToString(),"Password required","QBWC1030: Please enter password","MSG");
+                        Logger.getLogger().log("updateThisSchedWS()", "QBWC1030: Password is not available for application named '" + appName + "'. Please set password for this application.");
+						setLastResult(appName,"Password required","QBWC1030: Please enter password","MSG");
 					} 
 					Logger.getLogger().log("updateThisSchedWS()", "----------------------------- Password management - Ended -----------------------------");
 						
@@ -475,7 +475,7 @@ namespace QBWebConnector
 							int nextRunSS = lastRun + intervalInSec;
 							System.DateTime dt1 = new System.DateTime(2000, 1, 1, 12,0,0,0);
 							System.DateTime nextRunDT = dt1.AddSeconds(Convert.ToDouble(nextRunSS.ToString()));
-							string nextrunts = nextRunDT.ToLongTimeString().ToString();
+							string nextrunts = nextRunDT.ToLongTimeString();
                             msg = DateTime.Now.ToString() + " - Application '" + appName + "' has just exchanged data with QuickBooks successfully.  Next update at " + nextrunts;
 
                             lblstatus.Text = msg;
@@ -513,7 +513,7 @@ namespace QBWebConnector
             String interval = null;
             for (int i = 0; i < appNames.Length; i++)
             {
-                appName = appNames[i].ToString();
+                appName = appNames[i];
                 interval = getAppParameterFromRegistry(appName, true, "Interval");
                 if (interval != null)
                 {
@@ -707,7 +707,7 @@ namespace QBWebConnector
 				// Grid rows are 1-based, and column 2 holds the application name inside RTF. Only
 				// the first matching row is updated.
 				string appname = getAppNameFromRTFText(gridControl1[i,2].Text);
-				if(appname.ToString().ToUpper().Trim().Equals(appName.ToString().ToUpper().Trim())){
+				if(appname.ToUpper().Trim().Equals(appName.ToUpper().Trim())){
                     // A next run at or before the reference time, shown as 0 or negative seconds,
                     // shows no times and leaves out the "Next run" line.
                     if (Convert.ToDouble(temp2) > 0)
@@ -755,7 +755,7 @@ namespace QBWebConnector
 			intuitKey.Close();
 			swKey.Close();
 
-            lblstatus.Text = "Scheduling has been enabled for application: '" + appName.ToString() + "'. Last and next run time will be updated after the next automatic update.";
+            lblstatus.Text = "Scheduling has been enabled for application: '" + appName + "'. Last and next run time will be updated after the next automatic update.";
 			lblstatus.Refresh();
 		}
 

@@ -143,11 +143,11 @@ namespace QBWebConnector
 					break;
 				}
 				// Only column 0 decides whether a row is kept.
-				output = input[x, 0].ToString().Trim().ToUpper();
+				output = input[x, 0].Trim().ToUpper();
 				if (output.Equals("")) {
 					
 				} else {
-					tempArray[i, 0] = input[x, 0].ToString();
+					tempArray[i, 0] = input[x, 0];
 					tempArray[i, 1] = input[x, 1];
 					tempArray[i, 2] = input[x, 2];
 					tempArray[i, 3] = input[x, 3];
@@ -465,7 +465,7 @@ namespace QBWebConnector
 		{
 			string input = "" ;
 
-			if (verb.ToString().ToUpper().Equals("GET"))
+			if (verb.ToUpper().Equals("GET"))
 			{
 				HttpWebRequest webReq = null;
 				HttpWebResponse webResponse = null;
@@ -523,7 +523,7 @@ namespace QBWebConnector
 					input = "";
 				}
 			}
-			if (verb.ToString().ToUpper().Equals("POST"))
+			if (verb.ToUpper().Equals("POST"))
 			{
 				try 
 				{

@@ -125,7 +125,7 @@ namespace QBWebConnector
 			RegistryKey current = Registry.CurrentUser.OpenSubKey("Software",true);
 			RegistryKey intuit = current.OpenSubKey("Intuit",true);
 			RegistryKey app = intuit.OpenSubKey(productName,true);
-			app.SetValue("CurrentWebServiceName",appName.ToString());
+			app.SetValue("CurrentWebServiceName",appName);
 			app.Close();
 			intuit.Close();
 			current.Close();
@@ -141,7 +141,7 @@ namespace QBWebConnector
 			RegistryKey current = Registry.CurrentUser.OpenSubKey("Software",true);
 			RegistryKey intuit = current.OpenSubKey("Intuit",true);
 			RegistryKey app = intuit.OpenSubKey(productName,true);
-			app.SetValue("CurrentWebServiceSessionTicket",wcTicket.ToString());
+			app.SetValue("CurrentWebServiceSessionTicket",wcTicket);
 			app.Close();
 			intuit.Close();
 			current.Close();
@@ -207,7 +207,7 @@ namespace QBWebConnector
 			// beside it.
 			for(int i=0;i<valueNames.Length;i++)
 			{
-				if(valueNames[i].ToString().Equals("MaxConnRetries"))
+				if(valueNames[i].Equals("MaxConnRetries"))
 				{
 					maxConnRetryIsDefined = true;
 				}
@@ -291,7 +291,7 @@ namespace QBWebConnector
                     if (Convert.ToString(rKeyAppName.GetValue("Enabled")).ToUpper().Trim().Equals("TRUE"))
                     {
                         x = x + 1;
-                        appNextRun[x, 0] = appName.ToString();
+                        appNextRun[x, 0] = appName;
                         appNextRun[x, 1] = rKeyAppName.GetValue("NextRun").ToString();
                     }
 
@@ -568,7 +568,7 @@ namespace QBWebConnector
                                 string resNode = null;
                                 foreach (XmlNode re in resultParameters)
                                 {
-                                    resNode = re.Name.ToString().ToUpper().Trim();
+                                    resNode = re.Name.ToUpper().Trim();
                                     if (resNode.Equals("SUPPORTEDQBXMLVERSION"))
                                     {
                                         str = re.InnerText;
@@ -650,7 +650,7 @@ namespace QBWebConnector
                 // The name is stored only when one of the two types matched. If the call throws,
                 // null is returned and nothing is stored.
                 if (fileName != null)
-                    setAppParameterInRegistry(appName, false, "CompanyFileName", fileName.ToString());
+                    setAppParameterInRegistry(appName, false, "CompanyFileName", fileName);
             }
             catch (Exception e)
             {
@@ -740,22 +740,22 @@ namespace QBWebConnector
                 // null.
                 for (int i = 0; i < buf.Length; i++)
                 {
-                    if (buf[i].ToString().Equals("CA2.0"))
+                    if (buf[i].Equals("CA2.0"))
                     {
                         qbNatlImpl = "CA";
                         break;
                     }
-                    else if (buf[i].ToString().Equals("UK2.0"))
+                    else if (buf[i].Equals("UK2.0"))
                     {
                         qbNatlImpl = "UK";
                         break;
                     }
-                    else if (buf[i].ToString().Equals("OZ2.0"))
+                    else if (buf[i].Equals("OZ2.0"))
                     {
                         qbNatlImpl = "AU";
                         break;
                     }
-                    else if (buf[i].ToString().Equals("AU3.0"))
+                    else if (buf[i].Equals("AU3.0"))
                     {
                         qbNatlImpl = "AU";
                         break;
@@ -880,7 +880,7 @@ namespace QBWebConnector
                                 {
                                     if (re.Name.Equals("SupportedQBXMLVersion"))
                                     {
-                                        str = re.InnerText.ToString();
+                                        str = re.InnerText;
                                     }
                                 }
                             }

@@ -29,9 +29,9 @@ namespace QBWebConnector
                     // Order matters here: the update runs first, then setNextRunTime stamps
                     // LastRun/NextRun from the current clock, then the status label reads the new
                     // NextRun back from the registry.
-                    this.updateThisSchedWS(wsListForSched[i, 0].ToString());
-                    this.setNextRunTime(wsListForSched[i, 0].ToString());
-                    this.refreshlblstatus(wsListForSched[i, 0].ToString());
+                    this.updateThisSchedWS(wsListForSched[i, 0]);
+                    this.setNextRunTime(wsListForSched[i, 0]);
+                    this.refreshlblstatus(wsListForSched[i, 0]);
                 }
             }
             // Re-read from the registry rather than reuse the earlier array, because the updates
@@ -111,7 +111,7 @@ namespace QBWebConnector
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
                 string appName = this.getAppNameFromRTFText(gridControl1[i, 2].Text);
-                if (appName.ToString().ToUpper().Trim().Equals(wsName.ToString().ToUpper().Trim()))
+                if (appName.ToUpper().Trim().Equals(wsName.ToUpper().Trim()))
                 {
                     if (System.Convert.ToDouble(next) > 0)
                     {
@@ -214,17 +214,17 @@ namespace QBWebConnector
             string[] subkeys = schedulerKey.GetSubKeyNames();
             foreach (string subkey in subkeys)
             {
-                if (subkey.ToUpper().Trim().Equals(AppName.ToString().ToUpper().Trim()))
+                if (subkey.ToUpper().Trim().Equals(AppName.ToUpper().Trim()))
                 {
                     appinreg = true;
-                    Microsoft.Win32.RegistryKey appSchedKey = schedulerKey.OpenSubKey(AppName.ToString(), true);
+                    Microsoft.Win32.RegistryKey appSchedKey = schedulerKey.OpenSubKey(AppName, true);
                     // An unchanged value is still written back; the flag only suppresses the
                     // status and log message.
                     if (interval.Equals(Convert.ToString(appSchedKey.GetValue("IntervalInSeconds")).Trim()))
                     {
                         valueChanged = false;
                     }
-                    appSchedKey.SetValue("IntervalInSeconds", interval.ToString());
+                    appSchedKey.SetValue("IntervalInSeconds", interval);
                     appSchedKey.Close();
                     break;
                 }
@@ -233,16 +233,16 @@ namespace QBWebConnector
             {
                 if (valueChanged)
                 {
-                    lblstatus.Text = "New interval has been set for '" + AppName.ToString() + "'";
+                    lblstatus.Text = "New interval has been set for '" + AppName + "'";
                     lblstatus.Refresh();
                     Logger.getLogger().log("setInterval()",
-                        "New interval has been set for '" + AppName.ToString() + "'");
+                        "New interval has been set for '" + AppName + "'");
                 }
                 retbool = true;
             }
             else
             {
-                lblstatus.Text = "New interval cannot be set for '" + AppName.ToString()
+                lblstatus.Text = "New interval cannot be set for '" + AppName
                     + "' because the application does not have scheduling enabled. Click set to enable scheduling.";
                 lblstatus.Refresh();
                 retbool = false;
@@ -256,18 +256,18 @@ namespace QBWebConnector
         public bool setMinIntervalInSeconds(string AppName, string minIntervalInSeconds)
         {
             bool retbool = false;
-            retbool = setAppParameterInRegistry(AppName, true, "MinIntervalInSeconds", minIntervalInSeconds.ToString());
+            retbool = setAppParameterInRegistry(AppName, true, "MinIntervalInSeconds", minIntervalInSeconds);
             if (retbool)
             {
                 Logger.getLogger().log("setMinIntervalInSeconds()",
                     "MinIntervalInSeconds has been set for '"
-                    + AppName.ToString()
-                    + "' to = " + minIntervalInSeconds.ToString());
+                    + AppName
+                    + "' to = " + minIntervalInSeconds);
             }
             else
             {
                 Logger.getLogger().log("setMinIntervalInSeconds()",
-                    "MinIntervalInSeconds cannot be set for '" + AppName.ToString() + "'");
+                    "MinIntervalInSeconds cannot be set for '" + AppName + "'");
             }
             return retbool;
         }
@@ -335,7 +335,7 @@ namespace QBWebConnector
             for (int i = 1; i <= this.gridControl1.RowCount; i++)
             {
                 string row_appName = this.getAppNameFromRTFText(this.gridControl1[i, 2].Text);
-                if (row_appName.ToString().ToUpper().Trim().Equals(appName.ToString().ToUpper().Trim()))
+                if (row_appName.ToUpper().Trim().Equals(appName.ToUpper().Trim()))
                 {
                     interval = interval / 60;
                     this.gridControl1[i, 4].Text = interval.ToString();
@@ -346,7 +346,7 @@ namespace QBWebConnector
         public bool setSecondsToWait(string AppName, string secondsToWait)
         {
             bool retbool = false;
-            retbool = setAppParameterInRegistry(AppName, true, "SecondsToWait", secondsToWait.ToString());
+            retbool = setAppParameterInRegistry(AppName, true, "SecondsToWait", secondsToWait);
             if (retbool)
             {
                 // A value of zero or less is logged as a reset, which is how setNextRunTime clears
@@ -355,21 +355,21 @@ namespace QBWebConnector
                 {
                     Logger.getLogger().log("setSecondsToWait()",
                         "SecondsToWait has been set for '"
-                        + AppName.ToString()
-                        + "' to = " + secondsToWait.ToString());
+                        + AppName
+                        + "' to = " + secondsToWait);
                 }
                 else
                 {
                     Logger.getLogger().log("setSecondsToWait()",
                         "SecondsToWait has been reset for '"
-                        + AppName.ToString()
-                        + "' to = " + secondsToWait.ToString());
+                        + AppName
+                        + "' to = " + secondsToWait);
                 }
             }
             else
             {
                 Logger.getLogger().log("setSecondsToWait()",
-                    "SecondsToWait could not be set for '" + AppName.ToString() + "'");
+                    "SecondsToWait could not be set for '" + AppName + "'");
             }
             return retbool;
         }
@@ -383,7 +383,7 @@ namespace QBWebConnector
         {
             // Appends the next-run time only once; if the label already contains "Next update at",
             // it is left unchanged.
-            if (lblstatus.Text.ToString().IndexOf("Next update at") < 0)
+            if (lblstatus.Text.IndexOf("Next update at") < 0)
             {
                 DateTime basedt;
                 basedt = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
@@ -430,7 +430,7 @@ namespace QBWebConnector
                 {
                     int rowindex = gcc.RowIndex;
                     int colindex = gcc.ColIndex;
-                    string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex,2].Text.ToString());
+                    string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex,2].Text);
                     gridControl1[rowindex, 6].Text = "BOGUSBOO";
                 }
                 // With nothing selected, one character is selected so the typed key replaces it
@@ -452,7 +452,7 @@ namespace QBWebConnector
 				MessageBox.Show(this, "Only number is allowed for Every _ Min value.",
 					QBWebConnector.productName + " " + QBWebConnector.productVersion,
 					MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            string st_appName = this.getAppNameFromRTFText(gridControl1[gcc.RowIndex,2].Text.ToString());
+                            string st_appName = this.getAppNameFromRTFText(gridControl1[gcc.RowIndex,2].Text);
                             gridControl1[gcc.RowIndex, 4].Text = Convert.ToString(getInterval(st_appName)/60);
 			}
 		}
@@ -475,7 +475,7 @@ namespace QBWebConnector
             if (colindex == 6)
             {
                 //QB password field
-                string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text.ToString());
+                string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
                 // Clicking the Password cell clears it and allows editing. An empty cell is then
                 // ignored by the CellsChanged handler.
                 gridControl1[rowindex, 6].Text = "";
@@ -488,7 +488,7 @@ namespace QBWebConnector
             if (colindex == 5)
             {
                 colindex = e.ColIndex;
-                string appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text.ToString());
+                string appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
                 string lastResult = null;
                 string lastRunTime = null;
                 string appSupport = null;
@@ -505,7 +505,7 @@ namespace QBWebConnector
                     // excluded. The match ignores case but not surrounding spaces.
                     if (!reg_apps[i].ToUpper().Equals("SCHEDULER")
                         && !reg_apps[i].ToUpper().Equals("VERSION")
-                        && reg_apps[i].ToUpper().Equals(appName.ToString().ToUpper()))
+                        && reg_apps[i].ToUpper().Equals(appName.ToUpper()))
                     {
                         apikey = appkey.OpenSubKey(appName, true);
                         lastResult = apikey.GetValue("Slr").ToString();
@@ -649,9 +649,9 @@ namespace QBWebConnector
                         Microsoft.Win32.RegistryKey appSchedKey = null;
                         for (int i = 0; i < subkeys.Length; i++)
                         {
-                            if (subkeys[i].ToUpper().Trim().Equals(st_appName.ToString().ToUpper().Trim()))
+                            if (subkeys[i].ToUpper().Trim().Equals(st_appName.ToUpper().Trim()))
                             {
-                                appSchedKey = schedulerKey.OpenSubKey(st_appName.ToString(), true);
+                                appSchedKey = schedulerKey.OpenSubKey(st_appName, true);
                                 ret_int = System.Convert.ToInt32(appSchedKey.GetValue("IntervalInSeconds").ToString());
                                 lblstatus.Text = "Fetched last stored interval for " + st_appName;
                                 lblstatus.Refresh();
@@ -684,14 +684,14 @@ namespace QBWebConnector
             {
                 int rowindex = e.RowIndex;
                 int colindex = e.ColIndex;
-                string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text.ToString());
+                string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
                 string st_alert = null;
                 st_alert = "QBWebConnector will remove this application. It will no longer exchange data with QuickBooks.";
                 st_alert += "\r\n\r\n";
                 st_alert += "Remove this application?";
                 st_alert += "\r\n\r\n";
                 DialogResult result;
-                result = MessageBox.Show(this, st_alert,QBWebConnector.productLongName.ToString(),MessageBoxButtons.YesNo,MessageBoxIcon.Question);
+                result = MessageBox.Show(this, st_alert,QBWebConnector.productLongName,MessageBoxButtons.YesNo,MessageBoxIcon.Question);
                 if (result == DialogResult.Yes)
                 {
                     Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
@@ -702,7 +702,7 @@ namespace QBWebConnector
                     bool found = false;
                     for (int i = 0; i < subkeys.Length; i++)
                     {
-                        if (subkeys[i].ToString().ToUpper().Equals(st_appName.ToString().ToUpper()))
+                        if (subkeys[i].ToUpper().Equals(st_appName.ToUpper()))
                         {
                             // The application key is deleted before its Scheduler entry. If no
                             // Scheduler key exists, OpenSubKey returns null and the next line
@@ -712,7 +712,7 @@ namespace QBWebConnector
                             subkeys = schedulerKey.GetSubKeyNames();
                             for (int j = 0; j < subkeys.Length; j++)
                             {
-                                if (subkeys[j].ToString().ToUpper().Equals(st_appName.ToString().ToUpper()))
+                                if (subkeys[j].ToUpper().Equals(st_appName.ToUpper()))
                                 {
                                     schedulerKey.DeleteSubKeyTree(st_appName);
                                 }
@@ -721,9 +721,9 @@ namespace QBWebConnector
                             this.gridControl1.Rows.RemoveRange(rowindex, rowindex);
                             Logger.getLogger().log("gridCntrol1_CellButtonClicked()", 
                                 "Application " + 
-                                st_appName.ToString() + 
+                                st_appName + 
                                 " has been removed.");
-                            lblstatus.Text = "Application " + st_appName.ToString() + " has been removed.";
+                            lblstatus.Text = "Application " + st_appName + " has been removed.";
                             lblstatus.Refresh();
                             found = true;
                             schedulerKey.Close();
@@ -736,12 +736,12 @@ namespace QBWebConnector
                     {
                         Logger.getLogger().log("gridCntrol1_CellButtonClicked()",
                             "QBWC1011: " + "Application named '" +
-                            st_appName.ToString() + "' does not exist in registry." +
+                            st_appName + "' does not exist in registry." +
                             " It is possible that the view and registry is out of sync." +
                             " Restart QuickBooks WebConnector"
                             );
                         lblstatus.Text = "QBWC1011: " + "Application named '" +
-                            st_appName.ToString() + "' does not exist in registry." +
+                            st_appName + "' does not exist in registry." +
                             " It is possible that the view and registry is out of sync." +
                             " Restart QuickBooks WebConnector";
                         lblstatus.Refresh();

@@ -372,7 +372,7 @@ namespace QBWebConnector
             string versionRet = null;
             try
             {
-                Logger.getLogger().log("updateWS()", "Calling clientVersion() with following parameter:<productVersion=\"" + productVersion.ToString() + "\">");
+                Logger.getLogger().log("updateWS()", "Calling clientVersion() with following parameter:<productVersion=\"" + productVersion + "\">");
                 versionRet = ws.clientVersion(productVersion);
                 Logger.getLogger().log("updateWS()", "Received from clientVersion() following parameter:<clientVersionRet=\"" + versionRet + "\">");
                 // A null or empty reply means the application accepts this connector version.

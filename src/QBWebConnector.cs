@@ -302,7 +302,7 @@ namespace QBWebConnector
                 int rowN = 1;
                 for (int i=0; i< allAppNames.Length; i++)
                 {
-                    if (LoadThisWS(allAppNames[i].ToString(), rowN))
+                    if (LoadThisWS(allAppNames[i], rowN))
                     {
                         rowN++;
                     }
@@ -543,7 +543,7 @@ namespace QBWebConnector
 
             // Any Enabled value other than "true", in any case and with surrounding spaces
             // ignored, leaves the schedule checkbox unticked.
-            if (enabled.ToString().ToUpper().Trim().Equals("TRUE"))
+            if (enabled.ToUpper().Trim().Equals("TRUE"))
             {
                 gridControl1[row, 3].CellValue = 1;
                 gridControl1[row, 3].Text = "1";
@@ -574,7 +574,7 @@ namespace QBWebConnector
                 gridControl1[row, 4].HorizontalAlignment = GridHorizontalAlignment.Center;
                 gridControl1[row, 4].Font.Size = (float)9;
                 gridControl1[row, 4].Font.Bold = false;
-                gridControl1[row, 4].CellValue = intervalToShow(interval.ToString());
+                gridControl1[row, 4].CellValue = intervalToShow(interval);
                 gridControl1[row, 4].Enabled = true;
                 gridControl1[row, 4].ShowButtons = GridShowButtons.Show;
                 // This keeps the schedule checkbox ticked whenever a valid interval is shown, even
@@ -605,7 +605,7 @@ namespace QBWebConnector
                 DateTime baseTime = new DateTime(2000, 1, 1, 12, 0, 0, 0);
                 DateTime lastRunTime = baseTime.AddSeconds(Convert.ToDouble(lastrun.ToString()));
                 DateTime nextRunTime = baseTime.AddSeconds(Convert.ToDouble(nextrun.ToString()));
-                if (enabled.ToString().ToUpper().Trim().Equals("TRUE"))
+                if (enabled.ToUpper().Trim().Equals("TRUE"))
                 {
                     lastRunDateTime = lastRunTime.ToString();
                     nextRunDateTime = nextRunTime.ToString();
@@ -777,7 +777,7 @@ namespace QBWebConnector
                 //Check if the DNS has been resolved properly
                 if (!DnsResolved("localhost"))
                 {
-                    string errorMessage = "QBWC1035: Application '" + AppName.ToString() +
+                    string errorMessage = "QBWC1035: Application '" + AppName +
                         "' cannot be added. Dns.Resolve(localhost) failed due to Exception. Please see QWCLog.txt for details.";
                     Logger.getLogger().log("AttachWSToGrid()", errorMessage);
                     lblstatus.Text = errorMessage;
@@ -793,7 +793,7 @@ namespace QBWebConnector
                 //the URL is non-local... check for non-routable numbers
                 if (isNonRoutable(AppURL))
                 {
-                    string errorMessage1 = "AppURL ='" + AppURL.ToString() +
+                    string errorMessage1 = "AppURL ='" + AppURL +
                         "' uses non-routable IP address. QBWebConnector will allow access.";
                     Logger.getLogger().log("AttachWSToGrid()", errorMessage1);
                 }
@@ -803,7 +803,7 @@ namespace QBWebConnector
                     if (appUri == null || appUri.Scheme != Uri.UriSchemeHttps)
                     {
                         //the URL has no SSL
-                        string errorMessage2 = "QBWC1010: Application '" + AppName.ToString() +
+                        string errorMessage2 = "QBWC1010: Application '" + AppName +
                             "' cannot be added. For security reasons only SSL (https) based applications are allowed.";
                         Logger.getLogger().log("QBWebConnector(string[] args)", errorMessage2);
                         lblstatus.Text = errorMessage2;
@@ -838,7 +838,7 @@ namespace QBWebConnector
             for (int i = 0; i < allAppNames.Length; i++)
             {
 
-                temp = allAppNames[i].ToString();
+                temp = allAppNames[i];
                 // Entries named "Scheduler" and "Version" are other registry branches, not apps,
                 // so they are skipped when counting.
                 if (!temp.ToUpper().Equals("SCHEDULER") && !temp.ToUpper().Equals("VERSION"))
@@ -925,7 +925,7 @@ namespace QBWebConnector
             Logger.getLogger().log("updateWS()", "Password\t\t= <Masked_For_Security>");
             Logger.getLogger().log("updateWS()", "QbType\t\t= " + qbType);
             Logger.getLogger().log("updateWS()", "SOAPStyle\t= " + SOAPStyle.ToString());
-            Logger.getLogger().log("updateWS()", "OwnerID\t\t= " + ownerID.ToString());
+            Logger.getLogger().log("updateWS()", "OwnerID\t\t= " + ownerID);
             Logger.getLogger().log("updateWS()", "----------------------------------------------");
         }
 		#endregion

@@ -42,7 +42,7 @@ namespace QBWebConnector
 		/// </summary>
 		public void set_lastResultWindow( string appname, string appSupportURL, string slr, string llr ){
 			this.lblHeader.Text += "'" + appname.ToString() + "'";
-			AppName = appname.ToString();
+			AppName = appname;
 			AppSupportURL = appSupportURL.ToString();
 			this.txtBxLastResult.Text = "Message:\r\n" + slr + "\r\n\r\nDescription:\r\n" + llr;
 			this.txtBxLastResult.AppendText("");
@@ -177,7 +177,7 @@ namespace QBWebConnector
 		private void btnContactApplicationSupport_Click(object sender, System.EventArgs e)
 		{
 			// An empty or blank support URL only shows a notice. A null one throws here.
-			if( AppSupportURL.ToString().Trim().Equals("") ){
+			if( AppSupportURL.Trim().Equals("") ){
 				MessageBox.Show("No support url available at this time");
 				return;
 			}
