@@ -270,7 +270,7 @@ namespace QBWebConnector
 			if (this.HasControlValue)
 			{
 				// Stores the RTF, not the plain text, so formatting survives.
-				Grid.Model[RowIndex, ColIndex].CellValue = ((RichTextBox)activeRichTextBox).Rtf;
+				Grid.Model[RowIndex, ColIndex].CellValue = activeRichTextBox.Rtf;
 				Grid.CurrentCell.IsModified = false;
 			}
 

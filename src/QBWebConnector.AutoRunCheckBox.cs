@@ -109,7 +109,7 @@ namespace QBWebConnector
 						gridControl1[rowindex, 4].BorderMargins.Bottom = 15;
 						gridControl1[rowindex, 4].VerticalAlignment = GridVerticalAlignment.Middle;
 						gridControl1[rowindex, 4].HorizontalAlignment = GridHorizontalAlignment.Center;
-						gridControl1[rowindex, 4].Font.Size = 9;
+						gridControl1[rowindex, 4].Font.Size = GlobalConstants.EVERYMIN_FONTSIZE;
 						gridControl1[rowindex, 4].Font.Bold = false;
 						// defaultInterval is still 0 here, so the cell shows intervalToShow("0")
 						// until getActualInterval or the stored IntervalInSeconds replaces it.
@@ -155,7 +155,7 @@ namespace QBWebConnector
 							// pick a time for Epoc
 							System.DateTime nextRun =
 								Base.AddSeconds(
-									System.Convert.ToDouble(nextRun_secondsFromEpoc.ToString())); // epoc + second
+									nextRun_secondsFromEpoc); // epoc + second
 							setNewScheduling(appName, defaultInterval.ToString(), nextRun);
 						}
 						else
@@ -243,7 +243,7 @@ namespace QBWebConnector
 				{
 					// a brand of new app with a scheduling task of interest
 					// creat one with 60 seconds interval first and allow user to change interval
-					int defaultInterval = 60;
+					int defaultInterval = GlobalConstants.DEFAULT_INTERVAL_FOR_SCHED_UPDATE;
 
 					// A first-time app is written with a 60 second interval, and DefaultInterval
 					// is stored only on this path. The user changes the interval afterwards with
@@ -283,7 +283,7 @@ namespace QBWebConnector
 						gridControl1[rowindex, 4].BorderMargins.Bottom = 15;
 						gridControl1[rowindex, 4].VerticalAlignment = GridVerticalAlignment.Middle;
 						gridControl1[rowindex, 4].HorizontalAlignment = GridHorizontalAlignment.Center;
-						gridControl1[rowindex, 4].Font.Size = 9;
+						gridControl1[rowindex, 4].Font.Size = GlobalConstants.EVERYMIN_FONTSIZE;
 						gridControl1[rowindex, 4].Font.Bold = false;
 						gridControl1[rowindex, 4].CellValue = intervalToShow(defaultInterval.ToString());
 						gridControl1[rowindex, 4].Enabled = true;

@@ -985,7 +985,7 @@ namespace QBWebConnector
 
             bool non_routable = false;
 
-            long theip = (long)Dot2LongIP(ip);
+            long theip = Dot2LongIP(ip);
 
             if ((theip & classANetmask) == classANonRoutable)
             {

@@ -474,7 +474,7 @@ namespace QBWebConnector
 							int lastRun = secondSinceEpoc(System.DateTime.Now);
 							int nextRunSS = lastRun + intervalInSec;
 							System.DateTime dt1 = new System.DateTime(2000, 1, 1, 12,0,0,0);
-							System.DateTime nextRunDT = dt1.AddSeconds(Convert.ToDouble(nextRunSS.ToString()));
+							System.DateTime nextRunDT = dt1.AddSeconds(nextRunSS);
 							string nextrunts = nextRunDT.ToLongTimeString();
                             msg = DateTime.Now.ToString() + " - Application '" + appName + "' has just exchanged data with QuickBooks successfully.  Next update at " + nextrunts;
 
@@ -596,7 +596,7 @@ namespace QBWebConnector
         // Ascending sorting
         private string[,] sortArrayAscByNextRun(string[,] myArray)
         {
-            int m = Convert.ToInt32(myArray.GetLongLength(0));
+            int m = myArray.GetLength(0);
             for (int n = m - 1; n >= 0; n--)
             {
                 for (int i = 1; i <= n; i++)
@@ -622,11 +622,11 @@ namespace QBWebConnector
         {
             // Total element count divided by row count gives the columns. A 0-row input would
             // divide by zero here.
-            int numCol = m.Length / Convert.ToInt32(m.GetLongLength(0)); // get num. of columns
+            int numCol = m.Length / m.GetLength(0); // get num. of columns
 
             int n = 0;
             int i;
-            for (i = 0; i < Convert.ToInt32(m.GetLongLength(0)); i++)
+            for (i = 0; i < m.GetLength(0); i++)
             {
                 if (m.GetValue(i, 0) != null)
                 {
@@ -635,7 +635,7 @@ namespace QBWebConnector
             }
             string[,] m2 = new string[n, numCol];
             int k = -1;
-            for (int j = 0; j < Convert.ToInt32(m.GetLongLength(0)); j++)
+            for (int j = 0; j < m.GetLength(0); j++)
             {
                 if (m.GetValue(j, 0) != null)
                 {
@@ -710,11 +710,11 @@ namespace QBWebConnector
 				if(appname.ToUpper().Trim().Equals(appName.ToUpper().Trim())){
                     // A next run at or before the reference time, shown as 0 or negative seconds,
                     // shows no times and leaves out the "Next run" line.
-                    if (Convert.ToDouble(temp2) > 0)
+                    if (temp2 > 0)
                     {
                         System.DateTime dt1 = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
-                        System.DateTime lastrunDT = dt1.AddSeconds(Convert.ToDouble(temp.ToString()));
-                        System.DateTime _nextRunDT = dt1.AddSeconds(Convert.ToDouble(temp2.ToString()));
+                        System.DateTime lastrunDT = dt1.AddSeconds(temp);
+                        System.DateTime _nextRunDT = dt1.AddSeconds(temp2);
                         realLastRun = lastrunDT.ToString();
                         realnextrun = _nextRunDT.ToString();
                     }

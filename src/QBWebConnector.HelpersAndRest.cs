@@ -37,12 +37,12 @@ namespace QBWebConnector
 			get { return ((AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(typeof(QBWebConnector).Assembly, typeof(AssemblyInformationalVersionAttribute))).InformationalVersion; }
 		}
 		#region Static Variables
-		private static long classANonRoutable = Convert.ToInt64(0);
-		private static long classBNonRoutable = Convert.ToInt64(0);
-		private static long classCNonRoutable = Convert.ToInt64(0);
-		private static long classANetmask = Convert.ToInt64(0);
-		private static long classBNetmask = Convert.ToInt64(0);
-		private static long classCNetmask = Convert.ToInt64(0);
+		private static long classANonRoutable = 0;
+		private static long classBNonRoutable = 0;
+		private static long classCNonRoutable = 0;
+		private static long classANetmask = 0;
+		private static long classBNetmask = 0;
+		private static long classCNetmask = 0;
 		#endregion
 
 		private bool DnsResolved( string hostString )
@@ -128,7 +128,7 @@ namespace QBWebConnector
 			int i = 0;
 
 			// build the return string into a String variable
-			for (int x = 0; x < Convert.ToInt32(input.GetLongLength(0)); x++) {
+			for (int x = 0; x < input.GetLength(0); x++) {
 				if (input[x, 0] == null) {  
 					break;
 				}
@@ -138,7 +138,7 @@ namespace QBWebConnector
 			output = "";
 
 			// Rebuild it into a temporary array without any empty ticks at the bottom
-			for (int x = 0; x < Convert.ToInt32(input.GetLongLength(0)); x++) {
+			for (int x = 0; x < input.GetLength(0); x++) {
 				if (input[x, 0] == null) {  // no tick, we're done, break out
 					break;
 				}
@@ -159,7 +159,7 @@ namespace QBWebConnector
 			}
 
 			output = "";
-			for (int x = 0; x < Convert.ToInt32(tempArray.GetLongLength(0)); x++) {
+			for (int x = 0; x < tempArray.GetLength(0); x++) {
 				if (tempArray[x, 0] == null) {  
 					break;
 				}
@@ -603,7 +603,7 @@ namespace QBWebConnector
 			// comments.
 			xpn.MoveToFirstChild();
 		
-			while (xpn.NodeType.ToString() == "Comment")
+			while (xpn.NodeType == XPathNodeType.Comment)
 			{
 				if (!xpn.MoveToNext())
 					break;
@@ -615,7 +615,7 @@ namespace QBWebConnector
 			while (success) 
 			{
 
-				while (xpn.NodeType.ToString() == "Comment")
+				while (xpn.NodeType == XPathNodeType.Comment)
 				{
 					if (!xpn.MoveToNext())
 						break;

@@ -185,8 +185,8 @@ namespace QBWebConnector
 			// replaced by 10 and written back. For example, 0 or 25 both become 10.
 			if(maxCount<=0 || maxCount>10)
 			{
-				maxCount = 10;
-				setMaxConnRetries(10);
+				maxCount = GlobalConstants.DEFAULT_MAX_CONN_RETRIES;
+				setMaxConnRetries(GlobalConstants.DEFAULT_MAX_CONN_RETRIES);
 			}
 			return maxCount;
 		}
@@ -221,7 +221,7 @@ namespace QBWebConnector
 			// is, even one outside range. getMaxConnRetries repairs such a value later.
 			if(!maxConnRetryIsDefined)
 			{
-				setMaxConnRetries(10);
+				setMaxConnRetries(GlobalConstants.DEFAULT_MAX_CONN_RETRIES);
 			}
 		}
 

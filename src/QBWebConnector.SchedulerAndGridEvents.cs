@@ -14,7 +14,7 @@ namespace QBWebConnector
         {
             wsListForSched = this.initScheduler();
             int i;
-            for (i = 0; i < System.Convert.ToInt32(wsListForSched.GetLongLength(0)); i++)
+            for (i = 0; i < wsListForSched.GetLength(0); i++)
             {
                 if (wsListForSched.GetValue(i, 0) != null)
                 {
@@ -38,7 +38,7 @@ namespace QBWebConnector
             // above rewrote NextRun for every entry that ran.
             wsListForSched = this.getSchedDataFromRegistryToArray();
             bool sched = false;
-            for (int j = 0; j < System.Convert.ToInt32(wsListForSched.GetLongLength(0)); j++)
+            for (int j = 0; j < wsListForSched.GetLength(0); j++)
             {
                 if (wsListForSched.GetValue(j, 0) != null)
                 {
@@ -113,7 +113,7 @@ namespace QBWebConnector
                 string appName = this.getAppNameFromRTFText(gridControl1[i, 2].Text);
                 if (appName.ToUpper().Trim().Equals(wsName.ToUpper().Trim()))
                 {
-                    if (System.Convert.ToDouble(next) > 0)
+                    if (next > 0)
                     {
                         DateTime basedt1;
                         DateTime basedt2;
@@ -123,8 +123,8 @@ namespace QBWebConnector
                         // and refreshlblstatus and must stay identical. For example, 86400
                         // converts to noon on 2 Jan 2000.
                         basedt1 = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
-                        basedt2 = basedt1.AddSeconds(System.Convert.ToDouble(currsec.ToString()));
-                        basedt3 = basedt1.AddSeconds(System.Convert.ToDouble(next.ToString()));
+                        basedt2 = basedt1.AddSeconds(currsec);
+                        basedt3 = basedt1.AddSeconds(next);
                         // Despite its name, nextrunstr holds the last-run time (currsec);
                         // snextrunstr holds the next run.
                         nextrunstr = basedt2.ToString();
@@ -182,8 +182,8 @@ namespace QBWebConnector
                 Notification popup = new Notification(
                         "     " + QBWebConnector.productLongName, msg);
                 popup.SetDimensions(210, 130);
-                popup.TitleFont = new Font("Tahoma", (float)7.5, FontStyle.Bold);
-                popup.Font = new Font("Tahoma", (float)7.5);
+                popup.TitleFont = new Font("Tahoma", 7.5F, FontStyle.Bold);
+                popup.Font = new Font("Tahoma", 7.5F);
                 popup.WaitTime = 5000;
                 popup.BackgroundStyle = Notification.BackgroundStyles.VerticalGradient;
                 popup.ClockState = Notification.ClockStates.None;
@@ -327,7 +327,7 @@ namespace QBWebConnector
             this.setAppParameterInRegistry(AppName, true, "SecondsToWait", secondsToWait.ToString());
             System.DateTime basedt;
             basedt = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
-            System.DateTime nexdt = basedt.AddSeconds(System.Convert.ToDouble(next.ToString()));
+            System.DateTime nexdt = basedt.AddSeconds(next);
             this.setNewScheduling(AppName, secondsToWait.ToString(), nexdt);
         }
         private void setEveryMinInUI(string appName, int interval)

@@ -572,7 +572,7 @@ namespace QBWebConnector
                 gridControl1[row, 4].BorderMargins.Bottom = 15;
                 gridControl1[row, 4].VerticalAlignment = GridVerticalAlignment.Middle;
                 gridControl1[row, 4].HorizontalAlignment = GridHorizontalAlignment.Center;
-                gridControl1[row, 4].Font.Size = (float)9;
+                gridControl1[row, 4].Font.Size = GlobalConstants.EVERYMIN_FONTSIZE;
                 gridControl1[row, 4].Font.Bold = false;
                 gridControl1[row, 4].CellValue = intervalToShow(interval);
                 gridControl1[row, 4].Enabled = true;
@@ -692,7 +692,7 @@ namespace QBWebConnector
             gridControl1[row, 7].Description = "Remove";
             gridControl1[row, 7].CellAppearance = GridCellAppearance.Flat;
             gridControl1.ColWidths[7] = 65;
-            gridControl1[row, 7].Font.Size = (float)7;
+            gridControl1[row, 7].Font.Size = 7;
             gridControl1[row, 7].Font.Bold = false;
             gridControl1[row, 7].BorderMargins.Left = 10;
             gridControl1[row, 7].BorderMargins.Right = 10;

@@ -63,7 +63,7 @@ namespace QBWebConnector
 			// The document's first child can be a comment before the root element. Comments are
 			// skipped so the root-name test sees the element.
 			nav.MoveToFirstChild(); // go down to root
-			while(nav.NodeType.ToString()=="Comment")
+			while(nav.NodeType==XPathNodeType.Comment)
 				nav.MoveToNext();
 			
 			if (nav.LocalName != "QBWCXML")
@@ -76,7 +76,7 @@ namespace QBWebConnector
 			{
 				// Comments between data elements are skipped too. Element names not listed below
 				// are ignored.
-				while (nav.NodeType.ToString()=="Comment")
+				while (nav.NodeType==XPathNodeType.Comment)
 					if (!nav.MoveToNext())
 						break;
 				string elemName = nav.LocalName;
