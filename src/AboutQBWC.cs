@@ -38,12 +38,8 @@ namespace QBWebConnector
             // Required for Windows Form Designer support
             //
             InitializeComponent();
-            int LocXVar;
-            int LocYVar=0;
-            LocXVar = LocX - (SizeW*10);
-            LocYVar = LocY - (SizeH*10);
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
-            this.Location = new System.Drawing.Point(LocXVar, LocYVar);
+            this.Location = new System.Drawing.Point(LocX - (SizeW*10), LocY - (SizeH*10));
         }
 
         /// <summary>

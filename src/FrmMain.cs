@@ -92,11 +92,9 @@ namespace QBWebConnector
             {
                 // Called 'n'th time when Application.Run(m_MainForm) is called
                 // hence call 'm_MainForm.StartQBWC(event_args.Args);'
-                object[] args_to_method;
                 // Invoke spreads an object array into separate arguments, so the string array is
                 // wrapped as one element to reach StartQBWC as a single parameter.
-                object[] my_array = { event_args.Args };
-                args_to_method = my_array;
+                object[] args_to_method = { event_args.Args };
                 // Runs on m_MainForm's UI thread and waits for it to finish. m_MainForm is set
                 // only by the first instance.
                 m_MainForm.Invoke(new QBWebConnector.StartQBWCDelegate(m_MainForm.StartQBWC), args_to_method);
@@ -140,10 +138,10 @@ namespace QBWebConnector
                     // as it is.
                     if (!System.IO.File.Exists(logFileName))
                     {
-                        System.IO.StreamWriter logFile11 = System.IO.File.CreateText(logFileName);
-                        logFile11.WriteLine("QBWebConnector Log");
-                        logFile11.WriteLine("------------------");
-                        logFile11.Close();
+                        System.IO.StreamWriter logWriter = System.IO.File.CreateText(logFileName);
+                        logWriter.WriteLine("QBWebConnector Log");
+                        logWriter.WriteLine("------------------");
+                        logWriter.Close();
                     }
                     return true;
                 }
@@ -162,9 +160,9 @@ namespace QBWebConnector
                 errMsg01 = errMsg01 + "InnerException:" + ("\n" + e.InnerException + "\n\n");
 
                 // Write the exception to a log file
-                System.IO.StreamWriter logFile11 = System.IO.File.CreateText(logFileName);
-                logFile11.WriteLine(errMsg01);
-                logFile11.Close();
+                System.IO.StreamWriter logWriter = System.IO.File.CreateText(logFileName);
+                logWriter.WriteLine(errMsg01);
+                logWriter.Close();
 
                 MessageBox.Show("QBWC1005: QuickBooks Web Connector failed to run. Some trace information was captured during the failure. " +
                     "Please see QWCLog.txt file for trace information.", productName + " - Error message", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -183,9 +181,9 @@ namespace QBWebConnector
                 msg00 = msg00 + "InnerException:" + ("\n" + e.InnerException + "\n\n");
 
                 // Write the exception to a log file
-                System.IO.StreamWriter logFile12 = System.IO.File.CreateText(logFileName);
-                logFile12.WriteLine(msg00);
-                logFile12.Close();
+                System.IO.StreamWriter logWriter = System.IO.File.CreateText(logFileName);
+                logWriter.WriteLine(msg00);
+                logWriter.Close();
 
                 MessageBox.Show("QBWC1006: QuickBooks Web Connector failed to run. Some trace information was captured during the failure. " +
                     "Please see QWCLog.txt file for trace information.", productName + " - Error message", MessageBoxButtons.OK, MessageBoxIcon.Error);

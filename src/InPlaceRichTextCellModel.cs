@@ -85,9 +85,8 @@ namespace QBWebConnector
 
 	            int compareHeight = 0;
 
-	            int sMax = rtb.TextLength;
 				// Clamped so the height is never negative.
-				int pos = Math.Max(0, rtb.GetPositionFromCharIndex(sMax).Y);
+				int pos = Math.Max(0, rtb.GetPositionFromCharIndex(rtb.TextLength).Y);
                 compareHeight = Math.Max(compareHeight, pos);
 
 	            preferred = new Size(preferred.Width, compareHeight);

@@ -202,7 +202,7 @@ namespace QBWebConnector
         String second = null;
 
         DateTime now = DateTime.Now;
-        // Converted to UTC so that it matches the format described in the header at line 269.
+        // Converted to UTC so that it matches the format described in the header InitializeLog writes.
         now = now.ToUniversalTime();
         yearPath = now.Year.ToString();
 
@@ -231,7 +231,7 @@ namespace QBWebConnector
 
     private String nowLong() 
     {
-        DateTime now = (DateTime.Now.ToUniversalTime());
+        DateTime now = DateTime.Now.ToUniversalTime();
         // The long date uses the current culture's format.
         return now.ToLongDateString() + " - " + now.ToShortTimeString() + " UTC  ";
     }

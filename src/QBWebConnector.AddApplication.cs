@@ -537,13 +537,10 @@ namespace QBWebConnector
                 // status code 0.
                 if (DataExtDefQueryRsNodeList.Count == 1)
                 {
-                    StringBuilder sb = new StringBuilder();
                     System.Xml.XmlAttributeCollection rsAttributes = DataExtDefQueryRsNodeList.Item(0).Attributes;
                     arrOut[0] = rsAttributes.GetNamedItem("statusCode").Value;
                     arrOut[1] = rsAttributes.GetNamedItem("statusSeverity").Value;
                     arrOut[2] = rsAttributes.GetNamedItem("statusMessage").Value;
-
-                    sb.AppendFormat("statusCode = {0}, statusSeverity = {1}, statusMessage = {2}", arrOut[0], arrOut[1], arrOut[2]);
                 }
             }
 
@@ -557,13 +554,10 @@ namespace QBWebConnector
 
                 if (DataExtDefQueryRsNodeList.Count == 1)
                 {
-                    StringBuilder sb = new StringBuilder();
                     System.Xml.XmlAttributeCollection rsAttributes = DataExtDefQueryRsNodeList.Item(0).Attributes;
                     arrOut[0] = rsAttributes.GetNamedItem("statusCode").Value;
                     arrOut[1] = rsAttributes.GetNamedItem("statusSeverity").Value;
                     arrOut[2] = rsAttributes.GetNamedItem("statusMessage").Value;
-
-                    sb.AppendFormat("statusCode = {0}, statusSeverity = {1}, statusMessage = {2}", arrOut[0], arrOut[1], arrOut[2]);
                 }
             }
 
@@ -596,9 +590,9 @@ namespace QBWebConnector
                 if (DataExtDefRetNodeList.Count >= 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
                 {
                     // loop though nodes and compare values
-                    XmlNodeList XARET = DataExtDefRetNodeList.Item(0).ChildNodes;
+                    XmlNodeList dataExtDefRetChildren = DataExtDefRetNodeList.Item(0).ChildNodes;
                     string node = null;
-                    foreach (XmlNode nd in XARET)
+                    foreach (XmlNode nd in dataExtDefRetChildren)
                     {
                         node = nd.Name.ToUpper().Trim(); //gets the name of the node
                         if (node.Equals("OWNERID"))
@@ -645,9 +639,9 @@ namespace QBWebConnector
                 if (DataExtDefRetNodeList.Count >= 1 && DataExtDefRetNodeList.Item(0).Name.Equals("DataExtDefRet"))
                 {
                     // loop though nodes and compare values
-                    XmlNodeList XARET = DataExtDefRetNodeList.Item(0).ChildNodes;
+                    XmlNodeList dataExtDefRetChildren = DataExtDefRetNodeList.Item(0).ChildNodes;
                     string node = null;
-                    foreach (XmlNode nd in XARET)
+                    foreach (XmlNode nd in dataExtDefRetChildren)
                     {
                         node = nd.Name.ToUpper().Trim(); //gets the name of the node
                         if (node.Equals("OWNERID"))
@@ -696,23 +690,22 @@ namespace QBWebConnector
                     {
                         QBVer = QBVer + ".0";
                     }
-                    string n = "";
-                    n = getAppParameterFromRegistry(appName, false, "Country");
+                    string country = getAppParameterFromRegistry(appName, false, "Country");
                     // The country comes from the registry value written by setQBNationality, so
                     // that call must run first for the right prefix to be used. Example: CA with
                     // 13 becomes "CA13.0".
-                    if (n.ToUpper().Trim().Equals("CA"))
+                    if (country.ToUpper().Trim().Equals("CA"))
                     {
                         QBVer = "CA" + QBVer;
                     }
-                    if (n.ToUpper().Trim().Equals("UK"))
+                    if (country.ToUpper().Trim().Equals("UK"))
                     {
                         QBVer = "UK" + QBVer;
                     }
                     // For Australian files the prefix depends on the version string: "2.0"
                     // gets "OZ", and everything else gets "AU". For example, "3.0" becomes
                     // "AU3.0" and "12.0" becomes "AU12.0".
-                    if (n.ToUpper().Trim().Equals("AU"))
+                    if (country.ToUpper().Trim().Equals("AU"))
                     {
                         if (QBVer.Equals("2.0"))
                         {
@@ -737,8 +730,7 @@ namespace QBWebConnector
                 lblstatus.Text = "Latest QBXML version supported = v" + QBVer;
                 lblstatus.Refresh();
 
-                string xmlIN = "";
-                xmlIN = BuildDataExtDefQueryRqXML(qbType, QBVer, ownerID);
+                string xmlIN = BuildDataExtDefQueryRqXML(qbType, QBVer, ownerID);
 
                 Logger.getLogger().log("findFileIDinQB()", "Querying QuickBooks for existance of owner/file id");
                 lblstatus.Text = "Querying QuickBooks for existance of owner/file id";
@@ -763,8 +755,7 @@ namespace QBWebConnector
 
                 if (statusCode == 0)
                 {
-                    int checkOwnerID = -1;
-                    checkOwnerID = ParseDataExtDefQueryRsXMLCheckOwnerID(qbType, output, ownerID);
+                    int checkOwnerID = ParseDataExtDefQueryRsXMLCheckOwnerID(qbType, output, ownerID);
                     // Any non-negative result is returned as is. On 0 the parser has already ended
                     // the session and closed the connection; on 1 both are still open for the
                     // register step.

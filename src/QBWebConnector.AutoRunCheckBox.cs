@@ -25,7 +25,6 @@ namespace QBWebConnector
 			if (e.ColIndex == 3)
 			{
 				int rowindex = e.RowIndex;
-				int colindex = e.ColIndex;
 				String appName = getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
 				bool exist = false;
 				bool enabledAlready = false;
@@ -33,8 +32,8 @@ namespace QBWebConnector
 				// OpenSubKey returns null for a missing key, and the next call on it would throw.
 				RegistryKey currentuser = Registry.CurrentUser.OpenSubKey("Software", true);
 				RegistryKey intuit = currentuser.OpenSubKey("Intuit", true);
-				RegistryKey qbfc = intuit.OpenSubKey(productName, true);
-				RegistryKey scheduler = qbfc.OpenSubKey("Scheduler", true);
+				RegistryKey qbwc = intuit.OpenSubKey(productName, true);
+				RegistryKey scheduler = qbwc.OpenSubKey("Scheduler", true);
 				String[] appsList = scheduler.GetSubKeyNames();
 				RegistryKey appKeyValue = null;
 
@@ -380,7 +379,7 @@ namespace QBWebConnector
 
 				// Keys are closed from the innermost out, after all values are written.
 				scheduler.Close();
-				qbfc.Close();
+				qbwc.Close();
 				intuit.Close();
 				currentuser.Close();
 				gridControl1.Refresh();

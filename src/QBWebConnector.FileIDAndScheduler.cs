@@ -103,7 +103,6 @@ namespace QBWebConnector
                     // DataExtDefAddRs element, it stays 0 and the flow continues as if the
                     // definition had succeeded.
                     int statusCode = 0;
-                    StringBuilder sb;
                     XmlNodeList oNodes = null;
 
                 if (qbType.ToUpper().Trim().Equals("QBFS"))
@@ -116,7 +115,6 @@ namespace QBWebConnector
                         oNodes = docAdd.GetElementsByTagName("DataExtDefAddRs");
 
                         if (oNodes.Count == 1) {
-                            sb = new StringBuilder();
                             XmlAttributeCollection attrColl = oNodes.Item(0).Attributes;
                             // statusCode is read as an integer. A missing attribute or a
                             // non-numeric value throws and ends in the catch block.
@@ -137,7 +135,6 @@ namespace QBWebConnector
 
                     if (oNodes.Count == 1)
                     {
-                        sb = new StringBuilder();
                         XmlAttributeCollection attrColl = oNodes.Item(0).Attributes;
                         statusCode = Convert.ToInt32(attrColl.GetNamedItem("statusCode").Value);
                         string statusSeverity = attrColl.GetNamedItem("statusSeverity").Value;
@@ -190,7 +187,6 @@ namespace QBWebConnector
 
                     if (oNodes.Count == 1)
                     {
-                        sb = new StringBuilder();
                         XmlAttributeCollection attrColl = oNodes.Item(0).Attributes;
                         statusCode = Convert.ToInt32(attrColl.GetNamedItem("statusCode").Value);
                         string statusSeverity = attrColl.GetNamedItem("statusSeverity").Value;
@@ -259,7 +255,6 @@ namespace QBWebConnector
 
                     if (oNodes.Count == 1)
                     {
-                        sb = new StringBuilder();
                         XmlAttributeCollection attrColl = oNodes.Item(0).Attributes;
                         statusCode = Convert.ToInt32(attrColl.GetNamedItem("statusCode").Value);
                         string statusSeverity = attrColl.GetNamedItem("statusSeverity").Value;
@@ -590,7 +585,6 @@ namespace QBWebConnector
 				// Start is called before the handler is attached. This is harmless because a Forms
 				// timer cannot tick until the message loop runs after this method returns.
 				Clock.Tick += new EventHandler(this.Scheduler_Tick);
-                string version = productName + " " + productVersion;
 		}
 
         // Ascending sorting
@@ -683,24 +677,24 @@ namespace QBWebConnector
 			string realnextrun="";
 			string realLastRun="";
 			string result="";
-			int temp = secondSinceEpoc(System.DateTime.Now);
-			int temp2 = secondSinceEpoc(nextRunDT);
+			int lastRunSeconds = secondSinceEpoc(System.DateTime.Now);
+			int nextRunSeconds = secondSinceEpoc(nextRunDT);
 			
 			RegistryKey swKey = Registry.CurrentUser.OpenSubKey("Software",true);
 			RegistryKey intuitKey = swKey.OpenSubKey("Intuit",true);
 			RegistryKey appKey = intuitKey.OpenSubKey(productName,true);
 			RegistryKey schedKey = appKey.OpenSubKey("Scheduler",true);
 			RegistryKey newSchedKey = schedKey.CreateSubKey(appName);
-			int sec1Wait = getSecondsToWait(appName);
+			int secondsToWait = getSecondsToWait(appName);
 
 			// Enabled and IntervalInSeconds are written only when getSecondsToWait returns 0 or
 			// less. LastRun and NextRun are always overwritten.
-			if(sec1Wait <= 0) {
+			if(secondsToWait <= 0) {
 				newSchedKey.SetValue("Enabled","true");
 				newSchedKey.SetValue("IntervalInSeconds",interval);
 			}
-			newSchedKey.SetValue("LastRun",temp.ToString());
-			newSchedKey.SetValue("NextRun",temp2.ToString());
+			newSchedKey.SetValue("LastRun",lastRunSeconds.ToString());
+			newSchedKey.SetValue("NextRun",nextRunSeconds.ToString());
 
 			// Get LastRun , NextRun and Result
 			for(int i = 1; i <= gridControl1.RowCount; i++){
@@ -710,11 +704,11 @@ namespace QBWebConnector
 				if(appname.ToUpper().Trim().Equals(appName.ToUpper().Trim())){
                     // A next run at or before the reference time, shown as 0 or negative seconds,
                     // shows no times and leaves out the "Next run" line.
-                    if (temp2 > 0)
+                    if (nextRunSeconds > 0)
                     {
                         System.DateTime dt1 = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
-                        System.DateTime lastrunDT = dt1.AddSeconds(temp);
-                        System.DateTime _nextRunDT = dt1.AddSeconds(temp2);
+                        System.DateTime lastrunDT = dt1.AddSeconds(lastRunSeconds);
+                        System.DateTime _nextRunDT = dt1.AddSeconds(nextRunSeconds);
                         realLastRun = lastrunDT.ToString();
                         realnextrun = _nextRunDT.ToString();
                     }
@@ -725,18 +719,18 @@ namespace QBWebConnector
                     }
 					
 					result = "Ready";
-					string x3 = null;
+					string runInfo = null;
 					if(realnextrun.Trim().Equals("")) {
 						// The colour table index cf2 is the green entry, used for the result text,
 						// and cf1 is the blue entry, used for the link line. The RTF must keep
 						// balanced braces for the grid cell to render.
-						x3 = @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}{\colortbl\red0\green0\blue0;\red0\green0\blue255;\red0\green150\blue0;\red255\green0\blue0;}\f0\ql\fs15 Last run: " 
+						runInfo = @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}{\colortbl\red0\green0\blue0;\red0\green0\blue255;\red0\green150\blue0;\red255\green0\blue0;}\f0\ql\fs15 Last run: " 
 							  + @realLastRun
 							  + @"\plain\par\f0\ql\fs15 Last result: \plain\f0\ql\fs15\cf2 "
 							  + @result
 							  + @"\plain\par\f0\ql\ul\fs15\cf1 Click for more information\plain\par}";
 					}else {
-						x3 = @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}{\colortbl\red0\green0\blue0;\red0\green0\blue255;\red0\green150\blue0;\red255\green0\blue0;}\f0\ql\fs15 Last run: " 
+						runInfo = @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}{\colortbl\red0\green0\blue0;\red0\green0\blue255;\red0\green150\blue0;\red255\green0\blue0;}\f0\ql\fs15 Last run: " 
 							  + @realLastRun
 							  + @"\plain\par\f0\ql\fs15 Last result: \plain\f0\ql\fs15\cf2 "
 							  + @result
@@ -745,7 +739,7 @@ namespace QBWebConnector
 							  + @"\plain\par\f0\ql\ul\fs15\cf1 Click for more information\plain\par}";
 					}
 
-					gridControl1[i,5].Text = x3;
+					gridControl1[i,5].Text = runInfo;
 					break;
 				}
 			}	
@@ -766,36 +760,36 @@ namespace QBWebConnector
         {
             RegistryKey swKey = Registry.CurrentUser.OpenSubKey("Software", true);
             swKey.CreateSubKey("Intuit").Close();
-            RegistryKey swKey3 = Registry.CurrentUser.OpenSubKey("Software", true);
-            RegistryKey intKey = swKey3.OpenSubKey("Intuit", true);
+            RegistryKey softwareKey = Registry.CurrentUser.OpenSubKey("Software", true);
+            RegistryKey intKey = softwareKey.OpenSubKey("Intuit", true);
             RegistryKey appKey = intKey.OpenSubKey(productName, true);
             string[] subkeynames = appKey.GetSubKeyNames();
-            bool flag = false;
-            RegistryKey reg1 = null;
+            bool schedulerFound = false;
+            RegistryKey schedKey = null;
             for (int i = 0; i < subkeynames.Length; i++)
             {
-                if (i == subkeynames.Length - 1 && (flag.ToString().ToUpper().Trim().Equals("") || flag.ToString().ToUpper().Trim().Equals("FALSE")))
+                if (i == subkeynames.Length - 1 && !schedulerFound)
                 {
-                    reg1 = appKey.CreateSubKey("Scheduler");
-                    flag = true;
+                    schedKey = appKey.CreateSubKey("Scheduler");
+                    schedulerFound = true;
                     break;
                 }
                 else if (subkeynames[i].ToUpper().Equals("SCHEDULER"))
                 {
-                    reg1 = appKey.OpenSubKey("SCHEDULER", true);
-                    flag = true;
+                    schedKey = appKey.OpenSubKey("SCHEDULER", true);
+                    schedulerFound = true;
                     break;
                 }
             }
             // With no subkeys under the product key the loop never runs.
-            if (reg1 == null)
+            if (schedKey == null)
             {
-                reg1 = appKey.CreateSubKey("Scheduler");
+                schedKey = appKey.CreateSubKey("Scheduler");
             }
-            reg1.Close();
+            schedKey.Close();
             appKey.Close();
             intKey.Close();
-            swKey3.Close();
+            softwareKey.Close();
             swKey.Close();
 
             if (anyAppScheduled())
@@ -813,37 +807,37 @@ namespace QBWebConnector
         /// </summary>
         private bool anyAppScheduled() 
         {
-            bool isabool = false;
+            bool anyEnabled = false;
             RegistryKey swKey = Registry.CurrentUser.OpenSubKey("Software", true);
             RegistryKey intKey = swKey.OpenSubKey("Intuit", true);
             RegistryKey appKey = intKey.OpenSubKey(productName, true);
             RegistryKey schedKey = appKey.OpenSubKey("Scheduler", true);
             string name = null;
-            int subkeycnt2 = schedKey.SubKeyCount;
-            if (subkeycnt2 > 0)
+            int subKeyCount = schedKey.SubKeyCount;
+            if (subKeyCount > 0)
             {
-                for (int x = 0; x < subkeycnt2; x++)
+                for (int x = 0; x < subKeyCount; x++)
                 {
                     // GetSubKeyNames is re-read on every pass. The index assumes the key set does
                     // not change during the loop.
                     name = schedKey.GetSubKeyNames().GetValue(x).ToString();
-                    RegistryKey awKey = schedKey.OpenSubKey(name, true);
+                    RegistryKey appSchedKey = schedKey.OpenSubKey(name, true);
                     try
                     {
-                        if (awKey.GetValue("Enabled").ToString().ToUpper().Trim().Equals("TRUE"))
+                        if (appSchedKey.GetValue("Enabled").ToString().ToUpper().Trim().Equals("TRUE"))
                         {
-                            isabool = true;
+                            anyEnabled = true;
                             break;
                         }
                     }
                     catch
                     {
-                        isabool = false;
+                        anyEnabled = false;
                     }
                     finally
                     {
-                        if (awKey != null)
-                            awKey.Close();
+                        if (appSchedKey != null)
+                            appSchedKey.Close();
                     }
                 }
             }
@@ -851,7 +845,7 @@ namespace QBWebConnector
             appKey.Close();
             intKey.Close();
             swKey.Close();
-            return isabool;
+            return anyEnabled;
         }
 
 

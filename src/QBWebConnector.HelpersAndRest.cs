@@ -127,16 +127,6 @@ namespace QBWebConnector
 			string output = null;
 			int i = 0;
 
-			// build the return string into a String variable
-			for (int x = 0; x < input.GetLength(0); x++) {
-				if (input[x, 0] == null) {  
-					break;
-				}
-				output = output + "\n" + input[x, 0] + " -- " + input[x, 1] + " -- " + input[x, 2] + " -- " + input[x, 3] + " -- " + input[x, 4] + " -- " + input[x, 5] + " -- " + input[x, 6]; 
-			}
-
-			output = "";
-
 			// Rebuild it into a temporary array without any empty ticks at the bottom
 			for (int x = 0; x < input.GetLength(0); x++) {
 				if (input[x, 0] == null) {  // no tick, we're done, break out
@@ -158,16 +148,6 @@ namespace QBWebConnector
 				}
 			}
 
-			output = "";
-			for (int x = 0; x < tempArray.GetLength(0); x++) {
-				if (tempArray[x, 0] == null) {  
-					break;
-				}
-				output = output + "\n" + tempArray[x, 0] + " -- " + tempArray[x, 1] + " -- " + tempArray[x, 2] + " -- " + tempArray[x, 3] + " -- " + tempArray[x, 4] + " -- " + tempArray[x, 5] + " -- " + tempArray[x, 6]; 
-			}
-
-			output = "";
-
 			return tempArray;
 		}
 
@@ -179,9 +159,8 @@ namespace QBWebConnector
 		public string getHRESULT (string baseException)
 		{
 
-			string returnValue = baseException.Substring(baseException.IndexOf("(") + 1, 10);
-			return returnValue;
-		} // end of private string getHRESULT (string baseException)
+			return baseException.Substring(baseException.IndexOf("(") + 1, 10);
+		} // end of public string getHRESULT (string baseException)
 
 		/// <summary>
 		/// Reads row 1 of a two-dimensional array whose indices start at 1, with columns 1 to
@@ -273,16 +252,10 @@ namespace QBWebConnector
 		/// </summary>
 		private bool IsNumeric(object ValueToCheck)
 		{
-			string tmp = Convert.ToString(ValueToCheck);
-			string tmp2 = tmp;
-			NumberStyles intyp = NumberStyles.Any;
-			bool tmpBool;
-			double tmpnum = 0.0;
+			double number;
 
-			// attempt to convert the string to a number using the parsing routine, capture the return type in bool variable
-			tmpBool = System.Double.TryParse(tmp2, intyp, null, out tmpnum); 
-
-			return tmpBool;
+			// attempt to convert the string to a number using the parsing routine
+			return System.Double.TryParse(Convert.ToString(ValueToCheck), NumberStyles.Any, null, out number);
 
 		} // end of private bool IsNumeric(object ValueToCheck)
 
@@ -492,7 +465,6 @@ namespace QBWebConnector
 					} 
 					else 
 					{
-						HttpWebResponse responseStream = webResponse;
 						try 
 						{
 
@@ -510,9 +482,9 @@ namespace QBWebConnector
 						} 
 						finally 
 						{
-							if (responseStream != null) 
+							if (webResponse != null) 
 							{
-								((IDisposable)responseStream).Dispose();
+								((IDisposable)webResponse).Dispose();
 							}
 						}
 					}

@@ -552,7 +552,6 @@ namespace QBWebConnector
 
                 if (hostResponseList.Count == 1)
                 {
-                    StringBuilder sb = new StringBuilder();
                     XmlAttributeCollection resAttributeList = hostResponseList.Item(0).Attributes;
                     statusCode = Convert.ToInt32(resAttributeList.GetNamedItem("statusCode").Value);
                     string statusSeverity = resAttributeList.GetNamedItem("statusSeverity").Value;
@@ -576,13 +575,11 @@ namespace QBWebConnector
                                         if (qbNationality.Trim().ToUpper().Equals("CA"))
                                         {
                                             ind = str.IndexOf("CA") + 2;
-                                            int ln = str.Length;
                                             str = str.Substring(ind);
                                         }
                                         else if (qbNationality.Trim().ToUpper().Equals("UK"))
                                         {
                                             ind = str.IndexOf("UK") + 2;
-                                            int ln = str.Length;
                                             str = str.Substring(ind);
                                         }
                                         else if (qbNationality.Trim().ToUpper().Equals("AU"))
@@ -598,7 +595,6 @@ namespace QBWebConnector
                                             {
                                                 ind = str.IndexOf("AU") + 2;
                                             }
-                                            int ln = str.Length;
                                             str = str.Substring(ind);
                                         }
                                         ver = Convert.ToDouble(str);
@@ -858,7 +854,6 @@ namespace QBWebConnector
                     hostResponseList = rspXMLDoc.GetElementsByTagName("HostQueryRs");
                     if (hostResponseList.Count == 1)
                     {
-                        StringBuilder sb = new StringBuilder();
                         XmlAttributeCollection resAttributeList = hostResponseList.Item(0).Attributes;
                         statusCode = Convert.ToInt32(resAttributeList.GetNamedItem("statusCode").Value);
                         string statusSeverity = resAttributeList.GetNamedItem("statusSeverity").Value;

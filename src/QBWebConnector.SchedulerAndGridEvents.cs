@@ -77,14 +77,13 @@ namespace QBWebConnector
         /// </summary>
         private void setNextRunTime(string wsName)
         {
-            string nextrunstr;
-            string lastrunstr;
-            bool found = false;
+            string lastRunTime;
+            string longLastResult;
             // Read before the keys below are opened: the helper closes its own handles on them,
             // which under Mono's registry ends these too.
             int secsToWait = this.getSecondsToWait(wsName);
-            Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey software = hklm.OpenSubKey("Software", true);
+            Microsoft.Win32.RegistryKey hkcu = Microsoft.Win32.Registry.CurrentUser;
+            Microsoft.Win32.RegistryKey software = hkcu.OpenSubKey("Software", true);
             Microsoft.Win32.RegistryKey intuit = software.OpenSubKey("Intuit", true);
             Microsoft.Win32.RegistryKey qbwc = intuit.OpenSubKey(QBWebConnector.productName, true);
             Microsoft.Win32.RegistryKey schedulerKey = qbwc.OpenSubKey("Scheduler", true);
@@ -104,10 +103,10 @@ namespace QBWebConnector
             }
             currappkey.SetValue("LastRun", currsec.ToString());
             currappkey.SetValue("NextRun", next.ToString());
-            nextrunstr = "";
-            lastrunstr = "";
-            string slastrunstr = "";
-            string snextrunstr = "";
+            lastRunTime = "";
+            longLastResult = "";
+            string shortLastResult = "";
+            string nextRunTime = "";
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
                 string appName = this.getAppNameFromRTFText(gridControl1[i, 2].Text);
@@ -115,28 +114,26 @@ namespace QBWebConnector
                 {
                     if (next > 0)
                     {
-                        DateTime basedt1;
-                        DateTime basedt2;
-                        DateTime basedt3;
+                        DateTime baseTime;
+                        DateTime lastRunDT;
+                        DateTime nextRunDT;
                         // Seconds are counted from noon on 1 Jan 2000, matching secondSinceEpoc's
                         // values as used here. The same base appears in placeHoldOnScheduledUpdate
                         // and refreshlblstatus and must stay identical. For example, 86400
                         // converts to noon on 2 Jan 2000.
-                        basedt1 = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
-                        basedt2 = basedt1.AddSeconds(currsec);
-                        basedt3 = basedt1.AddSeconds(next);
-                        // Despite its name, nextrunstr holds the last-run time (currsec);
-                        // snextrunstr holds the next run.
-                        nextrunstr = basedt2.ToString();
-                        snextrunstr = basedt3.ToString();
+                        baseTime = new System.DateTime(2000, 1, 1, 12, 0, 0, 0);
+                        lastRunDT = baseTime.AddSeconds(currsec);
+                        nextRunDT = baseTime.AddSeconds(next);
+                        lastRunTime = lastRunDT.ToString();
+                        nextRunTime = nextRunDT.ToString();
                     }
                     else
                     {
-                        nextrunstr = "";
-                        snextrunstr = "";
+                        lastRunTime = "";
+                        nextRunTime = "";
                     }
                     // The cell's button is hidden only when no next run could be computed.
-                    if (snextrunstr.Trim().Equals(""))
+                    if (nextRunTime.Trim().Equals(""))
                     {
                         gridControl1[i, 4].ShowButtons = GridShowButtons.Hide;
                     }
@@ -148,18 +145,17 @@ namespace QBWebConnector
                     // A changed cell runs the CellsChanged handler, whose setInterval closes its own
                     // handles on these keys, which under Mono's registry ends qbwc too: open afresh.
                     Microsoft.Win32.RegistryKey appkey = openProductKey(false).OpenSubKey(wsName, true);
-                    lastrunstr = appkey.GetValue("Llr").ToString();
-                    slastrunstr = appkey.GetValue("Slr").ToString();
+                    longLastResult = appkey.GetValue("Llr").ToString();
+                    shortLastResult = appkey.GetValue("Slr").ToString();
                     appkey.Close();
                     string type = "MSG";
-                    // A last-run message containing a "QBWC1" code is shown as an error; any other
+                    // A long last result containing a "QBWC1" code is shown as an error; any other
                     // message is shown as a plain message.
-                    if (lastrunstr.ToUpper().IndexOf("QBWC1") >= 0)
+                    if (longLastResult.ToUpper().IndexOf("QBWC1") >= 0)
                     {
                         type = "ERR";
                     }
-                    this.setStatusRTF(i, nextrunstr, slastrunstr, type, snextrunstr);
-                    found = true;
+                    this.setStatusRTF(i, lastRunTime, shortLastResult, type, nextRunTime);
                     break;
                 }
             }
@@ -206,8 +202,8 @@ namespace QBWebConnector
             bool retbool = false;
             bool appinreg = false;
             bool valueChanged = true;
-            Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey software = hklm.OpenSubKey("Software", true);
+            Microsoft.Win32.RegistryKey hkcu = Microsoft.Win32.Registry.CurrentUser;
+            Microsoft.Win32.RegistryKey software = hkcu.OpenSubKey("Software", true);
             Microsoft.Win32.RegistryKey intuit = software.OpenSubKey("Intuit", true);
             Microsoft.Win32.RegistryKey qbwc = intuit.OpenSubKey(QBWebConnector.productName, true);
             Microsoft.Win32.RegistryKey schedulerKey = qbwc.OpenSubKey("Scheduler", true);
@@ -429,8 +425,6 @@ namespace QBWebConnector
                 if(e.KeyChar == Convert.ToChar(Keys.Escape) || e.KeyChar == Convert.ToChar(Keys.Tab))
                 {
                     int rowindex = gcc.RowIndex;
-                    int colindex = gcc.ColIndex;
-                    string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex,2].Text);
                     gridControl1[rowindex, 6].Text = "BOGUSBOO";
                 }
                 // With nothing selected, one character is selected so the typed key replaces it
@@ -459,7 +453,6 @@ namespace QBWebConnector
         }
         private void gridControl1_CellMouseHoverEntered(object sender, GridCellMouseEventArgs e)
         {
-            int rowindex = e.RowIndex;
             int colindex = e.ColIndex;
             if (colindex == 2)
             {
@@ -487,18 +480,17 @@ namespace QBWebConnector
             }
             if (colindex == 5)
             {
-                colindex = e.ColIndex;
                 string appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
                 string lastResult = null;
-                string lastRunTime = null;
+                string longLastResult = null;
                 string appSupport = null;
-                Microsoft.Win32.RegistryKey hklmkey = Microsoft.Win32.Registry.CurrentUser;
-                Microsoft.Win32.RegistryKey softkey = hklmkey.OpenSubKey("Software", true);
+                Microsoft.Win32.RegistryKey hkcuKey = Microsoft.Win32.Registry.CurrentUser;
+                Microsoft.Win32.RegistryKey softkey = hkcuKey.OpenSubKey("Software", true);
                 Microsoft.Win32.RegistryKey intkey = softkey.CreateSubKey("Intuit");
-                Microsoft.Win32.RegistryKey pkey = softkey.OpenSubKey("Intuit", true);
-                Microsoft.Win32.RegistryKey appkey = pkey.OpenSubKey(QBWebConnector.productName, true);
-                Microsoft.Win32.RegistryKey apikey = null;
-                string[] reg_apps = appkey.GetSubKeyNames();
+                Microsoft.Win32.RegistryKey intuitKey = softkey.OpenSubKey("Intuit", true);
+                Microsoft.Win32.RegistryKey productKey = intuitKey.OpenSubKey(QBWebConnector.productName, true);
+                Microsoft.Win32.RegistryKey appKey = null;
+                string[] reg_apps = productKey.GetSubKeyNames();
                 for (int i = 0; i < reg_apps.Length; i++)
                 {
                     // The Scheduler and Version subkeys sit beside the application keys and are
@@ -507,21 +499,21 @@ namespace QBWebConnector
                         && !reg_apps[i].ToUpper().Equals("VERSION")
                         && reg_apps[i].ToUpper().Equals(appName.ToUpper()))
                     {
-                        apikey = appkey.OpenSubKey(appName, true);
-                        lastResult = apikey.GetValue("Slr").ToString();
-                        lastRunTime = apikey.GetValue("Llr").ToString();
-                        appSupport = apikey.GetValue("AppSupport").ToString();
-                        apikey.Close();
+                        appKey = productKey.OpenSubKey(appName, true);
+                        lastResult = appKey.GetValue("Slr").ToString();
+                        longLastResult = appKey.GetValue("Llr").ToString();
+                        appSupport = appKey.GetValue("AppSupport").ToString();
+                        appKey.Close();
                         break;
                     }
                 }
-                appkey.Close();
-                pkey.Close();
+                productKey.Close();
+                intuitKey.Close();
                 intkey.Close();
                 softkey.Close();
                 // The window opens even when no registry key matched; its fields are then null.
                 ShowLastResult showlr = new ShowLastResult(this);
-                showlr.set_lastResultWindow(appName, appSupport, lastResult, lastRunTime);
+                showlr.set_lastResultWindow(appName, appSupport, lastResult, longLastResult);
                 showlr.Show();
             }
         }
@@ -640,8 +632,8 @@ namespace QBWebConnector
                     if (gridControl1[rowindex, colindex].Text.Trim().Equals(""))
                     {
                         int ret_int = 0;
-                        Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-                        Microsoft.Win32.RegistryKey software = hklm.OpenSubKey("Software", true);
+                        Microsoft.Win32.RegistryKey hkcu = Microsoft.Win32.Registry.CurrentUser;
+                        Microsoft.Win32.RegistryKey software = hkcu.OpenSubKey("Software", true);
                         Microsoft.Win32.RegistryKey intuit = software.OpenSubKey("Intuit", true);
                         Microsoft.Win32.RegistryKey qbwc = intuit.OpenSubKey(QBWebConnector.productName, true);
                         Microsoft.Win32.RegistryKey schedulerKey = qbwc.OpenSubKey("Scheduler", true);
@@ -683,7 +675,6 @@ namespace QBWebConnector
             else if (e.ColIndex == 7) //REMOVE an App from the list
             {
                 int rowindex = e.RowIndex;
-                int colindex = e.ColIndex;
                 string st_appName = this.getAppNameFromRTFText(gridControl1[rowindex, 2].Text);
                 string st_alert = null;
                 st_alert = "QBWebConnector will remove this application. It will no longer exchange data with QuickBooks.";
@@ -694,8 +685,8 @@ namespace QBWebConnector
                 result = MessageBox.Show(this, st_alert,QBWebConnector.productLongName,MessageBoxButtons.YesNo,MessageBoxIcon.Question);
                 if (result == DialogResult.Yes)
                 {
-                    Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-                    Microsoft.Win32.RegistryKey software = hklm.OpenSubKey("Software", true);
+                    Microsoft.Win32.RegistryKey hkcu = Microsoft.Win32.Registry.CurrentUser;
+                    Microsoft.Win32.RegistryKey software = hkcu.OpenSubKey("Software", true);
                     Microsoft.Win32.RegistryKey intuit = software.OpenSubKey("Intuit", true);
                     Microsoft.Win32.RegistryKey qbwc = intuit.OpenSubKey(QBWebConnector.productName, true);
                     string[] subkeys = qbwc.GetSubKeyNames();
@@ -751,11 +742,6 @@ namespace QBWebConnector
                     software.Close();
                 }
             }
-            else
-            {
-                string desc;
-                desc = string.Format("You clicked ({0},{1}).", e.RowIndex, e.ColIndex);
-            }
         }
         public string getAppNameFromRTFText(string RTFText)
         {
@@ -764,7 +750,7 @@ namespace QBWebConnector
             // "...\fs16 MyApp \b0..." yields "MyApp". If "\fs16" is absent, IndexOf gives -1 and
             // the start becomes 5. If "\b0" comes before the start, the length is negative and
             // Substring throws.
-            int appname_fontend = RTFText.IndexOf(@"\fs16") + 6; ;
+            int appname_fontend = RTFText.IndexOf(@"\fs16") + 6;
             int appname_colorstart = RTFText.IndexOf(@"\b0");
             int appname_len = appname_colorstart - appname_fontend;
             return RTFText.Substring(appname_fontend, appname_len).Trim();

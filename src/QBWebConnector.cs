@@ -823,8 +823,6 @@ namespace QBWebConnector
             string[] allAppNames = getAllKeyNames();
             string newAppName = "";
             int max_num = 0;
-            int curr_num = 0;
-            int row = 0;
             // Names match if they start with the old name, with or without a "-number" ending. For
             // example, "App", "App-2" and "App-5" give max 5, so the new name is "App-6". Because
             // the pattern has no end anchor, "AppX" also matches, as number 0.
@@ -847,7 +845,6 @@ namespace QBWebConnector
 
                     if (match.Success)
                     {
-                        row++;
                         string strNum = match.Result("${counter}");
 
                         if (strNum.Equals("")) strNum = "0";
