@@ -502,20 +502,20 @@ namespace QBWebConnector
             {
                 cfstatus = "\\cf2 ";
             }
-            string staus = null;
+            string statusRTF = null;
             strLastResult = escapeRTFText(strLastResult);
             // A blank or whitespace-only next run leaves out the "Next run" line.
             if (strNextRun.Trim().Equals(""))
             {
                 // A backslash or brace in the result text is escaped so it shows as text and is
                 // not read as RTF markup.
-                staus = "{\\rtf1\\ansi"
+                statusRTF = "{\\rtf1\\ansi"
                 + "{\\fonttbl\\f0\\fswiss Arial;}"
                 + "{\\colortbl\\red0\\green0\\blue0;\\red0\\green0\\blue255;\\red0\\green150\\blue0;\\red255\\green0\\blue0;}"
                 + @"\f0\ql\fs15 Last run: " + strLastRun
                 + @"\plain\par"
                 + @"\f0\ql\fs15 Last result: \plain\f0\ql\fs15"
-                + "" + cfstatus + ""
+                + cfstatus
                 + strLastResult
                 + @"\plain\par"
                 + @"\f0\ql\ul\fs15\cf1 Click for more information"
@@ -523,13 +523,13 @@ namespace QBWebConnector
             }
             else
             {
-                staus = "{\\rtf1\\ansi"
+                statusRTF = "{\\rtf1\\ansi"
                 + "{\\fonttbl\\f0\\fswiss Arial;}"
                 + "{\\colortbl\\red0\\green0\\blue0;\\red0\\green0\\blue255;\\red0\\green150\\blue0;\\red255\\green0\\blue0;}"
                 + @"\f0\ql\fs15 Last run: " + strLastRun
                 + @"\plain\par"
                 + @"\f0\ql\fs15 Last result: \plain\f0\ql\fs15"
-                + "" + cfstatus + ""
+                + cfstatus
                 + strLastResult
                 + @"\plain\par"
                 + @"\f0\ql\fs15 Next run: " + strNextRun
@@ -538,7 +538,7 @@ namespace QBWebConnector
                 + @"\plain\par}";
             }
 
-            gridControl1[row, 5].Text = staus;
+            gridControl1[row, 5].Text = statusRTF;
         }
 
         private void btnSelectAll_Click(object sender, System.EventArgs e)
@@ -590,18 +590,18 @@ namespace QBWebConnector
         }
         private void doExit()
         {
-            bool exitQBWC = false;
+            bool scheduledJobs = false;
             // A "1" in column 3 of any row counts as a scheduled job, and the user is asked before
             // the form is disposed.
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
                 if (gridControl1[i, 3].Text.Equals("1") == true)
                 {
-                    exitQBWC = true;
+                    scheduledJobs = true;
                     break;
                 }
             }
-            if (exitQBWC)
+            if (scheduledJobs)
             {
                 string msg;
                 msg = "There are scheduled jobs. Web Connector will not be able to run these jobs if you exit (Error code QBWC1020). Do you still want to exit?";
@@ -647,22 +647,22 @@ namespace QBWebConnector
         }
         private void exitFromQBWC()
         {
-            bool exitQBWC = false;
-            double sJ = 0;
+            bool scheduledJobs = false;
+            double intervalSeconds = 0;
             for (int i = 1; i <= gridControl1.RowCount; i++)
             {
                 if (gridControl1[i, 4].Text.Equals("") == false)
                 {
                     // The cell shows minutes or "Real Time"; getActualInterval reads both.
-                    sJ = getActualInterval(getAppNameFromRTFText(gridControl1[i, 2].Text), gridControl1[i, 4].Text.Trim());
+                    intervalSeconds = getActualInterval(getAppNameFromRTFText(gridControl1[i, 2].Text), gridControl1[i, 4].Text.Trim());
                 }
-                if (sJ > 0)
+                if (intervalSeconds > 0)
                 {
-                    exitQBWC = true;
+                    scheduledJobs = true;
                     break;
                 }
             }
-            if (exitQBWC)
+            if (scheduledJobs)
             {
                 string msg;
                 msg = "There are scheduled jobs. Web Connector will not be able to run these jobs if you exit (Error code QBWC1020). Do you still want to exit?";

@@ -831,17 +831,17 @@ namespace QBWebConnector
             Regex r = new Regex(regexStr2Build);
 
 
-            string temp = "";
+            string keyName = "";
 
             for (int i = 0; i < allAppNames.Length; i++)
             {
 
-                temp = allAppNames[i];
+                keyName = allAppNames[i];
                 // Entries named "Scheduler" and "Version" are other registry branches, not apps,
                 // so they are skipped when counting.
-                if (!temp.ToUpper().Equals("SCHEDULER") && !temp.ToUpper().Equals("VERSION"))
+                if (!keyName.ToUpper().Equals("SCHEDULER") && !keyName.ToUpper().Equals("VERSION"))
                 {
-                    Match match = r.Match(temp);
+                    Match match = r.Match(keyName);
 
                     if (match.Success)
                     {
